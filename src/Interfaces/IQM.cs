@@ -1,0 +1,17 @@
+using System.Windows;
+using Common.AdornedImage;
+using Rendario.Quantities;
+
+namespace ComputerVisionLibrary.Interfaces
+{
+    /// <summary>
+    /// An interface that exposes the mechanism for obtaining values of quality metrics on an image.
+    /// </summary>
+    public static class IQM
+    {
+        /// <summary>
+        /// A static interface that exposes the mechanism for obtaining values of quality metrics on an image.
+        /// </summary>
+        public static IQualMetrics Qualmetrics { get; } = new QualMetrics();
+    }
+}

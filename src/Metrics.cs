@@ -1,0 +1,29 @@
+using Rendario.Imaging;
+
+namespace ComputerVisionLibrary
+{
+    internal class Metrics : IMetrics
+    {
+        /// <summary>
+        /// Sharpness averaged over pyramid levels startSample to endSample; a new PyramidSharpness
+        /// is built per call because it keeps the level list as state.
+        /// </summary>
+        public double PyramidSharpness(IAdornedBitmapSource image, int startSample, int endSample, bool absolute = false)
+        {
+            var pyramidSharpness = new PyramidSharpness();
+            var v = pyramidSharpness.Compute(image, startSample, endSample, absolute);
+
+            return v;
+        }
+
+        /// <summary>
+        /// Wavelet-based sharpness score for the whole image.
+        /// </summary>
+        public double DWTSharpness(IAdornedBitmapSource image)
+        {
+            var v = DiscreteWaveletTransformSharpness.Measure(image);
+
+            return v;
+        }
+    }
+}

@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using OpenCvSharp;
+
+namespace ComputerVisionLibrary
+{
+    /// <summary>
+    /// Locates a template in an image by correlation in the frequency domain and returns the shift
+    /// from image centre with a confidence score.
+    /// </summary>
+    internal class PhaseCorrelation
+    {
+        static internal KeyValuePair<PointFloat, float> Match(Mat src, Mat template, bool weightedCentroid = true)
+        {
+            // A template as wide or tall as the source would give negative padding below, so it is
+            // cut to its central 80%, dropping 10% on each side; 500 by 400 becomes 400 by 320
+            // starting at (50, 40).
+            if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+            {
+                var roiRect = new Rect(
+                    (int)(template.Cols * 0.1),
+                    (int)(template.Rows * 0.1),
+                    (int)(template.Cols * 0.8),
+                    (int)(template.Rows * 0.8)
+                );
+                template = new Mat(template, roiRect);
+            }
+
+            //STEP 0 -CONVERT TO GREYSCALE IMAGE, CALCULATE IMAGE SIZE AND PAD TO POWER OF 2.
+            src = BasicSmoothingFilters.Img2Gray(src);
+
+            // N is the square padded side, so both images must fit within N by N for the border
+            // sizes to stay non-negative.
+            var N = BasicSmoothingFilters.Power2Size(src);
+
+            var src_ = new Mat();
+
+            src.CopyTo(src_);
+
+            src_.ConvertTo(src_, MatType.CV_32FC1);
+
+            template.ConvertTo(template, MatType.CV_32FC1);
+
+            var srcPadded = new Mat(N, N, MatType.CV_32FC1);
+
+            // Zero padding right and bottom keeps the source origin at (0, 0), so peak coordinates
+            // map straight back to source pixels.
+            Cv2.CopyMakeBorder(src_, srcPadded, 0, N - src.Rows, 0, N - src.Cols, BorderTypes.Constant, Scalar.All(0));
+
+            var tempPadded = new Mat(N, N, MatType.CV_32FC1);
+
+            Cv2.CopyMakeBorder(template, tempPadded, 0, N - template.Rows, 0, N - template.Cols, BorderTypes.Constant, Scalar.All(0));
+
+            //STEP 1 -DFT PADDED 32F IMAGES
+            var srcPadded_ = new Mat();
+
+            srcPadded.CopyTo(srcPadded_);
+
+            Mat[] arr1 = { srcPadded_, Mat.Zeros(srcPadded.Size(), MatType.CV_32FC1) };
+
+            var mat1 = new Mat();
+
+            Cv2.Merge(arr1, mat1);
+
+            Cv2.Dft(mat1, mat1, DftFlags.ComplexOutput);
+
+            arr1 = Cv2.Split(mat1);
+
+            var complexMat1 = new ComplexMat(arr1[0].Clone(), arr1[1].Clone());
+
+            //repeat for padded2
+            var tempPadded_ = new Mat();
+
+            tempPadded.CopyTo(tempPadded_);
+
+            Mat[] arr2 = { tempPadded_, Mat.Zeros(tempPadded.Size(), MatType.CV_32FC1) };
+
+            var mat2 = new Mat();
+
+            Cv2.Merge(arr2, mat2);
+
+            Cv2.Dft(mat2, mat2, DftFlags.ComplexOutput);
+
+            arr2 = Cv2.Split(mat2);
+
+            var complexMat2 = new ComplexMat(arr2[0].Clone(), arr2[1].Clone());
+
+            // Conjugating the template spectrum turns the product into correlation rather than
+            // convolution.
+            var complexMat2_ = new ComplexMat(complexMat2.Real, -1.0 * complexMat2.Imaginary);
+
+            //STEP 2 -PERFORM COMPLEX MULTIPLY OF THE DFTs
+            var real = complexMat1.Real.Mul(complexMat2_.Real) - complexMat1.Imaginary.Mul(complexMat2_.Imaginary);
+            var imaginary = complexMat1.Real.Mul(complexMat2_.Imaginary) + complexMat1.Imaginary.Mul(complexMat2_.Real);
+
+            //STEP 3 - NORMALISE BY THE SOURCE SPECTRUM MAGNITUDE
+            var tempReal = new Mat();
+
+            Cv2.Pow(complexMat1.Real, 2, tempReal);
+
+            var tempImaginary = new Mat();
+
+            Cv2.Pow(complexMat1.Imaginary, 2, tempImaginary);
+
+            var temp3 = new Mat();
+
+            Cv2.Sqrt(tempReal + tempImaginary, temp3);
+
+            // Adding 1 keeps the division finite where the source spectrum is zero.
+            temp3 = temp3 + 1.0;
+
+            real = real.Mul(1.0 / temp3);
+
+            imaginary = imaginary.Mul(1.0 / temp3);
+
+            var cMat = new ComplexMat(real, imaginary);
+
+            Mat[] planes = new Mat[2];
+
+            planes[0] = cMat.Real;
+
+            planes[1] = cMat.Imaginary;
+
+            mat1 = new Mat();
+
+            Cv2.Merge(planes, mat1);
+
+            Cv2.Idft(mat1, mat1, DftFlags.Scale);
+
+            Cv2.Split(mat1, out Mat[] temp);
+
+            var corr = temp[0];
+
+            var roi = new Rect(0, 0, src.Cols, src.Rows);
+
+            // Only shifts inside the source size are searched; the padded wrap-around area is
+            // ignored.
+            var output = new Mat(corr, roi);
+
+            var table = new List<KeyValuePair<PointFloat, float>>();
+
+            var Max = Double.MinValue;
+
+            var Min = double.MaxValue;
+
+            Point MinLoc;
+
+            Point MaxLoc;
+
+            Cv2.MinMaxLoc(output, out Min, out Max, out MinLoc, out MaxLoc);
+
+            // Scaling by the peak sets Max to 1 on the second pass; a zero or negative peak would
+            // make this scaling meaningless.
+            output = output / Max;
+
+            Cv2.MinMaxLoc(output, out Min, out Max, out MinLoc, out MaxLoc);
+
+            float matx = MaxLoc.X;
+
+            float maty = MaxLoc.Y;
+
+            // Search half-window is 10% of the template size, capped at 100 pixels; a
+            // 300-pixel-wide template gives xR 30.
+            var yR = (int)(0.1 * template.Rows);
+
+            yR = yR < 100 ? yR : 100;
+
+            var xR = (int)(0.1 * template.Cols);
+
+            xR = xR < 100 ? xR : 100;
+
+            // Samples within 5% of the peak count toward the centroid; with Max 1 the threshold is
+            // 0.95.
+            var thr = (float)(Max - (Max / 20.0));
+
+            var rowStart = MaxLoc.Y - yR > 0 ? MaxLoc.Y - yR : 0;
+
+            var rowEnd = MaxLoc.Y + yR < output.Rows ? MaxLoc.Y + yR : output.Rows - 1;
+
+            var colStart = MaxLoc.X - xR > 0 ? MaxLoc.X - xR : 0;
+
+            var colEnd = MaxLoc.X + xR < output.Cols ? MaxLoc.X + xR : output.Cols - 1;
+
+            // x walks rows and y walks columns, so PointFloat is built as (column, row); the end
+            // bounds are exclusive.
+            for (var x = rowStart; x < rowEnd; x++)
+            {
+                for (var y = colStart; y < colEnd; y++)
+                {
+                    if (output.Get<float>(x, y) >= thr)
+                    {
+                        var temp2 = new KeyValuePair<PointFloat, float>(new PointFloat(y, x), output.Get<float>(x, y));
+
+                        table.Add(temp2);
+                    }
+                }
+            }
+
+            // If table is empty, den is 0 and the centroid and score become NaN.
+            if (weightedCentroid)
+            {
+                matx = 0;
+
+                maty = 0;
+
+                var den = 0f;
+
+                for (var i = 0; i < table.Count; i++)
+                {
+                    matx += table[i].Key.X * table[i].Value;
+
+                    maty += table[i].Key.Y * table[i].Value;
+
+                    den += table[i].Value;
+                }
+
+                // Adds half the template size to move from the top-left match corner to the
+                // template centre.
+                matx = (matx / den) + (template.Cols / 2);
+
+                maty = (maty / den) + (template.Rows / 2);
+
+                // Confidence becomes the mean normalised value of the samples above the threshold,
+                // not the peak.
+                Max = den / table.Count;
+            }
+
+            var confScore = (float)Max;
+
+            // Result is the shift that would bring the match centre onto the image centre.
+            var xShift = src.Cols / 2 - matx;
+
+            var yShift = src.Rows / 2 - maty;
+
+            var tempPos = new PointFloat(xShift, yShift);
+
+            var posx = new KeyValuePair<PointFloat, float>(tempPos, confScore);
+
+            return posx;
+        }
+    }
+}
