@@ -1,11 +1,8 @@
 using System.Collections.Generic;
-using Rendario.Common;
 using Rendario.Imaging;
 using OpenCvSharp;
 using System;
-using Rendario.Common.Extensions;
 using OpenCvSharp.WpfExtensions;
-using Rendario.Extensions;
 using System.Windows.Media.Imaging;
 using ComputerVisionLibrary.Interfaces;
 using static ComputerVisionLibrary.AdornedConversions;

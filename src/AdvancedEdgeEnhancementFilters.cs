@@ -18,14 +18,14 @@ namespace ComputerVisionLibrary
 0,-0.7071f,0,0,0};
             // Each 25-value array fills a 5x5 kernel row by row; the two kernels give two gradient
             // components for magnitude and angle.
-            Mat filterHorizontal = new Mat(5, 5, MatType.CV_32FC1, filterHorizontalString);
+            Mat filterHorizontal = Mat.FromPixelData(5, 5, MatType.CV_32FC1, filterHorizontalString);
 
             float[] filterVerticalString = new float[] { 0,1,0,0.7071f,0,
 0.7071f,0.9239f,0.9239f,0.3827f,1,
 0,0.3827f,0,-0.3827f,0,
 0,-0.3827f,-0.9239f,-0.9239f,-0.7071f,
 0,-0.7071f,0,-1,0};
-            Mat filterVertical = new Mat(5, 5, MatType.CV_32FC1, filterVerticalString);
+            Mat filterVertical = Mat.FromPixelData(5, 5, MatType.CV_32FC1, filterVerticalString);
 
 
             Mat src2 = new Mat();

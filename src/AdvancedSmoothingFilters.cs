@@ -89,7 +89,7 @@ namespace ComputerVisionLibrary
             // MinMaxLoc fills its first out argument with the smallest value, so "max" holds the
             // minimum and "min" the maximum. This maps the padded image onto 0..1, so the pixel
             // range 20..220 becomes (v - 20) / 200.
-            imgPaddedFloat64 = (imgPaddedFloat64 - max)/(min - max);
+            imgPaddedFloat64 = (imgPaddedFloat64 - (Scalar)max)/(min - max);
             // computing size of kernel (1 /10 of the image size)
             int heightKernel = src.Cols / 10;
             // Kernel size is a tenth of each side. Size takes width first, so a 640x480 image
@@ -126,7 +126,7 @@ namespace ComputerVisionLibrary
             // getting min and max values
             Cv2.MinMaxLoc(resultWienPsfGauss, out maxVal, out minVal);
             // doing normalization
-            Mat normCalcWiener = (resultWienPsfGauss - maxVal) / (minVal - maxVal);
+            Mat normCalcWiener = (resultWienPsfGauss - (Scalar)maxVal) / (minVal - maxVal);
             // creating rectangle
             Rect rect = new Rect(0, 0, src.Cols, src.Rows);
             // new negative image of rgb8
@@ -177,7 +177,7 @@ namespace ComputerVisionLibrary
             Cv2.CopyMakeBorder(imgFloat64, imgPaddedFloat64,0,distMaxRowsCols - imgFloat64.Rows, 0, distMaxRowsCols - imgFloat64.Cols, BorderTypes.Replicate);
             // As in the Gaussian variant, the first MinMaxLoc output is the minimum, so this maps
             // the image onto 0..1 before deconvolution.
-            imgPaddedFloat64 = (imgPaddedFloat64 - max) / (min - max);
+            imgPaddedFloat64 = (imgPaddedFloat64 - (Scalar)max) / (min - max);
             // removing no longer used variables
             imgFloat64.Dispose();
             // collecting garbage
@@ -201,7 +201,7 @@ namespace ComputerVisionLibrary
             // getting min and max values
             Cv2.MinMaxLoc(resultWienPsfWeiner, out maxVal, out minVal);
             // doing normalization
-            Mat normCalcWiener = (resultWienPsfWeiner - maxVal) / (minVal - maxVal);
+            Mat normCalcWiener = (resultWienPsfWeiner - (Scalar)maxVal) / (minVal - maxVal);
 
             // creating rectangle
             Rect rect = new Rect(0, 0, src.Cols, src.Rows);
@@ -587,14 +587,14 @@ namespace ComputerVisionLibrary
                     else
                     {
                         // assigning mean
-                        quadrants[i] = quadrants[i] * 0 + (float)(double)quadrants[i].Mean();
+                        quadrants[i] = quadrants[i] * 0 + (Scalar)(float)(double)quadrants[i].Mean();
                     }
                 } // end of child conditiion
                 else
                 {
                     // too small to be reprocessed
                     // finish processing assigning the mean
-                    quadrants[i] = quadrants[i] * 0 + (float)(double)quadrants[i].Mean();
+                    quadrants[i] = quadrants[i] * 0 + (Scalar)(float)(double)quadrants[i].Mean();
                 }
             } // end of for
             // reconstruction of src image (adding to src)

@@ -810,7 +810,7 @@ namespace ComputerVisionLibrary
         {
             List<KeyValuePair<PointFloat, float>> results = new List<KeyValuePair<PointFloat, float>>();
 
-            if (matchType == TemplateMatchType.NCC)
+            if (matchType == TemplateMatchType.Simple)
             {
                 results = TemplateMatchSimple(src, imagePixelSize, template, templatePixelSize, ccf);
             }
@@ -1348,7 +1348,7 @@ namespace ComputerVisionLibrary
             Cv2.Sqrt(p1 + p2, pd);
             // The division is by the source magnitude plus 1, not the full cross-power magnitude.
             // Adding 1 avoids dividing by zero on empty frequencies.
-            pd = pd + 1;// To avoid divide by 0
+            pd = pd + (Scalar)1;// To avoid divide by 0
             caRe = caRe.Mul(1 / pd, 1);
             caIm = caIm.Mul(1 / pd, 1);
             ComplexMat norm = new ComplexMat(caRe, caIm);
@@ -1589,7 +1589,7 @@ namespace ComputerVisionLibrary
             // template under 100 pixels gives a variance kernel of 0.
             int kSize = (int)(0.1 * (template.Cols > template.Rows ? template.Cols : template.Rows));
             // Adding 1 to the background keeps the division away from zero.
-            Mat bg = BasicSmoothingFilters.GetBackgroundImage(src, kSize) + 1;
+            Mat bg = BasicSmoothingFilters.GetBackgroundImage(src, kSize) + (Scalar)1;
             bg.ConvertTo(bg, OpenCvSharp.MatType.CV_32F, 1, 0);
             Mat norm = new Mat();
             s.CopyTo(norm);
@@ -1604,7 +1604,7 @@ namespace ComputerVisionLibrary
             newMat.ConvertTo(newMat, OpenCvSharp.MatType.CV_8U, 1, 0);
             Mat s2 = new Mat();
             template.ConvertTo(s2, OpenCvSharp.MatType.CV_32F, 1, 0);
-            bg = BasicSmoothingFilters.GetBackgroundImage(s2, kSize) + 1;
+            bg = BasicSmoothingFilters.GetBackgroundImage(s2, kSize) + (Scalar)1;
             bg.ConvertTo(bg, OpenCvSharp.MatType.CV_32F, 1, 0);
             s2.ConvertTo(s2, OpenCvSharp.MatType.CV_32F, 1, 0);
             norm = BasicUtilityFilters.DivideImages(s2, bg);

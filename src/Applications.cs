@@ -1,8 +1,4 @@
-using Rendario.Types;
 using Rendario.Imaging;
-using Rendario.Shapes;
-using Rendario.Numerical;
-using Common.DataConfig;
 using ComputerVisionLibrary;
 using System.Collections.Generic;
 

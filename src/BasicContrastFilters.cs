@@ -1,7 +1,4 @@
-using Common.DataConfig;
 using Rendario.Imaging;
-using Rendario.Shapes;
-using RendarioCropERSerializationHelper;
 using OpenCvSharp;
 using OpenCvSharp.Extensions;
 using OpenCvSharp.XPhoto;
@@ -180,7 +177,7 @@ namespace ComputerVisionLibrary
             Mat dstLocal = new Mat();
             src.ConvertTo(dstLocal, MatType.CV_32FC1, 1, 0); // Converts to 32-bit float
             // Normalises to 0..1 using the global min and max, so Pow works on the unit range.
-            dstLocal = (Mat)((dstLocal - minLocal) / (maxlocal - minLocal));
+            dstLocal = (Mat)((dstLocal - (Scalar)minLocal) / (maxlocal - minLocal));
 
             Mat dstLocal1 = new Mat(dstLocal.Size(), dstLocal.Type());
             Cv2.Pow(dstLocal, gamma, dstLocal1);
@@ -191,8 +188,8 @@ namespace ComputerVisionLibrary
             // After renormalising, the result is mapped back to the original min..max range.
             // Example for 8 bits with min 10, max 250 and gamma 2: a pixel of 130 gives 0.5, then
             // 0.25, then 10 + 0.25 * 240 = 70.
-            dstLocal1 = (Mat)((dstLocal1 - minLocal2) / (maxlocal2 - minLocal2));
-            dstLocal1 = (Mat)((minLocal) + dstLocal1 * (maxlocal - minLocal));
+            dstLocal1 = (Mat)((dstLocal1 - (Scalar)minLocal2) / (maxlocal2 - minLocal2));
+            dstLocal1 = (Mat)((Scalar)(minLocal) + dstLocal1 * (maxlocal - minLocal));
 
             Mat dstLocal2 = new Mat();
             dstLocal1.ConvertTo(dstLocal2, src.Type(), 1, 0);
@@ -318,7 +315,7 @@ namespace ComputerVisionLibrary
                     if (src1.Get<float>(j, i) > highLimit)
                         src1.Set<float>(j, i, highLimit);
                 }
-            Mat img = (Mat)(((src1 - lowLimit) / (highLimit - lowLimit)) * maxIntensity);
+            Mat img = (Mat)(((src1 - (Scalar)lowLimit) / (highLimit - lowLimit)) * maxIntensity);
             Mat dst1 = new Mat();
             img.ConvertTo(dst1, src.Type(), 1, 0);
             return dst1;
@@ -415,7 +412,7 @@ namespace ComputerVisionLibrary
                 }
             // The same clamp-then-scale mapping as HistogramStretchFilter, using the automatically
             // found limits.
-            Mat img = (Mat)(((src1 - lowLimit) / (highLimit - lowLimit)) * maxIntensity);
+            Mat img = (Mat)(((src1 - (Scalar)lowLimit) / (highLimit - lowLimit)) * maxIntensity);
             Mat dst1 = new Mat();
             img.ConvertTo(dst1, src.Type(), 1, 0);
             return dst1;

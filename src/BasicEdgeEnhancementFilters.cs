@@ -61,8 +61,8 @@ namespace ComputerVisionLibrary
             Cv2.MinMaxLoc(dst, out dMin, out dMax);
             // The variance map is stretched to 0..1 and then onto the input's own min..max, for
             // example 0.5 with an input range 10..210 gives 110.
-            dst = (dst - dMin) / (dMax - dMin);
-            dst = dMinIm + dst * (dMaxIm - dMinIm);
+            dst = (dst - (Scalar)dMin) / (dMax - dMin);
+            dst = (Scalar)dMinIm + dst * (dMaxIm - dMinIm);
             // The result is converted back to the input's pixel type so callers get the same type
             // they passed in.
             dst.ConvertTo(dst, src.Type(), 1.0, 0);
@@ -126,8 +126,8 @@ namespace ComputerVisionLibrary
             Cv2.MinMaxLoc(dst, out dMin, out dMax);
             // The same stretch as in VarianceFilter maps the result onto the input's min..max
             // range.
-            dst = (dst - dMin) / (dMax - dMin);
-            dst = dMinIm + dst * (dMaxIm - dMinIm);
+            dst = (dst - (Scalar)dMin) / (dMax - dMin);
+            dst = (Scalar)dMinIm + dst * (dMaxIm - dMinIm);
             dst.ConvertTo(dst, src.Type(), 1.0, 0);
 
 
@@ -158,7 +158,7 @@ namespace ComputerVisionLibrary
             Cv2.CalcHist(new Mat[] { src }, new int[] { 0 }, null, hist, 1, histSizeArray, rfArray);
             // The histogram is turned into probabilities, and 0.0001 is added so the log below
             // stays finite for empty bins.
-            Mat histNormalize1 = 0.0001 + (hist / hist.Total());
+            Mat histNormalize1 = (Scalar)0.0001 + (hist / hist.Total());
             Mat histNormalize2 = new Mat();
             Cv2.Log(histNormalize1, histNormalize2);
             inputImage.ConvertTo(inputImage, MatType.CV_32FC1, 1.0, 0);
@@ -236,7 +236,7 @@ namespace ComputerVisionLibrary
             double dMin = double.MaxValue;
             Cv2.MinMaxLoc(tmpDst, out dMin, out dMax);
             // The output is stretched to 0..max of the input, not to the input's min..max.
-            Mat dst = (tmpDst - dMin) / (dMax - dMin) * dMaxIm;
+            Mat dst = (tmpDst - (Scalar)dMin) / (dMax - dMin) * dMaxIm;
             dst.ConvertTo(dst, src.Type(), 1.0, 0);
 
             return dst;
@@ -279,7 +279,7 @@ namespace ComputerVisionLibrary
 
             Mat dogImage = new Mat(srcPadImage.Size(), srcPadImage.Type());
             Mat tmpDog = new Mat(srcPadImage.Size(), srcPadImage.Type());
-            Cv2.Subtract(gaussianImage1, gaussianImage2, dogImage, null, MatType.CV_32FC1);
+            Cv2.Subtract(gaussianImage1, gaussianImage2, dogImage, null, (int)MatType.CV_32FC1);
 
             if (clipNeg == true)
             {
@@ -302,7 +302,7 @@ namespace ComputerVisionLibrary
             double dMin = double.MaxValue;
             Cv2.MinMaxLoc(tmpDst, out dMin, out dMax);
             // The same 0..max-of-input stretch as in LaplacianOfGaussianFilter is applied.
-            Mat dst = (tmpDst - dMin) / (dMax - dMin) * dMaxIm;
+            Mat dst = (tmpDst - (Scalar)dMin) / (dMax - dMin) * dMaxIm;
             dst.ConvertTo(dst, src.Type(), 1.0, 0);
             return dst;
         }
@@ -327,7 +327,7 @@ namespace ComputerVisionLibrary
 
             // The image is scaled to 0..1 so the image and its Laplacian are mixed on comparable
             // scales.
-            dImg = (dImg - dMinIm) / (dMaxIm - dMinIm);
+            dImg = (dImg - (Scalar)dMinIm) / (dMaxIm - dMinIm);
 
             Mat sImg = new Mat(dImg.Rows, dImg.Cols, dImg.Type());
             Mat fImg = new Mat(dImg.Rows, dImg.Cols, dImg.Type());
@@ -344,7 +344,7 @@ namespace ComputerVisionLibrary
             double dMin = double.MaxValue;
             Cv2.MinMaxLoc(dstImg, out dMin, out dMax);
             // The blend is stretched back to 0..max of the input.
-            Mat dst = (dstImg - dMin) / (dMax - dMin) * dMaxIm;
+            Mat dst = (dstImg - (Scalar)dMin) / (dMax - dMin) * dMaxIm;
             dst.ConvertTo(dst, src.Type(), 1.0, 0);
             return dst;
         }
@@ -398,49 +398,49 @@ namespace ComputerVisionLibrary
 
             // 1 filter
             float[] data1 = { 5, 5, 5, -3, 0, -3, -3, -3, -3 };
-            Mat dKirschMask1 = new Mat(3, 3, gImage.Type(), data1);
+            Mat dKirschMask1 = Mat.FromPixelData(3, 3, gImage.Type(), data1);
             kirF[0] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[0], gImage.Type(), dKirschMask1, null, 0.0, BorderTypes.Replicate);
 
             // 2 filter
             float[] data2 = { -3, 5, 5, -3, 0, 5, -3, -3, -3 };
-            Mat dKirschMask2 = new Mat(3, 3, gImage.Type(), data2);
+            Mat dKirschMask2 = Mat.FromPixelData(3, 3, gImage.Type(), data2);
             kirF[1] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[1], gImage.Type(), dKirschMask2, null, 0.0, BorderTypes.Replicate);
 
             // 3 filter
             float[] data3 = { -3, -3, 5, -3, 0, 5, -3, -3, 5 };
-            Mat dKirschMask3 = new Mat(3, 3, gImage.Type(), data3);
+            Mat dKirschMask3 = Mat.FromPixelData(3, 3, gImage.Type(), data3);
             kirF[2] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[2], gImage.Type(), dKirschMask3, null, 0.0, BorderTypes.Replicate);
 
             // 4 filter
             float[] data4 = { -3, -3, -3, -3, 0, 5, -3, 5, 5 };
-            Mat dKirschMask4 = new Mat(3, 3, gImage.Type(), data4);
+            Mat dKirschMask4 = Mat.FromPixelData(3, 3, gImage.Type(), data4);
             kirF[3] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[3], gImage.Type(), dKirschMask4, null, 0.0, BorderTypes.Replicate);
 
             // 5 filter
             float[] data5 = { -3, -3, -3, -3, 0, -3, 5, 5, 5 };
-            Mat dKirschMask5 = new Mat(3, 3, gImage.Type(), data5);
+            Mat dKirschMask5 = Mat.FromPixelData(3, 3, gImage.Type(), data5);
             kirF[4] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[4], gImage.Type(), dKirschMask5, null, 0.0, BorderTypes.Replicate);
 
             //6 filter
             float[] data6 = { -3, -3, -3, 5, 0, -3, 5, 5, -3 };
-            Mat ddKirschMask6 = new Mat(3, 3, gImage.Type(), data6);
+            Mat ddKirschMask6 = Mat.FromPixelData(3, 3, gImage.Type(), data6);
             kirF[5] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[5], gImage.Type(), ddKirschMask6, null, 0.0, BorderTypes.Replicate);
 
             //7 filter
             float[] data7 = { 5, -3, -3, 5, 0, -3, 5, -3, -3 };
-            Mat dKirschMask7 = new Mat(3, 3, gImage.Type(), data7);
+            Mat dKirschMask7 = Mat.FromPixelData(3, 3, gImage.Type(), data7);
             kirF[6] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[6], gImage.Type(), dKirschMask7, null, 0.0, BorderTypes.Replicate);
 
             //8 filter
             float[] data8 = { 5, 5, -3, 5, 0, -3, -3, -3, -3 };
-            Mat dKirschMask8 = new Mat(3, 3, gImage.Type(), data8);
+            Mat dKirschMask8 = Mat.FromPixelData(3, 3, gImage.Type(), data8);
             kirF[7] = new Mat(gImage.Size(), gImage.Type());
             Cv2.Filter2D(gImage, kirF[7], gImage.Type(), dKirschMask8, null, 0.0, BorderTypes.Replicate);
 

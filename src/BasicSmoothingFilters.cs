@@ -161,17 +161,17 @@ namespace ComputerVisionLibrary
                         // When the block mean lies above the midpoint the block is filled with its
                         // minimum, otherwise with its maximum.
                         if (thresh[k] < Qpict[k].Mean().Val0)
-                            Qpict[k] = Qpict[k] * 0 + (float)bl[k];
+                            Qpict[k] = Qpict[k] * 0 + (Scalar)(float)bl[k];
                         else
-                            Qpict[k] = Qpict[k] * 0 + (float)wl[k];
+                            Qpict[k] = Qpict[k] * 0 + (Scalar)(float)wl[k];
                     }
                 }
                 else
                 {
                     if (thresh[k] < Qpict[k].Mean().Val0)
-                        Qpict[k] = Qpict[k] * 0 + (float)bl[k];
+                        Qpict[k] = Qpict[k] * 0 + (Scalar)(float)bl[k];
                     else
-                        Qpict[k] = Qpict[k] * 0 + (float)wl[k];
+                        Qpict[k] = Qpict[k] * 0 + (Scalar)(float)wl[k];
                 }
             }
 
@@ -188,7 +188,7 @@ namespace ComputerVisionLibrary
             }
         }
 
-        internal static Mat Img2Gray(Mat src)
+        internal static Mat Img2Gray(this Mat src)
         {
             Mat dst = new Mat();
 
@@ -216,7 +216,7 @@ namespace ComputerVisionLibrary
         internal static Mat PadImage(Mat src, int padX, int padY, int val)
         {
             Mat dst = new Mat();
-            Cv2.CopyMakeBorder(src, dst, padY, padY, padX, padX, BorderTypes.Constant, val);
+            Cv2.CopyMakeBorder(src, dst, padY, padY, padX, padX, BorderTypes.Constant, new Scalar(val));
             return dst;
         }
 
@@ -254,7 +254,7 @@ namespace ComputerVisionLibrary
                 y = I.Cols / 2;
         }
 
-        internal static int GetBitsPerPixel(Mat src)
+        internal static int GetBitsPerPixel(this Mat src)
         {
             int bpp = 8;
             // This parses the type name, such as "CV_16UC1", and takes the two digits after the
@@ -270,7 +270,7 @@ namespace ComputerVisionLibrary
             return bpp;
         }
 
-        internal static int[] MyHistogram(Mat src)
+        internal static int[] MyHistogram(this Mat src)
         {
             double max = double.MinValue, min = double.MaxValue;
             Cv2.MinMaxLoc(src, out min, out max);
@@ -297,7 +297,7 @@ namespace ComputerVisionLibrary
             Mat dst = new Mat();
             // Zeros are added on the left and the original width is cropped from the left. Content
             // moves right by numRight and the vacated columns become 0.
-            Cv2.CopyMakeBorder(inx, dst, 0, 0, numRight, 0, BorderTypes.Constant, 0);
+            Cv2.CopyMakeBorder(inx, dst, 0, 0, numRight, 0, BorderTypes.Constant, new Scalar(0));
             Rect cropRect = new Rect(0, 0, inx.Cols, inx.Rows);
             dst = new Mat(dst, cropRect);
             return dst;
@@ -306,7 +306,7 @@ namespace ComputerVisionLibrary
         internal static Mat ShiftColLeft(Mat inx, int numLeft)
         {
             Mat dst = new Mat();
-            Cv2.CopyMakeBorder(inx, dst, 0, 0, 0, numLeft, BorderTypes.Constant, 0);
+            Cv2.CopyMakeBorder(inx, dst, 0, 0, 0, numLeft, BorderTypes.Constant, new Scalar(0));
             // Zeros are added on the right and the crop starts at numLeft. Content moves left and
             // the rightmost columns become 0.
             Rect cropRect = new Rect(numLeft, 0, inx.Cols, inx.Rows);
@@ -318,7 +318,7 @@ namespace ComputerVisionLibrary
         {
             Mat dst = new Mat();
             // Content moves down by numTop and the top rows become 0.
-            Cv2.CopyMakeBorder(inx, dst, numTop, 0, 0, 0, BorderTypes.Constant, 0);
+            Cv2.CopyMakeBorder(inx, dst, numTop, 0, 0, 0, BorderTypes.Constant, new Scalar(0));
             Rect cropRect = new Rect(0, 0, inx.Cols, inx.Rows);
             dst = new Mat(dst, cropRect);
             return dst;
@@ -327,7 +327,7 @@ namespace ComputerVisionLibrary
         internal static Mat ShiftRowBottom(Mat inx, int numBottom)
         {
             Mat dst = new Mat();
-            Cv2.CopyMakeBorder(inx, dst, 0, numBottom, 0, 0, BorderTypes.Constant, 0);
+            Cv2.CopyMakeBorder(inx, dst, 0, numBottom, 0, 0, BorderTypes.Constant, new Scalar(0));
             // Content moves up by numBottom and the bottom rows become 0.
             Rect cropRect = new Rect(0, numBottom, inx.Cols, inx.Rows);
             dst = new Mat(dst, cropRect);
@@ -722,7 +722,7 @@ namespace ComputerVisionLibrary
                 radius = 1;
             // The guide image is constant (all ones), so only the spatial window and the 0.1*255
             // sigma shape the weights.
-            CvXImgProc.WeightedMedianFilter(new Mat(src.Size(), MatType.CV_8UC1) + 1, src, dst, radius, 0.1 * 255.0);
+            CvXImgProc.WeightedMedianFilter(new Mat(src.Size(), MatType.CV_8UC1) + (Scalar)1, src, dst, radius, 0.1 * 255.0);
             return dst;
         }
 
@@ -755,11 +755,11 @@ namespace ComputerVisionLibrary
 
             double maxLoc = double.MinValue, minLoc = double.MaxValue;
             Cv2.MinMaxLoc(imageMean, out minLoc, out maxLoc);
-            imageMean = (imageMean - minLoc) / (maxLoc - minLoc);
+            imageMean = (imageMean - (Scalar)minLoc) / (maxLoc - minLoc);
 
             double maxVar = double.MinValue, minVar = double.MaxValue;
             Cv2.MinMaxLoc(blurSqr, out minVar, out maxVar);
-            blurSqr = (blurSqr - minVar) / (maxVar - minVar);
+            blurSqr = (blurSqr - (Scalar)minVar) / (maxVar - minVar);
 
             Mat result = (1.0 - meanWeight) * blurSqr + meanWeight * imageMean;
             dst = new Mat(src.Rows, src.Cols, src.Type());
@@ -770,9 +770,9 @@ namespace ComputerVisionLibrary
             Cv2.MinMaxLoc(dst, out minFinal, out maxFinal);
             // The output is normalised again and then mapped back to the source's own
             // minimum-to-maximum range.
-            dst = (dst - minFinal) / (maxFinal - minFinal);
+            dst = (dst - (Scalar)minFinal) / (maxFinal - minFinal);
 
-            dst = min + dst * (max - min);
+            dst = (Scalar)min + dst * (max - min);
             dst.ConvertTo(dst, src.Type());
             return dst;
         }
@@ -897,7 +897,7 @@ namespace ComputerVisionLibrary
 
             double maxD = double.MinValue, minD = double.MaxValue;
             Cv2.MinMaxLoc(dstD, out minD, out maxD);
-            dstD = 1.0 + dstD / maxD;
+            dstD = (Scalar)1.0 + dstD / maxD;
 
             Mat dstD1 = new Mat(srcD.Size(), srcD.Type());
             Cv2.Divide(srcD, dstD, dstD1, 1, (int)srcD.Type());
@@ -937,7 +937,7 @@ namespace ComputerVisionLibrary
             Cv2.MinMaxLoc(back, out min1, out max1);
 
             // The result is stretched to [0, maxSrc]. A constant result makes max1 - min1 zero.
-            back = (back - min1) / (max1 - min1);
+            back = (back - (Scalar)min1) / (max1 - min1);
             back *= maxSrc;
             back.ConvertTo(dst, src.Type());
             return dst;
@@ -963,7 +963,7 @@ namespace ComputerVisionLibrary
             Mat srcD = new Mat();
             src.ConvertTo(srcD, MatType.CV_32FC1);
             // Working in [0, 1] keeps each step independent of the source depth.
-            srcD = (srcD - minSrc) / (maxSrc - minSrc);
+            srcD = (srcD - (Scalar)minSrc) / (maxSrc - minSrc);
 
             for (int i = 0; i < iterations; ++i)
             {
@@ -989,8 +989,8 @@ namespace ComputerVisionLibrary
 
             // The result is normalised again and mapped back to the source's original range, so
             // intensity lost to diffusion is restretched.
-            srcD = (srcD - minSrc2) / (maxSrc2 - minSrc2);
-            srcD = minSrc + srcD * (maxSrc - minSrc);
+            srcD = (srcD - (Scalar)minSrc2) / (maxSrc2 - minSrc2);
+            srcD = (Scalar)minSrc + srcD * (maxSrc - minSrc);
 
             Mat dst = new Mat();
             srcD.ConvertTo(dst, src.Type());

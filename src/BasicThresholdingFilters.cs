@@ -119,7 +119,7 @@ namespace ComputerVisionLibrary
             thresholdMat = thresholdMat * Mean;
             // Writes 255 where src > mean, else 0. thresholdMat is 8-bit, so the mean is rounded
             // to an integer: 100.6 becomes 101.
-            Cv2.Compare(src, thresholdMat, filteredImg0, CmpType.GT);
+            Cv2.Compare(src, thresholdMat, filteredImg0, CmpTypes.GT);
             
             return filteredImg0;
         }
@@ -143,7 +143,7 @@ namespace ComputerVisionLibrary
             float EX = (float)intImage.Mean();
             Mat squareAValM = new Mat();
             Cv2.Pow(intImage, 2, squareAValM);
-            squareAValM = squareAValM - EX * EX;
+            squareAValM = squareAValM - (Scalar)(EX * EX);
 
             //E(X^2) - E*2(X)
             float stdImage = (float)Math.Sqrt((((float)squareAValM.Sum())) / (squareAValM.Rows * squareAValM.Cols));
@@ -154,7 +154,7 @@ namespace ComputerVisionLibrary
             // The 8-bit multiply rounds and saturates the threshold. A value above 255 becomes
             // 255, and no pixel can exceed it.
             thresholdMat = thresholdMat * thresholdValue;
-            Cv2.Compare(src, thresholdMat, filteredImg0, CmpType.GT);
+            Cv2.Compare(src, thresholdMat, filteredImg0, CmpTypes.GT);
 
             return filteredImg0;
         }
@@ -173,7 +173,7 @@ namespace ComputerVisionLibrary
             // In an 8-bit image, thresh is rounded and capped at 255.
             Mat thresholdMat = Mat.Ones(filteredImg0.Size(), src.Type());
             thresholdMat = thresholdMat * thresh;
-            Cv2.Compare(src, thresholdMat, filteredImg0, CmpType.GT);
+            Cv2.Compare(src, thresholdMat, filteredImg0, CmpTypes.GT);
             
             return filteredImg0;
         }

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnitConversionLibrary;
 using OpenCvSharp;
-using AdornedImageLibrary;
 
 namespace ComputerVisionLibrary
 {
-    class BasicUtilityFilters
+    static class BasicUtilityFilters
     {
         internal static Mat CropImage(Mat src, int startX, int startY, int width, int height)
         {
@@ -28,7 +26,7 @@ namespace ComputerVisionLibrary
             }
             else
             {
-                Cv2.CopyMakeBorder(src, dst, padTop, padBottom, padLeft, padRight, BorderTypes.Constant, val);
+                Cv2.CopyMakeBorder(src, dst, padTop, padBottom, padLeft, padRight, BorderTypes.Constant, new Scalar(val));
             }
             return dst;
         }
@@ -145,7 +143,7 @@ namespace ComputerVisionLibrary
             Mat padded = new Mat(dftSize, dftSize, MatType.CV_32F);
             // The image is zero-padded at the bottom and right to a square dftSize. The image must
             // not be larger than dftSize in either dimension.
-            Cv2.CopyMakeBorder(roiImage, padded, 0, dftSize - src.Rows, 0, dftSize - src.Cols, BorderTypes.Constant, 0);
+            Cv2.CopyMakeBorder(roiImage, padded, 0, dftSize - src.Rows, 0, dftSize - src.Cols, BorderTypes.Constant, new Scalar(0));
             Mat[] planes = new Mat[2];
             Mat srcCopy = new Mat();
             padded.CopyTo(srcCopy);
@@ -286,7 +284,7 @@ namespace ComputerVisionLibrary
             // The out arguments are swapped, so "min" holds the image maximum and the result is
             // max - src. For example, with a maximum of 200, a pixel of 50 becomes 150.
             Cv2.MinMaxLoc(src, out max, out min);
-            Mat reverse = (min - src);
+            Mat reverse = ((Scalar)min - src);
             reverse.ConvertTo(reverse, src.Type());
             return reverse;
         }
@@ -395,10 +393,10 @@ namespace ComputerVisionLibrary
             Cv2.MinMaxLoc(src, out min, out max);
             // This rescales to 0..2^bits − 1. A constant image gives max − min = 0 and so a
             // division by zero.
-            return (Mat)(scaleMax * ((src - min) / (max - min)));
+            return (Mat)(scaleMax * ((src - (Scalar)min) / (max - min)));
         }
 
-        internal static Mat LinearScaleFilterMinMax (Mat src, float minVal, float maxVal)
+        internal static Mat LinearScaleFilterMinMax (this Mat src, float minVal, float maxVal)
         {
             src = BasicSmoothingFilters.Img2Gray(src);
             double min = double.MaxValue;
@@ -564,7 +562,7 @@ namespace ComputerVisionLibrary
             // This is a pure translation matrix [1 0 dx; 0 1 dy]. Positive offsets move the
             // content right and down.
             float[] m = { 1, 0, offsetX, 0, 1, offsetY };
-            Mat transformationMatrix = new Mat(2, 3, MatType.CV_32F, m, 0);
+            Mat transformationMatrix = Mat.FromPixelData(2, 3, MatType.CV_32F, m, 0);
 
             Mat dst = new Mat();
             // dst is still empty at this point, so the size passed is zero. WarpAffine then keeps
@@ -868,11 +866,11 @@ namespace ComputerVisionLibrary
             sourceAsInt.CopyTo(dst);
             if(operate == MathOperations.Add)
             {
-                dst = sourceAsInt + scalarVal;
+                dst = sourceAsInt + (Scalar)scalarVal;
             }
             if (operate == MathOperations.Subtract)
             {
-                dst = sourceAsInt - scalarVal;
+                dst = sourceAsInt - (Scalar)scalarVal;
             }
             if (operate == MathOperations.Multiply)
             {
@@ -996,14 +994,14 @@ namespace ComputerVisionLibrary
                 float mn = (float)sourceAsInt.Mean();
                 // This uses the sum of (x² − mean²) divided by (N − 1). A one-pixel image divides
                 // by zero.
-                retVal = (float)Math.Sqrt((float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - mn * mn)).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
+                retVal = (float)Math.Sqrt((float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
             }
             if (operate == ImageStat.Variance)
             {
                 float mn = (float)sourceAsInt.Mean();
                 // This uses the same (N − 1) divisor as StandardDev, so N = 1 gives a division by
                 // zero.
-                retVal = (float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - mn * mn)).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
             }
             if (operate == ImageStat.Sum)
             {
@@ -1014,17 +1012,17 @@ namespace ComputerVisionLibrary
                 float mn = (float)sourceAsInt.Mean();
 
                 // The divisor here is N − 1, not N.
-                retVal = (float)((Mat)Cv2.Abs((Mat)(sourceAsInt - mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)((Mat)Cv2.Abs((Mat)(sourceAsInt - (Scalar)mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
             }
             if (operate == ImageStat.Skewness)//Fisher's moment coefficient of skewness
             {
                 float mn = (float)sourceAsInt.Mean();
                 Mat squareDiff = sourceAsInt.Mul(sourceAsInt, 1);
-                squareDiff -= mn * mn;
+                squareDiff -= (Scalar)(mn * mn);
                 // The standard deviation is computed the same way as in StandardDev. If it is
                 // zero, the standardized values below become non-finite.
                 float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
-                squareDiff = (sourceAsInt - mn) / std;
+                squareDiff = (sourceAsInt - (Scalar)mn) / std;
                 Cv2.Pow(squareDiff, 3, squareDiff);
                 retVal = (float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
             }
@@ -1032,9 +1030,9 @@ namespace ComputerVisionLibrary
             {
                 float mn = (float)sourceAsInt.Mean();
                 Mat squareDiff = sourceAsInt.Mul(sourceAsInt, 1);
-                squareDiff -= mn * mn;
+                squareDiff -= (Scalar)(mn * mn);
                 float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
-                squareDiff = (sourceAsInt - mn) / std;
+                squareDiff = (sourceAsInt - (Scalar)mn) / std;
                 Cv2.Pow(squareDiff, 4, squareDiff);
                 retVal = (float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
             }
@@ -1121,13 +1119,13 @@ namespace ComputerVisionLibrary
                 Cv2.BitwiseAnd(srcx, srcy, dst);
                 // 1 − dst is an inversion only when the inputs are 0/1 masks. Masks using 255 will
                 // not invert this way.
-                dst = 1-dst;
+                dst = (Scalar)1-dst;
                 dst.ConvertTo(dst, srcx.Type());
             }
             if (op == logicOperator.NOR)
             {
                 Cv2.BitwiseOr(srcx,srcy,dst);
-                dst = 1 - dst;
+                dst = (Scalar)1 - dst;
                 dst.ConvertTo(dst,srcx.Type());
             }
             if (op == logicOperator.XOR)
@@ -1138,7 +1136,7 @@ namespace ComputerVisionLibrary
             if (op == logicOperator.XNOR)
             {
                 Cv2.BitwiseXor(srcx, srcy, dst);
-                dst = 1-dst;
+                dst = (Scalar)1-dst;
                 dst.ConvertTo(dst, srcx.Type());
             }
             return dst;
@@ -1176,7 +1174,7 @@ namespace ComputerVisionLibrary
                 if (PadX > 0 || PadY > 0)
                 {
                     // Padding with 1 leaves the product unchanged in padded areas.
-                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,1);
+                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
             if (!flag2)
@@ -1188,7 +1186,7 @@ namespace ComputerVisionLibrary
                 if (PadX > 0 || PadY > 0)
                 {
                     flag2 = true;
-                    Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant, 1);
+                    Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant, new Scalar(1));
                 }
             }
             for(int i=0; i<src11.Rows; i++)
@@ -1239,7 +1237,7 @@ namespace ComputerVisionLibrary
                 {
                     // Padding both images with 1 makes padded cells divide as 1/1 instead of
                     // hitting the zero-divisor path.
-                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,1);
+                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
             if (!flag2)
@@ -1251,7 +1249,7 @@ namespace ComputerVisionLibrary
                 if (PadX > 0 || PadY > 0)
                 {
                     flag2 = true;
-                    Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant,1);
+                    Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
             for (int i = 0; i < src11.Rows; i++)
@@ -1299,7 +1297,7 @@ namespace ComputerVisionLibrary
             dest2.ConvertTo(dest2, MatType.CV_32F);
             // The image is standardized to zero mean and unit standard deviation before optional
             // masking and rescaling.
-            dest2 = (dest2 - mean) / stdev;
+            dest2 = (dest2 - (Scalar)mean) / stdev;
             if (forCorrelation)
             {
                 Mat thr = BasicThresholdingFilters.ThresholdingAtThresh(dest2, 0f);
@@ -1316,7 +1314,7 @@ namespace ComputerVisionLibrary
             filter_width = (filter_width < 11) ? 11 : filter_width;
             // One is added to the background so that the division below never meets zero. In
             // DivideImages, a single zero in the divisor would blank the whole image.
-            Mat background = BasicSmoothingFilters.GetBackgroundImage(dest2, filter_width) + 1;
+            Mat background = BasicSmoothingFilters.GetBackgroundImage(dest2, filter_width) + (Scalar)1;
             dest2 = DivideImages(dest2, background);
             dest2 = LinearScaleFilterMinMax(dest2, (float)min, (float)max);
             dest2.ConvertTo(dest2, dest.Type());
@@ -1354,7 +1352,7 @@ namespace ComputerVisionLibrary
             Mat dest = new Mat();
             src.CopyTo(dest);
             dest.ConvertTo(dest, MatType.CV_32F);
-            dest = (dest - mean) / stdev;
+            dest = (dest - (Scalar)mean) / stdev;
             Mat thr = BasicThresholdingFilters.ThresholdingAtThresh(dest, 0f);
             thr = thr / 255;
             dest = MultiplyImages(dest, thr);
@@ -1362,7 +1360,7 @@ namespace ComputerVisionLibrary
             dest.ConvertTo(dest, MatType.CV_32F);
             int filter_width = (int)(0.01 * (dest.Cols > dest.Rows ? dest.Cols : dest.Rows));
             filter_width = (filter_width < 11) ? 11 : filter_width;
-            Mat background = BasicSmoothingFilters.GetBackgroundImage(dest, filter_width) + 1;
+            Mat background = BasicSmoothingFilters.GetBackgroundImage(dest, filter_width) + (Scalar)1;
             dest = DivideImages(dest, background);
             dest = LinearScaleFilterMinMax(dest, (float)min, (float)max);
             dest.ConvertTo(dest, src.Type());

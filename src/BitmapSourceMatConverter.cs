@@ -21,7 +21,7 @@ namespace ComputerVisionLibrary
 			// The Mat wraps the bitmap's back buffer without copying, so it is only valid while
 			// the bitmap lives and its pixels change with it; unsupported formats throw
 			// NotSupportedException.
-			return new Mat(image.PixelHeight, image.PixelWidth, GetMatType(image.Format), image.BackBuffer, image.BackBufferStride);
+			return Mat.FromPixelData(image.PixelHeight, image.PixelWidth, GetMatType(image.Format), image.BackBuffer, image.BackBufferStride);
 		}
 
 		/// <summary>
@@ -29,7 +29,7 @@ namespace ComputerVisionLibrary
 		/// </summary>
 		/// <param name="image">image</param>
 		/// <returns></returns>
-		public static Mat CopyBitmapSourceToMat(BitmapSource image)
+		public static Mat CopyBitmapSourceToMat(this BitmapSource image)
 		{
 			// ToMat copies the pixels, so the returned Mat is independent of the bitmap.
 			return image.ToMat();
@@ -40,7 +40,7 @@ namespace ComputerVisionLibrary
 		/// </summary>
 		/// <param name="image">image</param>
 		/// <returns></returns>
-		public static BitmapSource CopyMatToBitmapSource(Mat image)
+		public static BitmapSource CopyMatToBitmapSource(this Mat image)
 		{
 			try
 			{

@@ -1,8 +1,6 @@
 using OpenCvSharp.WpfExtensions;
 using Rendario.Imaging;
 using OpenCvSharp;
-using Rendario.Common.Extensions;
-using Rendario.Common.Extensions.Mutable.Composites;
 
 namespace ComputerVisionLibrary
 {

@@ -1,6 +1,4 @@
 using System;
-using Rendario.Common;
-using Rendario.Common.Extensions;
 using System.Collections.Generic;
 using OpenCvSharp;
 

@@ -1,4 +1,3 @@
-using Rendario.Common;
 using Rendario.Common.Metadata;
 using Rendario.Common.Metadata.Acquisition;
 using Rendario.Common.Metadata.Instrument;

@@ -156,12 +156,12 @@ namespace ComputerVisionLibrary
             double max = Double.MaxValue;
             OpenCvSharp.Cv2.MinMaxLoc(mean, out min, out max);
             // Both maps are stretched to 0..1 so that meanWeight mixes them on equal terms.
-            mean = (Mat)((mean - min) / (max - min));
+            mean = (Mat)((mean - (Scalar)min) / (max - min));
 
             double sMin = Double.MinValue;
             double sMax = Double.MaxValue;
             OpenCvSharp.Cv2.MinMaxLoc(std, out sMin, out sMax);
-            std = (Mat)((std - sMin) / (sMax - sMin));
+            std = (Mat)((std - (Scalar)sMin) / (sMax - sMin));
 
             // With the default meanWeight of 0.5, the mean and spread maps count equally.
             Mat weightResult = (Mat)((1.0 - meanWeight) * std + meanWeight * mean);
@@ -172,7 +172,7 @@ namespace ComputerVisionLibrary
             OpenCvSharp.Cv2.MinMaxLoc(result, out rMin, out rMax);
             // The result is stretched to 0..255 so both inputs to MatchTemplate share the same
             // range.
-            result = (Mat)(255 * (result - (float)rMin) / (float)(rMax - rMin));
+            result = (Mat)(255 * (result - (Scalar)(float)rMin) / (float)(rMax - rMin));
             std.Dispose();
             weightResult.Dispose();
             mean.Dispose();

@@ -108,7 +108,7 @@ namespace ComputerVisionLibrary
             Cv2.Sqrt(tempReal + tempImaginary, temp3);
 
             // Adding 1 keeps the division finite where the source spectrum is zero.
-            temp3 = temp3 + 1.0;
+            temp3 = temp3 + (Scalar)1.0;
 
             real = real.Mul(1.0 / temp3);
 

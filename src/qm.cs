@@ -592,7 +592,7 @@ namespace ComputerVisionLibrary
                 float mean1 = (float)tmp_resized.Mean();
                 // Population standard deviation of the half-size image; dividing by it below makes
                 // the spectrum independent of overall gain.
-                float std1 = (float)Math.Sqrt((float)(tmp_resized.Mul(tmp_resized) -mean1*mean1).Sum() / (tmp_resized.Width * tmp_resized.Height));
+                float std1 = (float)Math.Sqrt((float)((Mat)(tmp_resized.Mul(tmp_resized) -(Scalar)(mean1*mean1))).Sum() / (tmp_resized.Width * tmp_resized.Height));
                 tmp_resized = (tmp_resized - tmp_resized.Mean()) / std1;
                 // Blurring with sigma 1 damps pixel-level noise before the FFT so the central
                 // spectrum is dominated by structure.
@@ -716,7 +716,7 @@ namespace ComputerVisionLibrary
                 tmp.MinMaxLoc(out double minSrc, out double maxSrc);
                 // Min-max scaling to 0..1 makes the wavelet and pixel energies below independent
                 // of the input range; a constant image makes the divisor zero.
-                tmp = (tmp - minSrc) / (maxSrc - minSrc);
+                tmp = (tmp - (Scalar)minSrc) / (maxSrc - minSrc);
 
                 Mat noiseRemove = tmp.Mul(tmp);
 
@@ -806,7 +806,7 @@ namespace ComputerVisionLibrary
 
                 // normalize image
                 float mean1 = (float)tmp.Mean();
-                float std1 = (float)Math.Sqrt((float)(tmp.Mul(tmp) - mean1 * mean1).Sum() / (tmp.Width * tmp.Height));
+                float std1 = (float)Math.Sqrt((float)((Mat)(tmp.Mul(tmp) - (Scalar)(mean1 * mean1))).Sum() / (tmp.Width * tmp.Height));
                 tmp = (tmp - tmp.Mean()) / std1;
                 Cv2.GaussianBlur(tmp, tmp, new OpenCvSharp.Size(11, 11), 1.0, 1.0);
 
@@ -1876,10 +1876,10 @@ private double getContrastTx(double[,] TxMatrix_)
             // normalize mean and variance to be between 0 and 1
             double maxVal1 = double.MinValue, minVal1 = double.MaxValue;
             Cv2.MinMaxLoc(mean, out minVal1, out maxVal1);
-            mean = (Mat)((mean - minVal1) / (maxVal1 - minVal1));
+            mean = (Mat)((mean - (Scalar)minVal1) / (maxVal1 - minVal1));
             double maxVal2 = double.MinValue, minVal2 = double.MaxValue;
             Cv2.MinMaxLoc(varI, out minVal2, out maxVal2);
-            varI = (Mat)((varI - minVal2) / (maxVal2 - minVal2));
+            varI = (Mat)((varI - (Scalar)minVal2) / (maxVal2 - minVal2));
 
             Mat meanVarianceMask = (Mat)((1 - meanWeight) * varI + meanWeight * mean);
 
@@ -1893,8 +1893,8 @@ private double getContrastTx(double[,] TxMatrix_)
             double maxVal0 = double.MinValue, minVal0 = double.MaxValue;
             Cv2.MinMaxLoc(dst, out minVal0, out maxVal0);
             // Min-max rescaling divides by zero on a constant result.
-            dst = (Mat)((dst - minVal0) / (maxVal0 - minVal0));
-            dst = (Mat)(minVal + dst * (maxVal - minVal));
+            dst = (Mat)((dst - (Scalar)minVal0) / (maxVal0 - minVal0));
+            dst = (Mat)((Scalar)minVal + dst * (maxVal - minVal));
             dst.ConvertTo(dst, src.Type());
             return dst;
         }
@@ -1973,7 +1973,7 @@ private double getContrastTx(double[,] TxMatrix_)
             {
                 // Adding 1 before the log keeps zero-amplitude bins at log(1) = 0 instead of
                 // negative infinity.
-                magnitude = magnitude + 1;
+                magnitude = magnitude + (Scalar)1;
                 Cv2.Log(magnitude, magnitude);
             }
 
@@ -2194,10 +2194,10 @@ private double getContrastTx(double[,] TxMatrix_)
             Cv2.MinMaxLoc(srcTmp, out minValSrc, out maxValSrc);
             
             
-            srcTmp = (Mat)((srcTmp - (float)minValSrc) / (float)(maxValSrc - minValSrc));
+            srcTmp = (Mat)((srcTmp - (Scalar)(float)minValSrc) / (float)(maxValSrc - minValSrc));
 
             // scale histogram
-            Mat dst = (Mat)((float)minVal + srcTmp * (float)(maxVal - minVal));
+            Mat dst = (Mat)((Scalar)(float)minVal + srcTmp * (float)(maxVal - minVal));
             dst.ConvertTo(dst, src.Type());
             return dst;
         }
@@ -2339,10 +2339,10 @@ private double getContrastTx(double[,] TxMatrix_)
 
                 double maxVal0 = double.MinValue, minVal0 = double.MaxValue;
                 Cv2.MinMaxLoc(varianceMask, out minVal0, out maxVal0);
-                varianceMask = (Mat)((varianceMask - minVal0) / (maxVal0 - minVal0));
+                varianceMask = (Mat)((varianceMask - (Scalar)minVal0) / (maxVal0 - minVal0));
                 // The variance map is stretched back to the input's min..max range so it can be
                 // converted to the input type.
-                varianceMask = (Mat)(minVal + varianceMask * (maxVal - minVal));
+                varianceMask = (Mat)((Scalar)minVal + varianceMask * (maxVal - minVal));
                 varianceMask.ConvertTo(varianceMask, src.Type());
             }
             catch(Exception ex)

@@ -1,6 +1,4 @@
 using System.Windows;
-using Common.AdornedImage;
-using Rendario.Quantities;
 
 namespace ComputerVisionLibrary.Interfaces
 {
