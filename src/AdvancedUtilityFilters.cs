@@ -276,6 +276,18 @@ namespace ComputerVisionLibrary
             {
                 values.Add(score.Curtain);
             }
+            if (sm.RadialSharp)
+            {
+                values.Add(score.RadialSharp);
+            }
+            if (sm.RadialStig)
+            {
+                values.Add(score.RadialStig);
+            }
+            if (sm.Energy)
+            {
+                values.Add(score.Energy);
+            }
             if (sm.SMatch)
             {
                 values.Add(score.Match);
@@ -339,6 +351,10 @@ namespace ComputerVisionLibrary
                 values.Add(score.TxMatrix_energy);
                 values.Add(score.TxMatrix_correlation);
             }
+            if (sm.ExecTime)
+            {
+                values.Add(sw.ElapsedMilliseconds / 1000.0);
+            }
             var valuesRef = new List<double>();
             // The reference vector is built only when srcRef is given. Its values come from
             // refScore, not from srcRef itself, so refScore must be non-null here.
@@ -355,6 +371,18 @@ namespace ComputerVisionLibrary
                 if (sm.Curtain)
                 {
                     valuesRef.Add(refScore.Curtain);
+                }
+                if (sm.RadialSharp)
+                {
+                    valuesRef.Add(refScore.RadialSharp);
+                }
+                if (sm.RadialStig)
+                {
+                    valuesRef.Add(refScore.RadialStig);
+                }
+                if (sm.Energy)
+                {
+                    valuesRef.Add(refScore.Energy);
                 }
                 if (sm.SMatch)
                 {
@@ -417,10 +445,17 @@ namespace ComputerVisionLibrary
                     valuesRef.Add(refScore.TxMatrix_energy);
                     valuesRef.Add(refScore.TxMatrix_correlation);
                 }
+                if (sm.ExecTime)
+                {
+                    valuesRef.Add(refScore.execTime);
+                }
                 // Both vectors are divided by the reference maximum, so they are normalised on the
                 // same scale. If nothing is selected, Max() throws on the empty list. A reference
-                // maximum of zero or below distorts the histogram comparison.
+                // maximum of zero (RadialStig alone: the reference is measured against itself)
+                // leaves the vectors unscaled; one below zero distorts the histogram comparison.
                 double maxVal1 = valuesRef.Max();
+                if (maxVal1 == 0)
+                    maxVal1 = 1;
                 Mat hist1 = new Mat(1, valuesRef.Count, MatType.CV_32F);
                 Mat hist2 = new Mat(1, valuesRef.Count, MatType.CV_32F);
 

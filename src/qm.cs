@@ -141,7 +141,7 @@ namespace ComputerVisionLibrary
                 ThreadList.Add(myStigThread);
             if (sm.Curtain)
                 ThreadList.Add(curtainThread);
-            if (sm.RadialSharp)
+            if (sm.RadialSharp || sm.RadialStig)
                 ThreadList.Add(myradialsharpThread);
             if (sm.Energy)
                 ThreadList.Add(myEnergyMetricThread);
@@ -155,11 +155,11 @@ namespace ComputerVisionLibrary
                 ThreadList.Add(myVignetteThread);
             if (sm.StructAmpHistDist)
                 ThreadList.Add(myStructureAmpHistDistThread);
-            if (sm.IQR)
+            if (sm.IQR || sm.SNR)
                 ThreadList.Add(myInterQuartileThread);
             if (sm.Brightness)
                 ThreadList.Add(myBrightnessThread);
-            if (sm.ContrastRatio)
+            if (sm.ContrastRatio || sm.ContrastDiff)
                 ThreadList.Add(myContrastThread);
             if (sm.VarianceContrast)
                 ThreadList.Add(myVarianceContrastThread);
@@ -280,8 +280,8 @@ namespace ComputerVisionLibrary
             if (sm.IQR)
                 iqrVal = myInterQuartileMeasure.InterQuartileScore;
 
-            // SNR is the mean of the inter-quartile samples over their standard deviation; it is
-            // only meaningful when the IQR thread ran, since otherwise both fields stay 0.
+            // SNR is the mean of the inter-quartile samples over their standard deviation, both
+            // set by the IQR thread, which runs when SNR is selected.
             if (sm.SNR)
                 snrVal = myInterQuartileMeasure.SignalStrength / myInterQuartileMeasure.NoiseStrength;
 

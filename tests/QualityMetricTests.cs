@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using ComputerVisionLibrary.Interfaces;
 using OpenCvSharp;
@@ -25,6 +26,78 @@ namespace ComputerVisionLibrary.Tests
                 double blurredScore = Evaluate(blurred, select).Sharpness;
 
                 Assert.True(sharpScore > blurredScore, $"sharp {sharpScore}, blurred {blurredScore}");
+            }
+        }
+
+        [Fact]
+        public void MeasuresThatRestOnAnotherWorkerAreFiniteWhenSelectedAlone()
+        {
+            using (Mat image = Images.Acquire(Images.Blocks(256), 1))
+            {
+                double snr = Evaluate(image, new QualMetricSelect { SNR = true }).SNR;
+                double contrastDiff = Evaluate(image, new QualMetricSelect { ContrastDiff = true }).ContrastDiff;
+                double radialStig = Evaluate(image, new QualMetricSelect { RadialStig = true }).RadialStig;
+
+                Assert.True(snr > 0 && !double.IsInfinity(snr), $"SNR {snr}");
+                Assert.True(contrastDiff > 0 && !double.IsInfinity(contrastDiff), $"ContrastDiff {contrastDiff}");
+                Assert.False(double.IsNaN(radialStig), "RadialStig is NaN");
+            }
+        }
+
+        private static ExtendedQualityMetric Compare(Mat image, Mat reference, QualMetricSelect select)
+        {
+            var refSp = new List<float>();
+            ExtendedQualityMetric refScore = IQM.Qualmetrics.DoQualityMetricEvaluation(reference, select, ref refSp);
+            return IQM.Qualmetrics.DoQualityMetricEvaluation(image, select, refScore, refSp, null, reference);
+        }
+
+        [Fact]
+        public void ComparisonGivesAScoreForMeasuresItDidNotList()
+        {
+            using (Mat image = Images.Acquire(Images.Blocks(256), 0))
+            {
+                foreach (var select in new[]
+                {
+                    new QualMetricSelect { RadialSharp = true },
+                    new QualMetricSelect { RadialStig = true },
+                    new QualMetricSelect { Energy = true },
+                    new QualMetricSelect { ExecTime = true },
+                })
+                {
+                    ExtendedQualityMetric score = Compare(image, image, select);
+                    Assert.NotEqual(new ExtendedQualityMetric(), score);
+                    Assert.True(score.Total >= 0 && score.Total <= 1, $"Total {score.Total}");
+                }
+            }
+        }
+
+        [Fact]
+        public void ComparisonRanksABlurredCopyBelowItsSharpOriginal()
+        {
+            using (Mat specimen = Images.Blocks(1024))
+            using (Mat sharp = Images.Acquire(specimen, 0))
+            using (Mat blurred = Images.Acquire(specimen, 4))
+            {
+                var select = new QualMetricSelect { Sharpness = true, Brightness = true, VarianceContrast = true, RadialSharp = true };
+                double sharpTotal = Compare(sharp, sharp, select).Total;
+                double blurredTotal = Compare(blurred, sharp, select).Total;
+
+                Assert.True(sharpTotal > blurredTotal, $"sharp {sharpTotal}, blurred {blurredTotal}");
+            }
+        }
+
+        [Fact]
+        public void MaskLimitsWhatIsMeasured()
+        {
+            using (Mat image = Images.Square(256, 128))
+            using (Mat mask = new Mat(256, 256, MatType.CV_8UC1, new Scalar(0)))
+            {
+                mask[new Rect(0, 0, 256, 40)].SetTo(new Scalar(255));
+                var select = new QualMetricSelect { VarianceContrast = true };
+                double whole = Evaluate(image, select).VarianceContrast;
+                double masked = Evaluate(image, select, mask).VarianceContrast;
+
+                Assert.True(Math.Abs(whole - masked) > 1, $"whole {whole}, masked {masked}");
             }
         }
     }
