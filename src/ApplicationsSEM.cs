@@ -260,11 +260,10 @@ namespace ComputerVisionLibrary
             float score = 0f;
             for (int n = 1; n < rowSums.Length; n++)
             {
-                // The sum of successive differences telescopes to last row sum minus first row
-                // sum. The score is the square of that value.
-                score += rowSums[n] - rowSums[n - 1];
+                // The squared differences of successive row sums are largest when the features
+                // run along the rows.
+                score += (rowSums[n] - rowSums[n - 1]) * (rowSums[n] - rowSums[n - 1]);
             }
-            score = score * score;
             return score;
         }
 
