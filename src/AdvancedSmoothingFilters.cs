@@ -823,13 +823,13 @@ namespace ComputerVisionLibrary
             Mat edgeDirection = GetEdgeDirection(src_iter);
 
             // Sharpened image
-            Mat imgSharpened = new Mat(src_iter.Size(), MatType.CV_32FC1);
+            Mat imgSharpened = src_iter.Clone();
 
             // Directional Reaction-Diffusion
             for (int v = 0; v < iter; v++)
             {
                 // The direction map is computed once from the input and reused for every
-                // iteration. Border rows and columns of imgSharpened are never written.
+                // iteration. Border rows and columns of imgSharpened keep the input's values.
                 for (int j = 1; j < src_iter.Rows - 1; j++)
                 {
                     // Starts at column 1 and stops before the last column, so both neighbours
@@ -899,13 +899,13 @@ namespace ComputerVisionLibrary
             Mat edgeDirection = GetEdgeDirection(src_iter);
 
             // Sharpened image
-            Mat imgSharpened = new Mat(src_iter.Size(), MatType.CV_32FC1);
+            Mat imgSharpened = src_iter.Clone();
 
             // Directional Smoothing
             for (int v = 0; v < iter; v++)
             {
-                // The direction map is fixed from the input; border pixels of the result are never
-                // written.
+                // The direction map is fixed from the input; border pixels of the result keep the
+                // input's values.
                 for (int j = 1; j < src_iter.Rows - 1; j++)
                 {
                     // Starts at column 1 and stops before the last column, so both neighbours
@@ -1075,7 +1075,8 @@ namespace ComputerVisionLibrary
             // Index of the last column.
             int maxV_k = nx - 1;
 
-            // The loops start at 1, so row 0 and column 0 of Gind are not written by this method.
+            // The loops start at 1, so row 0 and column 0 of Gind keep the flat-area weight 1 that
+            // SmoothBeltrami fills it with.
             for (int j = 1; j <= maxV_j; j++)
             {
                 // Runs up to and including the last column, which the check below handles.
@@ -1358,7 +1359,7 @@ namespace ComputerVisionLibrary
             // Accumulates the row pass and then the column pass of each step.
             Mat Waos = new Mat(src_tmpd.Size(), MatType.CV_32FC1);
             // Beltrami weights, refreshed at the start of every step.
-            Mat Gind = new Mat(src_tmpd.Size(), MatType.CV_32FC1);
+            Mat Gind = new Mat(src_tmpd.Size(), MatType.CV_32FC1, new Scalar(1));
 
             // Index of the last row.
             int maxV_ky = ny - 1;   // nyM1

@@ -112,12 +112,12 @@ namespace ComputerVisionLibrary
 
             Mat wImage = bTmp.Mul((srcPadImage - avgImage), 1.0);
 
-            Mat sharpImage = srcPadImage - bTmp;
+            Mat sharpImage = srcPadImage - wImage;
             dst = new Mat(src.Rows, src.Cols, src.Type());
             Rect rt = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
-            // The returned image is cropped from the variance map, at the same offset as the
+            // The returned image is cropped from the filtered image, at the same offset as the
             // padding.
-            dst = new Mat(squareImage, rt);
+            dst = new Mat(sharpImage, rt);
 
 
             // normalize
@@ -154,11 +154,11 @@ namespace ComputerVisionLibrary
             int histSize = (int)Math.Pow(2, grayLevels);
             Mat hist = new Mat();
             int[] histSizeArray = new int[1] { histSize };
-            Rangef[] rfArray = new Rangef[] { new Rangef(0, histSize + 1) };
+            Rangef[] rfArray = new Rangef[] { new Rangef(0, histSize) };
             Cv2.CalcHist(new Mat[] { src }, new int[] { 0 }, null, hist, 1, histSizeArray, rfArray);
             // The histogram is turned into probabilities, and 0.0001 is added so the log below
             // stays finite for empty bins.
-            Mat histNormalize1 = (Scalar)0.0001 + (hist / hist.Total());
+            Mat histNormalize1 = (Scalar)0.0001 + (hist / src.Total());
             Mat histNormalize2 = new Mat();
             Cv2.Log(histNormalize1, histNormalize2);
             inputImage.ConvertTo(inputImage, MatType.CV_32FC1, 1.0, 0);
@@ -166,9 +166,9 @@ namespace ComputerVisionLibrary
             {
                 for (int col = 0; col < inputImage.Cols; col++)
                 {
-                    // Each pixel is replaced by p·log(p) of its own gray level, with the pixel
+                    // Each pixel is replaced by -p·log(p) of its own gray level, with the pixel
                     // value used directly as the bin index.
-                    float temp = histNormalize1.Get<float>((int)inputImage.Get<float>(row, col)) * histNormalize2.Get<float>((int)inputImage.Get<float>(row, col));
+                    float temp = -histNormalize1.Get<float>((int)inputImage.Get<float>(row, col)) * histNormalize2.Get<float>((int)inputImage.Get<float>(row, col));
                     outputImage.Set(row, col, temp);
                 }
             }
@@ -360,10 +360,10 @@ namespace ComputerVisionLibrary
             Mat gImage = new Mat();
             src.ConvertTo(gImage, MatType.CV_32FC1, 1.0, 0);
 
-            Mat dRMagImg = new Mat(gImage.Size(), gImage.Type());
-            Mat dRDirImg = new Mat(gImage.Size(), gImage.Type());
+            Mat dRMagImg = new Mat(gImage.Size(), gImage.Type(), new Scalar(0));
+            Mat dRDirImg = new Mat(gImage.Size(), gImage.Type(), new Scalar(0));
             // The loops start at 1 and stop one short of the last row and column, so the outer
-            // frame is never written, and the (rs+1, cs+1) reads stay in range.
+            // frame stays 0, and the (rs+1, cs+1) reads stay in range.
             for (int rs = 1; rs < src.Rows - 1; rs++)
             {
                 for (int cs = 1; cs < src.Cols - 1; cs++)

@@ -253,8 +253,8 @@ namespace ComputerVisionLibrary {
             Mat kernelHit = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(windowWidthHit, windowHeightHit), new Point(windowWidthHit / 2, windowHeightHit / 2));
             if (shapeHit == FilterShape.CROSS) kernelHit = Cv2.GetStructuringElement(MorphShapes.Cross, new Size(windowWidthHit, windowHeightHit), new Point(windowWidthHit / 2, windowHeightHit / 2));
             else if (shapeHit == FilterShape.ELLIPSE) kernelHit = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(windowWidthHit, windowHeightHit), new Point(windowWidthHit / 2, windowHeightHit / 2));
-            // This kernel is converted to float while the miss kernel is converted to 8-bit.
-            kernelHit.ConvertTo(kernelHit, MatType.CV_32FC1);
+            // Both kernels are 8-bit, as the morphology calls need.
+            kernelHit.ConvertTo(kernelHit, MatType.CV_8UC1);
 
             Mat kernelMiss = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(windowWidthMiss, windowHeightMiss), new Point(windowWidthMiss / 2, windowHeightMiss / 2));
             if (shapeMiss == FilterShape.CROSS) kernelMiss = Cv2.GetStructuringElement(MorphShapes.Cross, new Size(windowWidthMiss, windowHeightMiss), new Point(windowWidthMiss / 2, windowHeightMiss / 2));

@@ -614,15 +614,14 @@ namespace ComputerVisionLibrary
             Mat padX = PadImage(src, windowWidth, windowHeight);
             padX.ConvertTo(padX, MatType.CV_32F);
             Mat blur = new Mat(new Size(padX.Cols, padX.Rows), padX.Type());
-            // Adding 1 avoids log(0). Exp is not followed by subtracting 1, so the output is the
-            // geometric mean of the values plus 1.
+            // Adding 1 avoids log(0); the 1 is subtracted again after Exp.
             padX += Scalar.All(1);
             Mat paX = padX.Log();
 
             Size kSize = new Size(windowWidth, windowHeight);
             Cv2.Blur(paX, blur, kSize, null, BorderTypes.Reflect);
 
-            blur = blur.Exp();
+            blur = blur.Exp() - Scalar.All(1);
 
             Rect cropRect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
             Mat cropDst = new Mat(blur, cropRect);

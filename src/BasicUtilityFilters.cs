@@ -463,10 +463,9 @@ namespace ComputerVisionLibrary
             src = BasicSmoothingFilters.Img2Gray(src);
             Mat f = new Mat();
             src.ConvertTo(f, MatType.CV_32F);
-            Mat mag = new Mat(f.Size(), MatType.CV_32F);
-            Mat phase = new Mat(f.Size(), MatType.CV_32F);
-            // A border of width "scale" stays unwritten in mag and phase. Their contents there are
-            // whatever the allocation held.
+            Mat mag = new Mat(f.Size(), MatType.CV_32F, new Scalar(0));
+            Mat phase = new Mat(f.Size(), MatType.CV_32F, new Scalar(0));
+            // A border of width "scale" stays 0 in mag and phase.
             for (int i = scale; i < f.Rows - scale; i++)
             {
                 for (int j = scale; j < f.Cols - scale; j++)
@@ -547,7 +546,7 @@ namespace ComputerVisionLibrary
                         // kept.
                         if (hist[layer] < sizeMin || hist[layer] > sizeMax)
                         {
-                            binaryImg.Set<int>(i, j, 0);
+                            binaryImg.Set<byte>(i, j, 0);
                         }
                     }
                 }
