@@ -892,6 +892,9 @@ namespace ComputerVisionLibrary
             // This is an unnormalised box sum. Its square root, divided by the maximum, gives a
             // divisor in [1, 2] that compresses bright areas more.
             Cv2.BoxFilter(srcD, dstD, srcD.Type(), kSize, null, false, BorderTypes.Reflect);
+            // A rescaled image can hold tiny negative rounding errors; clipping them at 0 keeps the
+            // square root defined.
+            Cv2.Max(dstD, 0, dstD);
             Cv2.Sqrt(dstD, dstD);
 
             double maxD = double.MinValue, minD = double.MaxValue;

@@ -909,6 +909,7 @@ namespace ComputerVisionLibrary
                 Cv2.MinMaxLoc(bin, out max, out min);
                 // The swapped out arguments leave "min" holding the mask's maximum.
                 bin = bin / (float)min;
+                bin.ConvertTo(bin, MatType.CV_32F);
                 dst = (Mat)sourceAsInt.Mul(bin, 1);
             }
             if (operate == MathOperations.ClipAbove)
@@ -918,10 +919,10 @@ namespace ComputerVisionLibrary
                 bin = GrayReverseImage(bin);
                 double min = double.MaxValue;
                 double max = double.MinValue;
-                // This takes the maximum of sourceAsInt, not of the mask, so the mask values are
-                // scaled by the image maximum.
-                Cv2.MinMaxLoc(sourceAsInt, out max, out min);
+                // The swapped out arguments leave "min" holding the mask's maximum.
+                Cv2.MinMaxLoc(bin, out max, out min);
                 bin = bin / (float)min;
+                bin.ConvertTo(bin, MatType.CV_32F);
                 dst = (Mat)sourceAsInt.Mul(bin, 1);
             }
             
@@ -1116,15 +1117,14 @@ namespace ComputerVisionLibrary
             if (op == logicOperator.NAND)
             {
                 Cv2.BitwiseAnd(srcx, srcy, dst);
-                // 1 − dst is an inversion only when the inputs are 0/1 masks. Masks using 255 will
-                // not invert this way.
-                dst = (Scalar)1-dst;
+                // 255 − dst inverts the 0/255 masks that the thresholds of this library produce.
+                dst = (Scalar)255-dst;
                 dst.ConvertTo(dst, srcx.Type());
             }
             if (op == logicOperator.NOR)
             {
                 Cv2.BitwiseOr(srcx,srcy,dst);
-                dst = (Scalar)1 - dst;
+                dst = (Scalar)255 - dst;
                 dst.ConvertTo(dst,srcx.Type());
             }
             if (op == logicOperator.XOR)
@@ -1135,7 +1135,7 @@ namespace ComputerVisionLibrary
             if (op == logicOperator.XNOR)
             {
                 Cv2.BitwiseXor(srcx, srcy, dst);
-                dst = (Scalar)1-dst;
+                dst = (Scalar)255-dst;
                 dst.ConvertTo(dst, srcx.Type());
             }
             return dst;

@@ -62,7 +62,7 @@ namespace ComputerVisionLibrary
 			// Padding by half the template size makes match coordinates refer to the template
 			// centre instead of its top-left corner, so the result can be compared with the src
 			// centre below.
-			mv_match = BasicSmoothingFilters.PadImage(mv_match, halfxSz, halfySz);
+			mv_match = BasicSmoothingFilters.PadImage(mv_match, halfxSz, halfySz, -1);
 
 			List<KeyValuePair<PointFloat, float>> maxima_points = new List<KeyValuePair<PointFloat, float>>();
 
@@ -182,7 +182,7 @@ namespace ComputerVisionLibrary
 			// don't trust edges so pad
 			int halfxSz = mvSearch.Cols / 2;
 			int halfySz = mvSearch.Rows / 2;
-			mv_match = BasicSmoothingFilters.PadImage(mv_match, halfxSz, halfySz);
+			mv_match = BasicSmoothingFilters.PadImage(mv_match, halfxSz, halfySz, -1);
 
 			List<KeyValuePair<PointFloat, float>> maxima_points = new List<KeyValuePair<PointFloat, float>>();
 

@@ -41,8 +41,9 @@ namespace ComputerVisionLibrary
         }
 
         /// <summary>
-        /// Counts halvings of the smaller side until it drops below 2, capped at 20 and at least 2;
-        /// 100 gives 100, 50, 25, 12, 6, 3, 1, so 7 levels.
+        /// Counts halvings of the smaller side until it drops below 3, capped at 20 and at least 2,
+        /// so the last level keeps a pixel between its borders for the central differences; 128
+        /// gives 128, 64, 32, 16, 8, 4, so 6 levels.
         /// </summary>
         private int DetermineNumberOfImages(int x, int y)
         {
@@ -56,7 +57,7 @@ namespace ComputerVisionLibrary
 
                 i++;
             }
-            while (smallerD >= 2 && i < 20);
+            while (smallerD >= 3 && i < 20);
 
             return Math.Max(i, 2);
         }
