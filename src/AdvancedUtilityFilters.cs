@@ -650,8 +650,8 @@ namespace ComputerVisionLibrary
                 Mat temp = templates[i];
                 temp = BasicSmoothingFilters.Img2Gray(temp);
                 // Templates that would shrink below 10 pixels on either axis are skipped, so they
-                // never enter tis. Their index in templateFiles is still their original index, and
-                // templateFiles must be at least as long as templates.
+                // never enter tis. tIndex is the position in tis; the name still comes from the
+                // template's own entry in templateFiles, which must be at least as long as templates.
                 if ((temp.Width / pxScale[0] >= 10) && (temp.Height / pxScale[1] >= 10))
                 {
                     // The tolerance band avoids resampling when the pixel sizes already match, so
@@ -663,7 +663,7 @@ namespace ComputerVisionLibrary
                     Cv2.Resize(temp, temp, new Size(temp.Width * startScale1, temp.Height * startScale1), startScale1, startScale1, InterpolationFlags.Cubic);
                     maxX = maxX < temp.Cols ? temp.Cols : maxX;
                     maxY = maxY < temp.Rows ? temp.Rows : maxY;
-                    TemplateInfo ti = new TemplateInfo(temp, templateFiles[i], i, defaultScale, 0, pxScale);
+                    TemplateInfo ti = new TemplateInfo(temp, templateFiles[i], tis.Count, defaultScale, 0, pxScale);
                     tis.Add(ti);
                 }
             }
@@ -783,7 +783,7 @@ namespace ComputerVisionLibrary
                     Cv2.Resize(temp, temp, new Size(temp.Width * startScale1, temp.Height * startScale1), startScale1, startScale1, InterpolationFlags.Cubic);
                     maxX = maxX < temp.Cols ? temp.Cols : maxX;
                     maxY = maxY < temp.Rows ? temp.Rows : maxY;
-                    TemplateInfo ti = new TemplateInfo(temp, templateFiles[i], i, defaultScale, 0,pxScale);
+                    TemplateInfo ti = new TemplateInfo(temp, templateFiles[i], tis.Count, defaultScale, 0,pxScale);
                     tis.Add(ti);
                 }
             }
@@ -1179,14 +1179,16 @@ namespace ComputerVisionLibrary
             Mat s32fc1 = new Mat();
             Cv2.GaussianBlur(edgedSrc, s32fc1, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
             Mat s32fc2 = new Mat();
-            s32fc1.CopyTo(s32fc2);
+            // The ridge output is scaled to 0..255 before it is made 8-bit, so it does not
+            // saturate.
+            BasicUtilityFilters.LinearScaleFilterMinMax(s32fc1, 0, 255).CopyTo(s32fc2);
             s32fc2.ConvertTo(s32fc2, OpenCvSharp.MatType.CV_8U, 1, 0);
 
             Mat edgedTemplate = AdvancedEdgeEnhancementFilters.RidgeFilter(BasicEdgeEnhancementFilters.SobelEdgeFilter(template).Magnitude);
             Mat fc32fc1 = new Mat();
             Cv2.GaussianBlur(edgedTemplate, fc32fc1, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
             Mat fc32fc2 = new Mat();
-            fc32fc1.CopyTo(fc32fc2);
+            BasicUtilityFilters.LinearScaleFilterMinMax(fc32fc1, 0, 255).CopyTo(fc32fc2);
             fc32fc2.ConvertTo(fc32fc2, OpenCvSharp.MatType.CV_8U, 1, 0);
 
             Mat returnVal = new Mat();
@@ -1343,6 +1345,9 @@ namespace ComputerVisionLibrary
             src.CopyTo(fixedMat2);
             fixedMat2.ConvertTo(fixedMat2, OpenCvSharp.MatType.CV_32F);
             template.ConvertTo(template, OpenCvSharp.MatType.CV_32F);
+            // The template's mean is removed so the zero padding around it does not correlate
+            // with the source's brightness.
+            template = template - Cv2.Mean(template);
             
             Mat tempPadded = new Mat(l, l, OpenCvSharp.MatType.CV_32F);
             Cv2.CopyMakeBorder(fixedMat2, tempPadded, 0, l - src.Rows, 0, l - src.Cols, BorderTypes.Constant, new Scalar(0));
@@ -1620,8 +1625,8 @@ namespace ComputerVisionLibrary
             Mat s = new Mat();
             src.CopyTo(s);
             // The background kernel is 10% of the larger template side. The variance kernel is 10%
-            // of that, capped at 21. For example a 300-pixel template gives 30 and then 3. A
-            // template under 100 pixels gives a variance kernel of 0.
+            // of that, at least 3 and at most 21. For example a 300-pixel template gives 30 and
+            // then 3.
             int kSize = (int)(0.1 * (template.Cols > template.Rows ? template.Cols : template.Rows));
             // Adding 1 to the background keeps the division away from zero.
             Mat bg = BasicSmoothingFilters.GetBackgroundImage(src, kSize) + (Scalar)1;
@@ -1635,6 +1640,7 @@ namespace ComputerVisionLibrary
             Cv2.GaussianBlur(norm, newMat, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
 
             int ksize = (int)(0.1 * kSize > 21 ? 21 : (0.1 * kSize));
+            ksize = ksize < 3 ? 3 : ksize;
             newMat = BasicEdgeEnhancementFilters.VarianceFilter(newMat, ksize, ksize);
             newMat.ConvertTo(newMat, OpenCvSharp.MatType.CV_8U, 1, 0);
             Mat s2 = new Mat();

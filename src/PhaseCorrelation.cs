@@ -42,6 +42,10 @@ namespace ComputerVisionLibrary
 
             template.ConvertTo(template, MatType.CV_32FC1);
 
+            // The template's mean is removed so the zero padding around it does not correlate
+            // with the source's brightness.
+            template = template - Cv2.Mean(template);
+
             var srcPadded = new Mat(N, N, MatType.CV_32FC1);
 
             // Zero padding right and bottom keeps the source origin at (0, 0), so peak coordinates
@@ -215,16 +219,20 @@ namespace ComputerVisionLibrary
                     den += table[i].Value;
                 }
 
-                // Adds half the template size to move from the top-left match corner to the
-                // template centre.
-                matx = (matx / den) + (template.Cols / 2);
+                matx = matx / den;
 
-                maty = (maty / den) + (template.Rows / 2);
+                maty = maty / den;
 
                 // Confidence becomes the mean normalised value of the samples above the threshold,
                 // not the peak.
                 Max = den / table.Count;
             }
+
+            // Adds half the template size to move from the top-left match corner to the template
+            // centre.
+            matx += template.Cols / 2;
+
+            maty += template.Rows / 2;
 
             var confScore = (float)Max;
 

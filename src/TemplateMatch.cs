@@ -361,12 +361,13 @@ namespace ComputerVisionLibrary
                     mx2.Dispose();
                     temp.Dispose();
                 }
-                // This batch's template images are released once merged. Later steps use the
-                // template metadata, and extConf also reads the template image.
-                foreach (TemplateInfo tps in tmps)
-                {
-                    tps.template.Dispose();
-                }
+                // This batch's template images are released once merged, unless extConf reads them
+                // again below. Later steps use the template metadata.
+                if (!extConf)
+                    foreach (TemplateInfo tps in tmps)
+                    {
+                        tps.template.Dispose();
+                    }
             }
                 
 
@@ -481,11 +482,12 @@ namespace ComputerVisionLibrary
             src0.Dispose();
             for (int ss = 0; ss < scaleSpaceSize; ss++)
             {
-                srcx1[ss].Dispose();
-                bgc[ss].Dispose();
-                pre_srcx[ss].Dispose();
-                sobMag[ss].Dispose();
-                var[ss].Dispose();
+                // Only the feature spaces selected in fs were filled in.
+                srcx1[ss]?.Dispose();
+                bgc[ss]?.Dispose();
+                pre_srcx[ss]?.Dispose();
+                sobMag[ss]?.Dispose();
+                var[ss]?.Dispose();
             }
             return results;
         }
@@ -1075,8 +1077,9 @@ namespace ComputerVisionLibrary
                 /// </summary>
                 public void FindPattern()
                 {
-                    int originalX = img[0].Cols;
-                    int originalY = img[0].Rows;
+                    // The full-size map gives the size; img[0] exists only with OriginalGrayMatch.
+                    int originalX = mx.m0.Cols;
+                    int originalY = mx.m0.Rows;
 
                     if (fs.OriginalGrayMatch)
                     {
