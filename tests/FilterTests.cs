@@ -13,7 +13,7 @@ namespace ComputerVisionLibrary.Tests
             return std.Val0;
         }
 
-        private static Mat Noisy(Mat image)
+        internal static Mat Noisy(Mat image)
         {
             var noisy = new Mat();
             using (Mat noise = Images.Texture(image.Width, image.Height, 3))
@@ -133,11 +133,8 @@ namespace ComputerVisionLibrary.Tests
         [Fact]
         public void MinimumMeanSquaredErrorFilterSmoothsFlatAreasUnlikeTheVarianceMap()
         {
-            using (Mat noisy = new Mat())
-            using (Mat noise = Images.Texture(100, 100, 3))
-            using (Mat square = Images.Square(100, 50))
+            using (Mat noisy = FilterTests.Noisy(Images.Square(100, 50)))
             {
-                Cv2.AddWeighted(square, 1, noise, 0.25, -32, noisy);
                 Mat mmse = BasicEdgeEnhancementFilters.MinimumMeanSquaredErrorFilter(noisy, 5, 5);
                 Mat variance = BasicEdgeEnhancementFilters.VarianceFilter(noisy, 5, 5);
 
