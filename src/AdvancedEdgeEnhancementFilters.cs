@@ -21,7 +21,7 @@ namespace ComputerVisionLibrary
             Mat filterHorizontal = Mat.FromPixelData(5, 5, MatType.CV_32FC1, filterHorizontalString);
 
             float[] filterVerticalString = new float[] { 0,1,0,0.7071f,0,
-0.7071f,0.9239f,0.9239f,0.3827f,1,
+0.7071f,0.9239f,0.9239f,0.3827f,0,
 0,0.3827f,0,-0.3827f,0,
 0,-0.3827f,-0.9239f,-0.9239f,-0.7071f,
 0,-0.7071f,0,-1,0};

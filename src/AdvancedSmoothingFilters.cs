@@ -1154,13 +1154,13 @@ namespace ComputerVisionLibrary
             // cos(beta) weights the neighbour diffusivities.
             float Cb = (float)Math.Cos(beta);
 
-            // Fills only the inner columns; entries 0 and M - 1 stay at zero.
-            for (int kx = 1; kx < M - 1; kx++)
+            // Fills every column; at the two ends the missing neighbour weight is the end's own.
+            for (int kx = 0; kx < M; kx++)
             {
                 // Right neighbour weight, scaled by cos(beta).
-                float Gxp = Cb * Gind.Get<float>(ky, kx + 1);
+                float Gxp = Cb * Gind.Get<float>(ky, Math.Min(kx + 1, M - 1));
                 // Left neighbour weight, scaled by cos(beta).
-                float Gxm = Cb * Gind.Get<float>(ky, kx - 1);
+                float Gxm = Cb * Gind.Get<float>(ky, Math.Max(kx - 1, 0));
                 // The centre weight grows with sin(beta) and shrinks with cos(beta). This is how
                 // beta steers the diffusion.
                 float Gxy = (2 * Sb - Cb) * Gind.Get<float>(ky, kx);
@@ -1190,9 +1190,10 @@ namespace ComputerVisionLibrary
             // Writes the whole row, including the two end columns.
             for (int kx = 0; kx < M; kx++)
             {
-                // The solution is scaled by 1 / 0.2 and negative values are clamped to 0. This
-                // pass overwrites Waos, so it must run before AOS_Y adds to it.
-                float aux = d1[kx] / 0.2f;
+                // The two directions are averaged, so each solution is halved, and negative
+                // values are clamped to 0. This pass overwrites Waos, so it must run before AOS_Y
+                // adds to it.
+                float aux = d1[kx] * 0.5f;
                 // Negative values are clamped to zero.
                 if (aux < 0)
                 {
@@ -1262,13 +1263,13 @@ namespace ComputerVisionLibrary
             // Index of the last row.
             int maxV_ky = ax2 - 1;
 
-            // Fills only the inner rows; entries 0 and the last row stay at zero.
-            for (int ky = 1; ky < maxV_ky; ky++)
+            // Fills every row; at the two ends the missing neighbour weight is the end's own.
+            for (int ky = 0; ky <= maxV_ky; ky++)
             {
                 // Lower neighbour weight, scaled by cos(beta).
-                float Gyp = Cb * Gind.Get<float>(ky + 1, kx);
+                float Gyp = Cb * Gind.Get<float>(Math.Min(ky + 1, maxV_ky), kx);
                 // Upper neighbour weight, scaled by cos(beta).
-                float Gym = Cb * Gind.Get<float>(ky - 1, kx);
+                float Gym = Cb * Gind.Get<float>(Math.Max(ky - 1, 0), kx);
                 // The centre weight grows with sin(beta) and shrinks with cos(beta).
                 float Gyx = (2 * Sb - Cb) * Gind.Get<float>(ky, kx);
                 // Coupling to the upper neighbour.
@@ -1293,12 +1294,12 @@ namespace ComputerVisionLibrary
             // Solves in place; d1 comes back holding the column's result.
             Tridcy(a1, b1, c1, d1, maxV_ky + 1);
 
-            // The last row is not added here, so it keeps the AOS_X value.
-            for (int ky = 0; ky < maxV_ky; ky++)
+            // Every row, the last included, adds the column result.
+            for (int ky = 0; ky <= maxV_ky; ky++)
             {
                 // Adds to the row-pass result in Waos, then clamps at 0. This depends on AOS_X
                 // having run for every row first.
-                float aux = Waos.Get<float>(ky, kx) + d1[ky] / 0.2f;
+                float aux = Waos.Get<float>(ky, kx) + d1[ky] * 0.5f;
                 // Negative sums are clamped to zero.
                 if (aux < 0)
                 {

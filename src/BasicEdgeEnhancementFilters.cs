@@ -177,7 +177,7 @@ namespace ComputerVisionLibrary
             Rect rt = new Rect(0, 0, src.Cols, src.Rows);
             Mat tmpDst = new Mat(outputImage, rt);
 
-            tmpDst.ConvertTo(tmpDst, src.Type(), 1.0, 0);
+            // -p·log(p) is at most 1/e, so the map stays float: the input type would round it to 0.
             return tmpDst;
         }
         /// <summary>
@@ -336,9 +336,9 @@ namespace ComputerVisionLibrary
             Cv2.GaussianBlur(dImg, sImg, ksz, sigma, sigma, BorderTypes.Replicate);
             Cv2.Laplacian(sImg, fImg, dImg.Type(), 1, 1, 0, BorderTypes.Replicate);
 
-            // The result is a weighted blend, for example sharpWeight 0.3 gives 0.7·image +
-            // 0.3·Laplacian.
-            Mat dstImg = (1 - sharpWeight) * dImg + sharpWeight * fImg;
+            // The result is a weighted blend, for example sharpWeight 0.3 gives 0.7·image -
+            // 0.3·Laplacian; the Laplacian is negative at a bright peak, so subtracting it sharpens.
+            Mat dstImg = (1 - sharpWeight) * dImg - sharpWeight * fImg;
 
             double dMax = double.MinValue;
             double dMin = double.MaxValue;

@@ -95,7 +95,7 @@ namespace ComputerVisionLibrary {
 
             Mat image = new Mat();
             imgArr.ConvertTo(image, MatType.CV_32FC1);
-            image = BasicSmoothingFilters.PadImage(src, windowWidth, windowHeight);
+            image = BasicSmoothingFilters.PadImage(image, windowWidth, windowHeight);
             Mat tmp = new Mat();
 
             Cv2.MorphologyEx(image, tmp, MorphTypes.TopHat, kernel, new Point(-1, -1), 1, BorderTypes.Replicate);
@@ -104,22 +104,21 @@ namespace ComputerVisionLibrary {
             Cv2.MorphologyEx(image, tmp2, MorphTypes.Open, kernel, null, 1, BorderTypes.Replicate);
 
             Rect Croprect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
-            // Only the opening is cropped here, so the loop reads it with the same coordinates as
-            // src.
+            // The top-hat and the opening are cropped, so the loop reads them with the same
+            // coordinates as src.
+            tmp = new Mat(tmp, Croprect);
             tmp2 = new Mat(tmp2, Croprect);
 
             Mat fin = new Mat();
-            src.CopyTo(fin);
-
-            // fin takes the top-hat's type so the per-pixel Set<float> writes into it.
-            fin.ConvertTo(fin, tmp.Type());
+            // fin is the float source, so the per-pixel Get<float> and Set<float> fit it.
+            imgArr.ConvertTo(fin, MatType.CV_32FC1);
 
             for (int i = 0; i < src.Rows; i++) {
                 for (int j = 0; j < src.Cols; j++) {
                     // Where the top-hat value is larger than the source value, the pixel takes the
                     // opening value instead. Every other pixel keeps its source value, copied in
                     // above.
-                    if (tmp.Get<float>(i, j) > src.Get<float>(i, j)) fin.Set<float>(i, j, tmp2.Get<float>(i, j));
+                    if (tmp.Get<float>(i, j) > fin.Get<float>(i, j)) fin.Set<float>(i, j, tmp2.Get<float>(i, j));
                 }
             }
 
@@ -260,6 +259,11 @@ namespace ComputerVisionLibrary {
             if (shapeMiss == FilterShape.CROSS) kernelMiss = Cv2.GetStructuringElement(MorphShapes.Cross, new Size(windowWidthMiss, windowHeightMiss), new Point(windowWidthMiss / 2, windowHeightMiss / 2));
             else if (shapeMiss == FilterShape.ELLIPSE) kernelMiss = Cv2.GetStructuringElement(MorphShapes.Ellipse, new Size(windowWidthMiss, windowHeightMiss), new Point(windowWidthMiss / 2, windowHeightMiss / 2));
             kernelMiss.ConvertTo(kernelMiss, MatType.CV_8UC1);
+            // The miss element leaves out the cells that the centred hit element covers, so the
+            // two are disjoint and a pixel can be bright under one and dark under the other.
+            Rect hitInMiss = new Rect(windowWidthMiss / 2 - windowWidthHit / 2, windowHeightMiss / 2 - windowHeightHit / 2, windowWidthHit, windowHeightHit);
+            Rect overlap = hitInMiss & new Rect(0, 0, windowWidthMiss, windowHeightMiss);
+            kernelMiss[overlap].SetTo(new Scalar(0), kernelHit[overlap - hitInMiss.Location]);
 
             Mat tmp1 = new Mat(src.Size(), src.Type());
             // Erosion with the hit kernel keeps high values only where the whole hit footprint is

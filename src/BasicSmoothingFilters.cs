@@ -22,7 +22,7 @@ namespace ComputerVisionLibrary
             src.CopyTo(srcF);
             srcF.ConvertTo(srcF, MatType.CV_32F);
 
-            Mat dst = new Mat(src.Size(), MatType.CV_8UC1);
+            Mat dst = new Mat(src.Size(), MatType.CV_8UC1, new Scalar(0));
             // The outermost rows and columns are skipped so that every 3x3 neighbourhood stays
             // inside the image. Those pixels are never set to 255.
             for (int i = 1; i < src.Rows - 1; i++)
@@ -491,10 +491,10 @@ namespace ComputerVisionLibrary
             Mat pp = Mat.Zeros(height, width, MatType.CV_32FC1);
             int x1 = pp.Cols - PSF.Cols;
             int y1 = pp.Rows - PSF.Rows;
-            // The PSF is padded by reflection, split as evenly as possible, to the image size,
+            // The PSF is padded with zeros, split as evenly as possible, to the image size,
             // which centres it in the frame. The output is shifted back by Recomb afterwards. The
             // PSF must not be larger than the image.
-            Cv2.CopyMakeBorder(PSF, pp, y1 / 2, (y1 - y1 / 2), x1 / 2, (x1 - x1 / 2), BorderTypes.Reflect);
+            Cv2.CopyMakeBorder(PSF, pp, y1 / 2, (y1 - y1 / 2), x1 / 2, (x1 - x1 / 2), BorderTypes.Constant);
             Mat[] PSFa = new Mat[2];
             BasicSmoothingFilters.ForwardFFT(pp, ref PSFa);
 
@@ -685,6 +685,11 @@ namespace ComputerVisionLibrary
             CheckWindowParameter(src, ref windowSize, ref windowSize);
 
             Cv2.MedianBlur(src, dst, windowSize);
+            // MAD is the window median of |pixel - median|.
+            Mat mad = new Mat();
+            Cv2.Absdiff(src, dst, mad);
+            Cv2.MedianBlur(mad, mad, windowSize);
+            mad.ConvertTo(mad, MatType.CV_32F);
             dst.ConvertTo(dst, MatType.CV_32F);
 
             Mat srcF = new Mat();
@@ -693,9 +698,8 @@ namespace ComputerVisionLibrary
 
             Mat ΔI0x = srcF - dst;
             Mat ΔIx = Mat.Zeros(dst.Size(), MatType.CV_32F);
-            // 1.4826 scales the deviation from the median to match a standard deviation for
-            // normally distributed noise.
-            ΔIx = ΔIx + 1.4826f * ΔI0x;
+            // 1.4826 scales the MAD to match a standard deviation for normally distributed noise.
+            ΔIx = ΔIx + 1.4826f * mad;
 
             Mat srcX = new Mat();
             srcF.CopyTo(srcX);
@@ -703,7 +707,7 @@ namespace ComputerVisionLibrary
                 for (int j = 0; j < srcX.Cols; ++j)
                 {
                     //filtering
-                    if (srcX.Get<float>(i, j) > t * ΔIx.Get<float>(i, j))
+                    if (Math.Abs(ΔI0x.Get<float>(i, j)) > t * ΔIx.Get<float>(i, j))
                         srcX.Set<float>(i, j, dst.Get<float>(i, j));
                 }
 
@@ -721,7 +725,7 @@ namespace ComputerVisionLibrary
                 radius = 1;
             // The guide image is constant (all ones), so only the spatial window and the 0.1*255
             // sigma shape the weights.
-            CvXImgProc.WeightedMedianFilter(new Mat(src.Size(), MatType.CV_8UC1) + (Scalar)1, src, dst, radius, 0.1 * 255.0);
+            CvXImgProc.WeightedMedianFilter(new Mat(src.Size(), MatType.CV_8UC1, new Scalar(1)), src, dst, radius, 0.1 * 255.0);
             return dst;
         }
 

@@ -42,6 +42,14 @@ namespace ComputerVisionLibrary
 		/// <returns></returns>
 		public static BitmapSource CopyMatToBitmapSource(this Mat image)
 		{
+			// A CV_32S Mat, such as a label image, becomes Gray32Float by value, so label 1 reads
+			// back as 1.
+			if (image.Type() == MatType.CV_32SC1)
+			{
+				Mat values = new Mat();
+				image.ConvertTo(values, MatType.CV_32F);
+				image = values;
+			}
 			try
 			{
 				// The extension converter is tried first; any exception from it falls through to a
@@ -129,8 +137,8 @@ namespace ComputerVisionLibrary
 		}
 
 		/// <summary>
-		/// The 32-bit integer types map to Gray32Float, so their bits are reinterpreted as floats
-		/// rather than converted.
+		/// The 32-bit integer types map to Gray32Float; CopyMatToBitmapSource converts their
+		/// values to float first.
 		/// </summary>
 		private static PixelFormat GetPixelFormat(MatType matType)
 		{

@@ -51,7 +51,7 @@ namespace ComputerVisionLibrary
 
             // The blurred copy is the trend estimate. It has to be computed before the switch,
             // because the loops below subtract it from the source and then overwrite it.
-            Cv2.GaussianBlur(srcMat, inMat, new Size(3, 3), gausSigma, 0, BorderTypes.Default);
+            Cv2.GaussianBlur(srcMat, inMat, new Size(0, 0), gausSigma, 0, BorderTypes.Default);
 
             // The trend is saved before the pixel loops run. After the loops, inMat holds the
             // corrected image and no longer holds the trend.
@@ -64,7 +64,7 @@ namespace ComputerVisionLibrary
                     throw new ArgumentException($"The file path must have an extension of .bmp.", nameof(trendImageSavePath));
                 }
 
-                inMat.ToBitmap().Save(trendImageSavePath);
+                inMat.ToBitmap().Save(trendImageSavePath, System.Drawing.Imaging.ImageFormat.Bmp);
             }
 
             switch (src1.Format.BitsPerPixel)
@@ -520,9 +520,7 @@ namespace ComputerVisionLibrary
         public IAmplitudePhaseBitMap AmplitudePhaseSpectra(Rendario.Imaging.IAdornedBitmapSource src,
             bool rearrangeQuadrants = false, bool logScale = true, bool normalize = true)
         {
-            // The spectra are requested with fixed arguments: no quadrant rearrangement, log
-            // scaling on, and normalization on.
-            AmplitudePhase c = BasicUtilityFilters.AmplitudePhaseSpectra(src.Image.CopyBitmapSourceToMat(), false, true, true);
+            AmplitudePhase c = BasicUtilityFilters.AmplitudePhaseSpectra(src.Image.CopyBitmapSourceToMat(), rearrangeQuadrants, logScale, normalize);
             // The amplitude and phase images both carry the source metadata.
             return new AmplitudePhaseBitMap(new Rendario.Imaging.AdornedBitmapSource(c.Amplitude.CopyMatToBitmapSource(), src.Metadata), new Rendario.Imaging.AdornedBitmapSource(c.Phase.CopyMatToBitmapSource(), src.Metadata));
         }

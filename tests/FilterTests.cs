@@ -7,7 +7,7 @@ namespace ComputerVisionLibrary.Tests
     /// <summary>One test per family of CVL.Filters, through the Mat-level routine each facade method calls.</summary>
     public class FilterTests
     {
-        private static double Std(Mat image)
+        internal static double Std(Mat image)
         {
             Cv2.MeanStdDev(image, out Scalar _, out Scalar std);
             return std.Val0;
@@ -175,6 +175,46 @@ namespace ComputerVisionLibrary.Tests
         }
 
         [Fact]
+        public void HitB0andMissB1FindsOnlyTheCentreOfAnIsolatedSquare()
+        {
+            using (Mat binary = new Mat(40, 40, MatType.CV_8UC1, new Scalar(0)))
+            {
+                binary[new Rect(5, 5, 3, 3)].SetTo(new Scalar(255));
+                // A square that touches another blob is not isolated.
+                binary[new Rect(20, 20, 3, 3)].SetTo(new Scalar(255));
+                binary[new Rect(23, 18, 6, 8)].SetTo(new Scalar(255));
+
+                Mat hits = BasicMorphologyFilters.HitB0andMissB1(binary, 3, 3, 5, 5);
+                Assert.Equal(1, hits.CountNonZero());
+                Assert.Equal(255, hits.At<byte>(6, 6));
+            }
+        }
+
+        [Fact]
+        public void LabelledDistanceIsMeasuredToEachLabelsOwnEdge()
+        {
+            using (Mat labels = new Mat(40, 60, MatType.CV_8UC1, new Scalar(0)))
+            {
+                labels[new Rect(10, 10, 20, 20)].SetTo(new Scalar(1));
+                labels[new Rect(30, 10, 20, 20)].SetTo(new Scalar(2));
+
+                Mat distance = BasicUtilityFilters.DistanceTransformLabelledImage(labels);
+                Assert.InRange(distance.At<float>(20, 20), 8, 10);
+                Assert.Equal(0, distance.At<float>(20, 30));
+            }
+        }
+
+        [Fact]
+        public void RollBallFilterLeavesANonNegativeImageUnchanged()
+        {
+            using (Mat spot = new Mat(20, 20, MatType.CV_8UC1, new Scalar(0)))
+            {
+                spot[new Rect(8, 8, 3, 3)].SetTo(new Scalar(200));
+                Assert.Equal(0, Changed(spot, BasicMorphologyFilters.RollBallFilter(spot, 5, 5)));
+            }
+        }
+
+        [Fact]
         public void SizeFilteringLeavesAKeptNeighbourWhole()
         {
             using (Mat binary = new Mat(40, 40, MatType.CV_8UC1, new Scalar(0)))
@@ -192,6 +232,127 @@ namespace ComputerVisionLibrary.Tests
         {
             using (Mat flat = new Mat(30, 30, MatType.CV_8UC1, new Scalar(100)))
                 Assert.Equal(100, BasicSmoothingFilters.GeometricMeanFilter(flat, 3, 3).At<byte>(15, 15));
+        }
+
+        /// <summary>The number of pixels where the two images differ.</summary>
+        private static int Changed(Mat a, Mat b)
+        {
+            using (Mat differs = new Mat())
+            {
+                Cv2.Compare(a, b, differs, CmpTypes.NE);
+                return differs.CountNonZero();
+            }
+        }
+
+        [Fact]
+        public void HampelReplacesSpikesAndKeepsNormalPixels()
+        {
+            using (Mat image = Images.WithNoise(new Mat(40, 40, MatType.CV_8UC1, new Scalar(100)), 3))
+            {
+                image.Set<byte>(10, 10, 250);
+                image.Set<byte>(30, 25, 250);
+                Mat filtered = BasicSmoothingFilters.HampelFilter(image, 5, 3);
+
+                Assert.InRange(filtered.At<byte>(10, 10), 95, 105);
+                Assert.InRange(filtered.At<byte>(30, 25), 95, 105);
+                Assert.True(Changed(image, filtered) < 80, $"{Changed(image, filtered)} pixels changed");
+            }
+        }
+
+        [Fact]
+        public void WeightedMedianWithItsConstantGuideIsAPlainMedian()
+        {
+            using (Mat noisy = FilterTests.Noisy(Images.Square(60, 30)))
+            {
+                Rect inner = new Rect(2, 2, 56, 56);
+                Mat weighted = BasicSmoothingFilters.WeightedMedianFilter(noisy, 1);
+                Assert.Equal(0, Changed(weighted[inner], BasicSmoothingFilters.MedianFilter(noisy, 3)[inner]));
+            }
+        }
+
+        [Fact]
+        public void EntropyIsMinusPLogPOfEachLevelInFloat()
+        {
+            using (Mat square = Images.Square(100, 50))
+            {
+                Mat entropy = BasicEdgeEnhancementFilters.EntropyFilter(square);
+
+                Assert.Equal(MatType.CV_32FC1, entropy.Type());
+                Assert.Equal(-0.25 * Math.Log(0.25), entropy.At<float>(50, 50), 3);
+                Assert.Equal(-0.75 * Math.Log(0.75), entropy.At<float>(5, 5), 3);
+            }
+        }
+
+        [Fact]
+        public void DirectionalEdgeFilterIsZeroOnFlatAreas()
+        {
+            using (Mat square = Images.Square(60, 30))
+            {
+                Mat magnitude = AdvancedEdgeEnhancementFilters.DirectionalEdgeFilter(square).Magnitude;
+
+                Assert.True(magnitude.At<float>(5, 5) < 1e-3, $"flat {magnitude.At<float>(5, 5)}");
+                Assert.True(magnitude.At<float>(30, 15) > 50, $"edge {magnitude.At<float>(30, 15)}");
+            }
+        }
+
+        /// <summary>The largest step between neighbours in the left half of the middle row, as a fraction of the row's range, and the column it starts at.</summary>
+        private static (int Column, double Step) SteepestStep(Mat image)
+        {
+            using (Mat row = new Mat())
+            {
+                image.Row(image.Rows / 2).ConvertTo(row, MatType.CV_32F);
+                Cv2.MinMaxLoc(row, out double min, out double max);
+                var steepest = (Column: 0, Step: 0.0);
+                for (int x = 0; x < row.Cols / 2; x++)
+                {
+                    double step = Math.Abs(row.At<float>(0, x + 1) - row.At<float>(0, x)) / (max - min);
+                    if (step > steepest.Step)
+                        steepest = (x, step);
+                }
+                return steepest;
+            }
+        }
+
+        [Fact]
+        public void SharpenByLaplacianMakesEdgesSteeper()
+        {
+            using (Mat blurred = new Mat())
+            {
+                Cv2.GaussianBlur(Images.Square(64, 24), blurred, new Size(0, 0), 2);
+                Mat sharpened = BasicEdgeEnhancementFilters.SharpenByLaplacianFilter(blurred, 0.5f);
+
+                Assert.True(SteepestStep(sharpened).Step > SteepestStep(blurred).Step, $"{SteepestStep(sharpened).Step} vs {SteepestStep(blurred).Step}");
+            }
+        }
+
+        [Fact]
+        public void WienerDeconvolutionSharpensABlurredSquareInPlace()
+        {
+            using (Mat square = Images.Square(64, 24))
+            using (Mat blurred = new Mat())
+            {
+                Cv2.GaussianBlur(square, blurred, new Size(0, 0), 2);
+                Mat restored = AdvancedSmoothingFilters.WienerFilterGaussianPSF(blurred, 2);
+
+                Assert.True(SteepestStep(restored).Step > SteepestStep(blurred).Step, $"{SteepestStep(restored).Step} vs {SteepestStep(blurred).Step}");
+                Assert.InRange(SteepestStep(restored).Column, SteepestStep(square).Column - 1, SteepestStep(square).Column + 1);
+            }
+        }
+
+        [Theory]
+        [InlineData(2f)]
+        [InlineData(25f)]
+        public void SmoothBeltramiKeepsTheBackgroundEvenToTheBorderAndSmoothsNoise(float scale)
+        {
+            using (Mat noisy = Images.WithNoise(Images.Square(40, 20, 60, 180), 8))
+            {
+                Mat smoothed = AdvancedSmoothingFilters.SmoothBeltrami(noisy, scale, 1f, 45f);
+                double Contrast(Mat image) => image[new Rect(15, 15, 10, 10)].Mean().Val0 - image[new Rect(0, 0, 40, 5)].Mean().Val0;
+                double Noise(Mat image) => FilterTests.Std(image[new Rect(2, 2, 36, 5)]) / Contrast(image);
+
+                Assert.InRange(smoothed.Row(0).Mean().Val0 - smoothed.Row(4).Mean().Val0, -0.1 * Contrast(smoothed), 0.1 * Contrast(smoothed));
+                Assert.True(Noise(smoothed) < Noise(noisy), $"noise {Noise(smoothed)} vs {Noise(noisy)}");
+            }
         }
     }
 }

@@ -42,6 +42,20 @@ namespace ComputerVisionLibrary.Tests
             return img;
         }
 
+        /// <summary>The image with Gaussian noise of the given sigma added, with a fixed seed.</summary>
+        public static Mat WithNoise(Mat image, double sigma, ulong seed = 1)
+        {
+            var noisy = new Mat();
+            using (var noise = new Mat(image.Size(), MatType.CV_32FC1))
+            {
+                new RNG(seed).Fill(noise, DistributionType.Normal, new Scalar(0), new Scalar(sigma));
+                image.ConvertTo(noisy, MatType.CV_32FC1);
+                Cv2.Add(noisy, noise, noisy);
+                noisy.ConvertTo(noisy, image.Type());
+            }
+            return noisy;
+        }
+
         /// <summary>A bright square of the given side on a dark background.</summary>
         public static Mat Square(int size, int side, byte background = 20, byte foreground = 200)
         {
