@@ -199,24 +199,30 @@ namespace ComputerVisionLibrary
             {
                 u0 = u0 + i * p[i];
             }
+            u0 /= w0;
             float u1 = 0;
             for (int i = 1; (i < k); i++)
             {
                 u1 = u1 + i * p[i];
             }
+            u1 /= w1;
             float v0 = 0;
             for (int i = k; (i < p.Length); i++)
             {
                 v0 = v0 + System.Math.Abs(i - u0) * System.Math.Abs(i - u0) * p[i];
             }
+            v0 /= w0;
             float v1 = 0;
             for (int i = 0; (i < k); i++)
             {
                 v1 = v1 + System.Math.Abs(i - u1) * System.Math.Abs(i - u1) * p[i];
             }
-            // Minimum-error criterion: smaller is better. A class with zero weight or variance
-            // gives Log(0) = -Infinity, and combining infinities can give NaN.
-            return (float)(1 + 2 * (w0 * Math.Log(v0) + w1 * Math.Log(v1)) - 2 * (w0 * Math.Log(w0) + w1 * Math.Log(w1)));
+            v1 /= w1;
+            // Minimum-error criterion: smaller is better. A class with zero weight (0/0) or zero
+            // variance gives NaN, which never wins.
+            if (!(v0 > 0 && v1 > 0))
+                return float.NaN;
+            return (float)(1 + (w0 * Math.Log(v0) + w1 * Math.Log(v1)) - 2 * (w0 * Math.Log(w0) + w1 * Math.Log(w1)));
         }
 
 

@@ -384,7 +384,7 @@ namespace ComputerVisionLibrary
             blendImageMat.CopyTo(resultMat);
             resultMat.ConvertTo(resultMat, MatType.CV_32F);
 
-            var index = 1;
+            var index = 2;
             for (int i = bitmapSources.Count - 2; i >= 0; i--)
             {
                 var srcMap = bitmapSources[i + 1].Image.ToMat();
@@ -420,8 +420,8 @@ namespace ComputerVisionLibrary
                 }
                 gMap2 = bitmapSources[i].Image.ToMat();
                 gMap2.ConvertTo(gMap2, MatType.CV_32F);
-                // newWeight is 1/index, with index starting at 1 and rising by one per blended
-                // frame.
+                // newWeight is 1/index, with index starting at 2 (the last frame is already in
+                // resultMat) and rising by one per blended frame, so each frame weighs 1/n.
                 var newWeight = 1d / index++; var oldWeight = 1 - newWeight;
                 Blend(ref resultMat, ref gMap2, new Point2d(xShift, yShift), oldWeight, newWeight);
                 GC.Collect();
@@ -616,8 +616,8 @@ namespace ComputerVisionLibrary
             List<Point2d> xyShift = new List<Point2d>();
 
             // Order is left, right, top, bottom. Left and top track the largest positive total
-            // shift; right and bottom track the most negative.
-            float[] sizeAdjust = new float[] { 0, float.MaxValue, 0, float.MaxValue };//左、右、上、下adjust值
+            // shift; right and bottom track the most negative. The last frame's shift is 0.
+            float[] sizeAdjust = new float[] { 0, 0, 0, 0 };//左、右、上、下adjust值
 
             result.Add(bitmapSources[bitmapSources.Count - 1]);
             for (int i = bitmapSources.Count - 2; i >= 0; i--)
@@ -659,8 +659,9 @@ namespace ComputerVisionLibrary
             for (int i = 0; i < result.Count; i++)
             {
                 // The crop removes the largest positive shift from the left and top edges, and the
-                // largest negative shift from the right and bottom edges.
-                Rect roi = new OpenCvSharp.Rect((int)sizeAdjust[0], (int)sizeAdjust[2], result[i].Width - (int)sizeAdjust[0] - Math.Abs((int)sizeAdjust[1]), result[i].Height - (int)sizeAdjust[2] - Math.Abs((int)sizeAdjust[3]));
+                // largest negative shift from the right and bottom edges, rounded as the frames were
+                // shifted.
+                Rect roi = new OpenCvSharp.Rect((int)Math.Round(sizeAdjust[0]), (int)Math.Round(sizeAdjust[2]), result[i].Width - (int)Math.Round(sizeAdjust[0]) - Math.Abs((int)Math.Round(sizeAdjust[1])), result[i].Height - (int)Math.Round(sizeAdjust[2]) - Math.Abs((int)Math.Round(sizeAdjust[3])));
                 result[i] = new Mat(result[i], roi);
             }
             //计算blend图像

@@ -281,9 +281,8 @@ namespace ComputerVisionLibrary
 
             var E = Math.Min(end, count - 1);
 
-            // E is raised to start, not to S, so a start beyond the last level gives n of 0 or
-            // less and a result of 0.
-            E = Math.Max(E, start);
+            // E is raised to S, so a start beyond the last level averages the last level alone.
+            E = Math.Max(E, S);
 
             var n = E - S + 1;
 

@@ -120,18 +120,22 @@ namespace ComputerVisionLibrary.Tests
 
                 Assert.All(levels, score => Assert.False(double.IsNaN(score) || double.IsInfinity(score)));
                 Assert.False(double.IsNaN(band));
+                // A band that starts past the last level is the last level alone.
+                Assert.Equal(levels[levels.Count - 1], (double)CallPrivate(typeof(PyramidSharpness), new PyramidSharpness(), "GetBandSharpness", levels, 100, 100));
             }
         }
 
-        [Fact]
-        public void FramesShiftedCopiesOfOneImageAreAlignedByTheirShifts()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(-1)]
+        public void FramesShiftedCopiesOfOneImageAreAlignedByTheirShifts(int direction)
         {
             using (Mat scene = new Mat())
             {
                 Images.Blocks(300).ConvertTo(scene, MatType.CV_16UC1, 256);
                 var frames = new List<Mat>();
                 foreach (var shift in new[] { new Point(0, 0), new Point(4, 2), new Point(8, 4) })
-                    frames.Add(new Mat(scene, new Rect(20 + shift.X, 20 + shift.Y, 256, 256)).Clone());
+                    frames.Add(new Mat(scene, new Rect(20 + direction * shift.X, 20 + direction * shift.Y, 256, 256)).Clone());
 
                 Mat blended = null;
                 var args = new object[] { frames, blended };
@@ -141,6 +145,18 @@ namespace ComputerVisionLibrary.Tests
                 Assert.Equal(new Size(248, 252), aligned[0].Size());
                 foreach (Mat frame in aligned)
                     Assert.Equal(0, Cv2.Norm(frame, aligned[0]));
+            }
+        }
+
+        [Fact]
+        public void KittlerSeparatesANoisyTwoLevelImageAsWellAsOtsu()
+        {
+            using (Mat image = Images.WithNoise(Images.Square(200, 100, 100, 150), 10))
+            using (Mat truth = Images.Square(200, 100, 0, 255))
+            using (Mat differs = new Mat())
+            {
+                Cv2.Compare(BasicThresholdingFilters.ThresholdKittler(image), truth, differs, CmpTypes.NE);
+                Assert.True(differs.CountNonZero() < truth.Total() / 50, $"{differs.CountNonZero()} pixels wrong");
             }
         }
     }
