@@ -1039,10 +1039,10 @@ namespace ComputerVisionLibrary
 
             // Padding by half the template size shifts the correlation map so that each value sits
             // at the template centre, not at its top-left corner. Positions are then in source
-            // coordinates.
+            // coordinates. The border is -1, the lowest score, so it holds no mirrored peak.
             int rMid = fixedMat2.Cols / 2;
             int cMid = fixedMat2.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
             // The merge radius is derived from the template before resizing.
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
@@ -1096,7 +1096,7 @@ namespace ComputerVisionLibrary
             // equalised one actually matched.
             int rMid = nFixedMat2.Cols / 2;
             int cMid = nFixedMat2.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
 
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
@@ -1141,7 +1141,7 @@ namespace ComputerVisionLibrary
             Cv2.MatchTemplate(s32fc1, fc32fc1, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
             int rMid = fc32fc1.Cols / 2;
             int cMid = fc32fc1.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
 
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
@@ -1195,7 +1195,7 @@ namespace ComputerVisionLibrary
             Cv2.MatchTemplate(s32fc2, fc32fc2, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
             int rMid = fc32fc2.Cols / 2;
             int cMid = fc32fc2.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
 
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
@@ -1246,9 +1246,10 @@ namespace ComputerVisionLibrary
                     Cv2.Resize(fixedMat1, fixedMat2, new Size((int)(imRat * fixedMat1.Cols), (int)(imRat * fixedMat1.Rows)), imRat, imRat, InterpolationFlags.Cubic);
                     double matMax = Double.MinValue, matMin = Double.MaxValue;
                     Cv2.MinMaxLoc(fixedMat2, out matMin, out matMax);
-                    // The template is inverted against its own maximum before use as the
-                    // hit-or-miss kernel.
-                    fixedMat2 = new Scalar(matMax) - fixedMat2;
+                    // The hit-or-miss kernel is +1 where the template is bright and -1 where it is
+                    // dark, split at its mid-range.
+                    Cv2.Threshold(fixedMat2, fixedMat2, (matMin + matMax) / 2, 2, ThresholdTypes.Binary);
+                    fixedMat2.ConvertTo(fixedMat2, MatType.CV_32S, 1, -1);
                     Mat returnVal = new Mat();
                     Cv2.MorphologyEx(s, returnVal, MorphTypes.HitMiss, fixedMat2, null, 1, BorderTypes.Replicate, null);
                     returnVal.ConvertTo(returnVal, OpenCvSharp.MatType.CV_32F, 1, 0);
@@ -1272,15 +1273,15 @@ namespace ComputerVisionLibrary
                     int colIndex2 = (int)(resPoint.X + template.Cols / 3);
                     // A window spanning a third of the template size around each found match is
                     // cleared, so the next pass finds a different maximum. The bounds check is
-                    // strict, so row 0 and column 0 stay untouched. The Set<float> call requires
-                    // src1 to be float.
+                    // strict, so row 0 and column 0 stay untouched. src1 is 8-bit, as hit-or-miss
+                    // needs.
                     for (int i = rowIndex1; i < rowIndex2; i++)
                     {
                         for (int j = colIndex1; j < colIndex2; j++)
                         {
                             if (i > 0 && j > 0 && i < src1.Rows && j < src1.Cols)
                             {
-                                src1.Set<float>(i, j, 0);
+                                src1.Set<byte>(i, j, 0);
                             }
                         }
                     }
@@ -1303,7 +1304,8 @@ namespace ComputerVisionLibrary
                 Cv2.Resize(fixedMat1, fixedMat2, new Size((int)(imRat * fixedMat1.Cols), (int)(imRat * fixedMat1.Rows)), imRat, imRat, InterpolationFlags.Cubic);
                 double matMax = Double.MinValue, matMin = Double.MaxValue;
                 Cv2.MinMaxLoc(fixedMat2, out matMin, out matMax);
-                fixedMat2 = new Scalar(matMax) - fixedMat2;
+                Cv2.Threshold(fixedMat2, fixedMat2, (matMin + matMax) / 2, 2, ThresholdTypes.Binary);
+                fixedMat2.ConvertTo(fixedMat2, MatType.CV_32S, 1, -1);
                 Mat returnVal = new Mat();
                 Cv2.MorphologyEx(s, returnVal, MorphTypes.HitMiss, fixedMat2, null, 1, BorderTypes.Replicate, null);
                 returnVal.ConvertTo(returnVal, OpenCvSharp.MatType.CV_32F);
@@ -1604,7 +1606,7 @@ namespace ComputerVisionLibrary
             Cv2.MatchTemplate(candbS, candBNormalised, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
             int rMid = candBNormalised.Cols / 2;
             int cMid = candBNormalised.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
         private static List<KeyValuePair<PointFloat, float>> TemplateMatchBrightnessNormalizedEdgeOnly(Mat src, float imagePixelSize, Mat template, float templatePixelSize, float ccfThresh = 1)
@@ -1659,7 +1661,7 @@ namespace ComputerVisionLibrary
             Cv2.MatchTemplate(newMat, newMat2, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
             int rMid = newMat2.Cols / 2;
             int cMid = newMat2.Rows / 2;
-            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid);
+            returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
             return GetMatchPositions(returnVal, template, ccfThresh);
         }
         #region RandomFilters

@@ -64,6 +64,35 @@ namespace ComputerVisionLibrary.Tests
             AssertNear(Centre, matches[0].Key.X, matches[0].Key.Y);
         }
 
+        [Theory]
+        [InlineData(TemplateMatchType.Simple)]
+        [InlineData(TemplateMatchType.ContrastCorrected)]
+        [InlineData(TemplateMatchType.BrightnessNormalized)]
+        [InlineData(TemplateMatchType.EdgeWeighted)]
+        [InlineData(TemplateMatchType.EdgeOnly)]
+        [InlineData(TemplateMatchType.BrightnessNormalizedEdgeOnly)]
+        public void PatternMatchFindsACutNearTheEdgeWithoutAMirroredPeak(TemplateMatchType type)
+        {
+            var nearTop = new Rect(150, 6, 64, 40);
+            var matches = AdvancedUtilityFilters.TemplatePatternMatch(image, new Mat(image, nearTop), 1, 1, 1, type);
+
+            AssertNear(new Point2f(182, 26), matches[0].Key.X, matches[0].Key.Y);
+        }
+
+        [Fact]
+        public void HitMissMatchFindsABinaryCut()
+        {
+            using (Mat binary = new Mat())
+            {
+                Cv2.Threshold(Images.Texture(260, 200, 4), binary, 127, 255, ThresholdTypes.Binary);
+                var matches = AdvancedUtilityFilters.TemplateMatchHitMiss(binary, 1, new Mat(binary, new Rect(120, 70, 40, 30)), 1, 0.5f);
+
+                Assert.Equal(140, matches[0].Key.X);
+                Assert.Equal(85, matches[0].Key.Y);
+                Assert.Single(matches, match => match.Value > 0.5);
+            }
+        }
+
         private MSFTemplateMatchParameters Parameters(bool extendedConfScore = false, int templates = 1) =>
             new MSFTemplateMatchParameters(1, 1, 1, 1, 1, 0.5, false, 0, 0, 1, false, 1, 1, 0.1, true, 10, false, true,
                 Path.Combine(folder, "match.csv"), new string[templates], extendedConfScore);
