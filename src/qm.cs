@@ -389,8 +389,8 @@ namespace ComputerVisionLibrary
                 r_filter_mask.Set<float>(r_filter_mask.Height / 2, r_filter_mask.Width / 2, 0);
                 // The ellipse is half the width across and a twentieth of the height tall, e.g.
                 // 256x25 for a 512x512 spectrum, so it removes a wide, flat band of low
-                // frequencies around the centre.
-                r_filter_mask = qm.morphologicalErosion(r_filter_mask, r_filter_mask.Width / 2, r_filter_mask.Height / 20, FilterShape.ELLIPSE);
+                // frequencies around the centre. It is at least 1 tall, for spectra under 20 px.
+                r_filter_mask = qm.morphologicalErosion(r_filter_mask, r_filter_mask.Width / 2, Math.Max(1, r_filter_mask.Height / 20), FilterShape.ELLIPSE);
                 Cv2.BoxFilter(r_filter_mask, r_filter_mask, r_filter_mask.Type(), new OpenCvSharp.Size(11, 11));
 
                 mag = mag.Mul(r_filter_mask);
@@ -676,8 +676,9 @@ namespace ComputerVisionLibrary
                 Mat masker = Mat.Zeros(mag.Size(), mag.Type());
                 masker.Set<float>(masker.Height / 2, masker.Width / 2, 1);
                 // The single centre pixel is dilated into a 3-pixel-wide vertical bar one tenth of
-                // the height tall, e.g. 3x51 for a 512-high spectrum.
-                masker = qm.morphologicalDilation(masker, 3, masker.Height / 10, FilterShape.RECT);
+                // the height tall, e.g. 3x51 for a 512-high spectrum, and at least 1 tall.
+                int barHeight = Math.Max(1, masker.Height / 10);
+                masker = qm.morphologicalDilation(masker, 3, barHeight, FilterShape.RECT);
 
                 // The bar starts vertical, so rotating by 90 - CurtainAngle lines it up with the
                 // requested angle; CurtainAngle 90 leaves it vertical.
@@ -685,8 +686,8 @@ namespace ComputerVisionLibrary
                 masker = qm.RotateImage(masker, tmpangle);
                 // Dilation then erosion with the same kernel closes gaps left by the rotation's
                 // linear interpolation without enlarging the bar overall.
-                masker = qm.morphologicalDilation(masker, 3,masker.Height / 10, FilterShape.RECT);
-                masker = qm.morphologicalErosion(masker, 3, masker.Height / 10, FilterShape.RECT);
+                masker = qm.morphologicalDilation(masker, 3, barHeight, FilterShape.RECT);
+                masker = qm.morphologicalErosion(masker, 3, barHeight, FilterShape.RECT);
 
 
                 mag = mag.Mul(masker);
@@ -886,21 +887,21 @@ namespace ComputerVisionLibrary
 
             public void HistDistEqualized()
             {
+                Mat tmp = qm.linearScaleFilterMinMax(srcx, 0, 255.0F);
+                tmp.ConvertTo(tmp, MatType.CV_8U);
+
                 // find histogram of src
                 float[] hist_src = new float[256];
                 for (int j = 0; j < srcx.Height; j++)
                 {
                     for (int i = 0; i < srcx.Width; i++)
                     {
-                        // Reads each pixel as a byte even though srcx is CV_32F, so the bins come
-                        // from the bytes of the float storage, not from the pixel values.
-                        hist_src[(int)srcx.Get<Byte>(j, i)]++;
+                        // The bins come from the same 0..255 8-bit copy as the second histogram.
+                        hist_src[(int)tmp.Get<Byte>(j, i)]++;
                     }
                 }
 
                 // getImageHaze AHE
-                Mat tmp = qm.linearScaleFilterMinMax(srcx, 0, 255.0F);
-                tmp.ConvertTo(tmp, MatType.CV_8U);
                 // Clip limit 1 on a 16x16 tile grid keeps equalisation mild; an image that is
                 // already evenly spread changes little and scores low.
                 tmp = qm.contrastLimitingAdaptiveHistogramEqualization(tmp, 16, 16, 1.0F);
@@ -1583,14 +1584,15 @@ private double getContrastTx(double[,] TxMatrix_)
         private double getCorrelationTx(double[,] TxMatrix_, double meanTx, double varianceTx)
         {
             double correlation_ = 0;
-            // Non-positive variance returns 0 because the formula divides by its square.
+            // Non-positive variance returns 0 because the formula divides by it. varianceTx adds
+            // the row and column variances, so each index deviation squared is varianceTx / 2.
             if (varianceTx <= 0)
                 return 0;
             for (int j = 0; j < TxMatrix_.GetLength(1); j++)
             {
                 for (int i = 0; i < TxMatrix_.GetLength(0); i++)
                 {
-                    correlation_ += TxMatrix_[i, j] * ((j - meanTx) * (i - meanTx) / (varianceTx * varianceTx));
+                    correlation_ += TxMatrix_[i, j] * ((j - meanTx) * (i - meanTx) / (varianceTx / 2));
                 }
             }
             return correlation_;

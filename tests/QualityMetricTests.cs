@@ -87,6 +87,48 @@ namespace ComputerVisionLibrary.Tests
         }
 
         [Fact]
+        public void HistogramDistanceTellsAnImageFromItsBlurredCopy()
+        {
+            using (Mat specimen = Images.Blocks(256))
+            using (Mat sharp = Images.Acquire(specimen, 0))
+            using (Mat blurred = Images.Acquire(specimen, 4))
+            {
+                var select = new QualMetricSelect { HistDist = true };
+                double sharpDistance = Evaluate(sharp, select).histDist;
+                double blurredDistance = Evaluate(blurred, select).histDist;
+
+                Assert.True(Math.Abs(sharpDistance - blurredDistance) > 0.1, $"sharp {sharpDistance}, blurred {blurredDistance}");
+            }
+        }
+
+        [Fact]
+        public void TextureCorrelationIsNearOneForASmoothImageAndLowerWhenNoisy()
+        {
+            using (Mat smooth = new Mat())
+            {
+                Cv2.GaussianBlur(Images.Blocks(256), smooth, new Size(0, 0), 4);
+                var select = new QualMetricSelect { Texture = true };
+                double smoothCorrelation = Evaluate(smooth, select).TxMatrix_correlation;
+                double noisyCorrelation = Evaluate(Images.WithNoise(smooth, 60), select).TxMatrix_correlation;
+
+                Assert.InRange(smoothCorrelation, 0.9, 1.0);
+                Assert.True(noisyCorrelation < smoothCorrelation - 0.1, $"noisy {noisyCorrelation}, smooth {smoothCorrelation}");
+            }
+        }
+
+        [Fact]
+        public void SharpnessAndCurtainOfASmallImageAreMeasured()
+        {
+            // 50 px is cut to 32, halved, and halved again by each measure: an 8 px spectrum.
+            using (Mat small = Images.Acquire(Images.Blocks(50), 0))
+            {
+                ExtendedQualityMetric score = Evaluate(small, new QualMetricSelect { Sharpness = true, Curtain = true });
+                Assert.True(score.Sharpness > 0 && !double.IsInfinity(score.Sharpness), $"Sharpness {score.Sharpness}");
+                Assert.True(score.Curtain > 0 && !double.IsInfinity(score.Curtain), $"Curtain {score.Curtain}");
+            }
+        }
+
+        [Fact]
         public void MaskLimitsWhatIsMeasured()
         {
             using (Mat image = Images.Square(256, 128))
