@@ -79,7 +79,10 @@ namespace ComputerVisionLibrary
                 throw new ArgumentNullException(nameof(imputMat));
             }
             
-            Cv2.MedianBlur(imputMat, medianedMat, medianKernelSize);
+            // CLAHE below takes one channel only, so a colour input (such as a template that
+            // libgdiplus decodes as 24-bit RGB) is reduced to gray first.
+            grayMat = BasicSmoothingFilters.Img2Gray(imputMat);
+            Cv2.MedianBlur(grayMat, medianedMat, medianKernelSize);
             if(isTemplate)
             {
                 gaussianKernelSize = gaussianKernelSizeTemplate;
@@ -651,8 +654,8 @@ namespace ComputerVisionLibrary
                 #endregion
 
                 #region resize original image to the same pixel size as template image
-                double originalWidth_Images = originalAdorned.Image.Width;
-                double originalHeight_Images = originalAdorned.Image.Height;
+                double originalWidth_Images = originalAdorned.Image.PixelWidth;
+                double originalHeight_Images = originalAdorned.Image.PixelHeight;
 
                 // A zoom above 1 enlarges the input image so that one of its pixels covers the
                 // same physical length as one template pixel. For example, a pixel size of
@@ -740,8 +743,8 @@ namespace ComputerVisionLibrary
                 #endregion
 
                 #region resize original image to the same pixel size as template image
-                double originalWidth_Images = originalAdorned.Image.Width;
-                double originalHeight_Images = originalAdorned.Image.Height;
+                double originalWidth_Images = originalAdorned.Image.PixelWidth;
+                double originalHeight_Images = originalAdorned.Image.PixelHeight;
 
                 double zoomX = originalPixelSizeX / templatePixelSizeX;
                 double zoomY = originalPixelSizeY / templatePixelSizeY;

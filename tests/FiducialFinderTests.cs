@@ -39,13 +39,15 @@ namespace ComputerVisionLibrary.Tests
         [InlineData("ComputerVisionLibrary.FiducialTemplates.Template_Flat_2.tif")]
         [InlineData("ComputerVisionLibrary.FiducialTemplates.Template_Tilt_1.tif")]
         [InlineData("ComputerVisionLibrary.FiducialTemplates.Template_Tilt_2.tif")]
-        public void TemplateResourcesLoadAsBitmaps(string name)
+        public void TemplateResourcesLoadAndStandardize(string name)
         {
             MethodInfo load = typeof(FiducialFinder).GetMethod("GetImageFromEmbeddedResource", BindingFlags.NonPublic | BindingFlags.Instance);
             using (var bitmap = (Bitmap)load.Invoke(new FiducialFinder(), new object[] { name }))
             using (Mat template = bitmap.ToMat())
+            using (Mat standardized = new FiducialFinder().StandardizeMat(template, true))
             {
                 Assert.False(template.Empty());
+                Assert.Equal(MatType.CV_8UC1, standardized.Type());
             }
         }
     }
