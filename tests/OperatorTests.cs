@@ -134,15 +134,15 @@ namespace ComputerVisionLibrary.Tests
             {
                 Images.Blocks(300).ConvertTo(scene, MatType.CV_16UC1, 256);
                 var frames = new List<Mat>();
-                foreach (var shift in new[] { new Point(0, 0), new Point(4, 2), new Point(8, 4) })
-                    frames.Add(new Mat(scene, new Rect(20 + direction * shift.X, 20 + direction * shift.Y, 256, 256)).Clone());
+                foreach (var shift in new[] { new Point(0, 0), new Point(2, 1), new Point(4, 2) })
+                    frames.Add(new Mat(scene, new Rect(20 + direction * shift.X, 20 + direction * shift.Y, 240, 200)).Clone());
 
                 Mat blended = null;
                 var args = new object[] { frames, blended };
                 var aligned = (List<Mat>)typeof(Integration).GetMethod("DCFI_Correlate", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
 
-                // The frames overlap on 248x252 pixels, where all of them show the same scene.
-                Assert.Equal(new Size(248, 252), aligned[0].Size());
+                // The frames overlap on 236x198 pixels, where all of them show the same scene.
+                Assert.Equal(new Size(236, 198), aligned[0].Size());
                 foreach (Mat frame in aligned)
                     Assert.Equal(0, Cv2.Norm(frame, aligned[0]));
             }
