@@ -235,7 +235,7 @@ namespace ComputerVisionLibrary.Tests
         }
 
         /// <summary>The number of pixels where the two images differ.</summary>
-        private static int Changed(Mat a, Mat b)
+        internal static int Changed(Mat a, Mat b)
         {
             using (Mat differs = new Mat())
             {
@@ -255,7 +255,8 @@ namespace ComputerVisionLibrary.Tests
 
                 Assert.InRange(filtered.At<byte>(10, 10), 95, 105);
                 Assert.InRange(filtered.At<byte>(30, 25), 95, 105);
-                Assert.True(Changed(image, filtered) < 80, $"{Changed(image, filtered)} pixels changed");
+                int changed = Changed(image, filtered);
+                Assert.True(changed < 80, $"{changed} pixels changed");
             }
         }
 
@@ -319,9 +320,10 @@ namespace ComputerVisionLibrary.Tests
             using (Mat blurred = new Mat())
             {
                 Cv2.GaussianBlur(Images.Square(64, 24), blurred, new Size(0, 0), 2);
-                Mat sharpened = BasicEdgeEnhancementFilters.SharpenByLaplacianFilter(blurred, 0.5f);
+                double sharpened = SteepestStep(BasicEdgeEnhancementFilters.SharpenByLaplacianFilter(blurred, 0.5f)).Step;
+                double before = SteepestStep(blurred).Step;
 
-                Assert.True(SteepestStep(sharpened).Step > SteepestStep(blurred).Step, $"{SteepestStep(sharpened).Step} vs {SteepestStep(blurred).Step}");
+                Assert.True(sharpened > before, $"{sharpened} vs {before}");
             }
         }
 
@@ -332,10 +334,12 @@ namespace ComputerVisionLibrary.Tests
             using (Mat blurred = new Mat())
             {
                 Cv2.GaussianBlur(square, blurred, new Size(0, 0), 2);
-                Mat restored = AdvancedSmoothingFilters.WienerFilterGaussianPSF(blurred, 2);
+                var restored = SteepestStep(AdvancedSmoothingFilters.WienerFilterGaussianPSF(blurred, 2));
+                double before = SteepestStep(blurred).Step;
+                int edge = SteepestStep(square).Column;
 
-                Assert.True(SteepestStep(restored).Step > SteepestStep(blurred).Step, $"{SteepestStep(restored).Step} vs {SteepestStep(blurred).Step}");
-                Assert.InRange(SteepestStep(restored).Column, SteepestStep(square).Column - 1, SteepestStep(square).Column + 1);
+                Assert.True(restored.Step > before, $"{restored.Step} vs {before}");
+                Assert.InRange(restored.Column, edge - 1, edge + 1);
             }
         }
 

@@ -153,10 +153,9 @@ namespace ComputerVisionLibrary.Tests
         {
             using (Mat image = Images.WithNoise(Images.Square(200, 100, 100, 150), 10))
             using (Mat truth = Images.Square(200, 100, 0, 255))
-            using (Mat differs = new Mat())
             {
-                Cv2.Compare(BasicThresholdingFilters.ThresholdKittler(image), truth, differs, CmpTypes.NE);
-                Assert.True(differs.CountNonZero() < truth.Total() / 50, $"{differs.CountNonZero()} pixels wrong");
+                int wrong = FilterFaultTests.Changed(BasicThresholdingFilters.ThresholdKittler(image), truth);
+                Assert.True(wrong < truth.Total() / 50, $"{wrong} pixels wrong");
             }
         }
     }
