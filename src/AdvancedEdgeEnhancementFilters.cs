@@ -44,7 +44,7 @@ namespace ComputerVisionLibrary
             Cv2.Pow(loP2Image, 2, loP2ImageSquared);
 
             Mat magnitudo = new Mat();
-            Cv2.Sqrt(loP1ImageSquared + loP2ImageSquared,magnitudo);
+            Cv2.Sqrt((Mat)(loP1ImageSquared + loP2ImageSquared),magnitudo);
 
             Mat direction = new Mat(src2.Size(), src2.Type());
             for (int row = 0; row < src2.Rows; ++row)

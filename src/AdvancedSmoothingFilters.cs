@@ -269,14 +269,14 @@ namespace ComputerVisionLibrary
                 Mat gradMag = new Mat();
                 // The gradient magnitude drives the conductance. A flat area gives 0, which
                 // becomes conductance 1, that is full smoothing.
-                Cv2.Sqrt(GradX.Mul(GradX, 1) + GradY.Mul(GradY), gradMag);
+                Cv2.Sqrt((Mat)(GradX.Mul(GradX, 1) + GradY.Mul(GradY)), gradMag);
 
                 // removing no longer used memory
                 GradX.Dispose();
                 GradY.Dispose();
 
                 // filter mask
-                Cv2.Exp(-(gradMag / (double)(kappa)).Mul((gradMag / (double)(kappa)), 1), imgFilteredConductance);
+                Cv2.Exp((Mat)(-(gradMag / (double)(kappa)).Mul((gradMag / (double)(kappa)), 1)), imgFilteredConductance);
 
                 // calculating shifts
                 Mat opTop = (BasicSmoothingFilters.ShiftRowTop(imgPad, 1) - imgPad);

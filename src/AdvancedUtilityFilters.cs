@@ -1387,12 +1387,12 @@ namespace ComputerVisionLibrary
             Cv2.Pow(fftTemp.Real, 2, p1);
             Cv2.Pow(fftTemp.Imaginary, 2, p2);
             Mat pd = new Mat();
-            Cv2.Sqrt(p1 + p2, pd);
+            Cv2.Sqrt((Mat)(p1 + p2), pd);
             // The division is by the source magnitude plus 1, not the full cross-power magnitude.
             // Adding 1 avoids dividing by zero on empty frequencies.
             pd = pd + (Scalar)1;// To avoid divide by 0
-            caRe = caRe.Mul(1 / pd, 1);
-            caIm = caIm.Mul(1 / pd, 1);
+            caRe = caRe.Mul((Mat)(1 / pd), 1);
+            caIm = caIm.Mul((Mat)(1 / pd), 1);
             ComplexMat norm = new ComplexMat(caRe, caIm);
 
             Mat[] resChannels = new Mat[2];

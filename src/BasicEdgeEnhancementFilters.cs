@@ -43,7 +43,7 @@ namespace ComputerVisionLibrary
 
             // creat n x n filter plus its square filter
             Mat squareImage = new Mat();
-            Cv2.Blur(srcPadImage.Mul(srcPadImage, 1.0), squareImage, new Size(windowWidth, windowHeight), null, BorderTypes.Replicate);
+            Cv2.Blur((Mat)srcPadImage.Mul(srcPadImage, 1.0), squareImage, new Size(windowWidth, windowHeight), null, BorderTypes.Replicate);
             // Local variance is E[x²] − (E[x])² over the window, for example values 2 and 4 give
             // 10 − 9 = 1.
             squareImage = squareImage - avgImage.Mul(avgImage, 1.0);
@@ -101,7 +101,7 @@ namespace ComputerVisionLibrary
 
             // creat n x n filter plus its square filter
             Mat squareImage = new Mat();
-            Cv2.Blur(srcPadImage.Mul(srcPadImage, 1.0), squareImage, new Size(windowWidth, windowHeight), null, BorderTypes.Replicate);
+            Cv2.Blur((Mat)srcPadImage.Mul(srcPadImage, 1.0), squareImage, new Size(windowWidth, windowHeight), null, BorderTypes.Replicate);
             squareImage = squareImage - avgImage.Mul(avgImage, 1.0);
             double dMax = double.MinValue;
             double dMin = double.MaxValue;
@@ -110,7 +110,7 @@ namespace ComputerVisionLibrary
             // variance, so flat areas come out near 1 and busy areas near 0.
             Mat bTmp = (float)dMin / squareImage;
 
-            Mat wImage = bTmp.Mul((srcPadImage - avgImage), 1.0);
+            Mat wImage = bTmp.Mul((Mat)(srcPadImage - avgImage), 1.0);
 
             Mat sharpImage = srcPadImage - wImage;
             dst = new Mat(src.Rows, src.Cols, src.Type());
@@ -546,7 +546,7 @@ namespace ComputerVisionLibrary
             Cv2.Pow(gy, 2.0, gy2);
 
             Mat gSobelMag = new Mat();
-            Cv2.Sqrt(gx2 + gy2, gSobelMag);
+            Cv2.Sqrt((Mat)(gx2 + gy2), gSobelMag);
             gx2.Dispose();
             gy2.Dispose();
 
@@ -590,7 +590,7 @@ namespace ComputerVisionLibrary
             Mat gy2 = new Mat();
             Cv2.Pow(gy, 2.0, gy2);
             Mat gSobelMag = new Mat();
-            Cv2.Sqrt(gx2 + gy2, gSobelMag);
+            Cv2.Sqrt((Mat)(gx2 + gy2), gSobelMag);
             gx2.Dispose();
             gy2.Dispose();
             gImage.Dispose();

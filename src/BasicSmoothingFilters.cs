@@ -752,7 +752,7 @@ namespace ComputerVisionLibrary
             Cv2.Blur(padX, imageMean, new Size(windowWidth, windowHeight), null, BorderTypes.Reflect);
 
             Mat blurSqr = new Mat();
-            Cv2.Blur(padX.Mul(padX, 1), blurSqr, new Size(windowWidth, windowHeight), null, BorderTypes.Reflect);
+            Cv2.Blur((Mat)padX.Mul(padX, 1), blurSqr, new Size(windowWidth, windowHeight), null, BorderTypes.Reflect);
             // Local variance is computed as E[x^2] - E[x]^2 over the window.
             blurSqr = blurSqr - imageMean.Mul(imageMean, 1);
 

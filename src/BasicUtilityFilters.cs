@@ -202,7 +202,7 @@ namespace ComputerVisionLibrary
             Cv2.Pow(complexFFT.Imaginary, 2, squaredImagImg);
             Mat mag = new Mat();
             // The magnitude is sqrt(re² + im²). For example, re = 3 and im = 4 give 5.
-            Cv2.Sqrt(squaredRealImg + squaredImagImg, mag);
+            Cv2.Sqrt((Mat)(squaredRealImg + squaredImagImg), mag);
             if (rearrangeQuadrants)
             {
                 // Quadrant rearrangement and log scaling, if any, happen before normalization, so

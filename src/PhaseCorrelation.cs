@@ -109,7 +109,7 @@ namespace ComputerVisionLibrary
 
             var temp3 = new Mat();
 
-            Cv2.Sqrt(tempReal + tempImaginary, temp3);
+            Cv2.Sqrt((Mat)(tempReal + tempImaginary), temp3);
 
             // Adding 1 keeps the division finite where the source spectrum is zero.
             temp3 = temp3 + (Scalar)1.0;

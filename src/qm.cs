@@ -958,7 +958,7 @@ namespace ComputerVisionLibrary
                 differentialY = differentialY.Mul(differentialY);
 
                 Mat labProc = new Mat(tmp.Size(), MatType.CV_32F);
-                Cv2.Sqrt(differentialX + differentialY, labProc);
+                Cv2.Sqrt((Mat)(differentialX + differentialY), labProc);
                 differentialX.Dispose();
                 differentialY.Dispose();
 
@@ -992,7 +992,7 @@ namespace ComputerVisionLibrary
                 differentialY = differentialY.Mul(differentialY);
                 
                 Mat labProc2 = new Mat(tmp2.Size(), MatType.CV_32F);
-                Cv2.Sqrt(differentialX + differentialY, labProc2);
+                Cv2.Sqrt((Mat)(differentialX + differentialY), labProc2);
                 differentialX.Dispose();
                 differentialY.Dispose();
 
@@ -1724,9 +1724,9 @@ private double getContrastTx(double[,] TxMatrix_)
                 }
 
                 // calculate energy measures
-                double t1 = (double)Cv2.Sum(F.Mul(F));
-                double t2 = (double)Cv2.Sum(G.Mul(G));
-                double t3 = (double)Cv2.Sum(H.Mul(H));
+                double t1 = (double)Cv2.Sum((Mat)F.Mul(F));
+                double t2 = (double)Cv2.Sum((Mat)G.Mul(G));
+                double t3 = (double)Cv2.Sum((Mat)H.Mul(H));
 
                 // On the first level only F and G are summed and H is left out; on the second
                 // level F, G and H all count, so the total depends on this split.
@@ -1870,7 +1870,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
             // Get E[X^2]
             Mat varI = new Mat();
-            Cv2.Blur(I_Pad.Mul(I_Pad), varI, new OpenCvSharp.Size(windowWidth, windowHeight), new OpenCvSharp.Point(-1, -1), BorderTypes.Replicate);
+            Cv2.Blur((Mat)I_Pad.Mul(I_Pad), varI, new OpenCvSharp.Size(windowWidth, windowHeight), new OpenCvSharp.Point(-1, -1), BorderTypes.Replicate);
 
             // Get E[X]^2
             varI = (Mat)(varI - mean.Mul(mean));
@@ -1968,7 +1968,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
             // Get Amplitude spectra
             Mat magnitude = new Mat();
-            Cv2.Sqrt(pwr_rdpart + pwr_imgpart, magnitude);
+            Cv2.Sqrt((Mat)(pwr_rdpart + pwr_imgpart), magnitude);
 
             // Apply log scale transform
             if (logScale == true)
@@ -2329,7 +2329,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
                 // Get E[X^2]
                 Mat varI = new Mat();
-                Cv2.Blur(I_Pad.Mul(I_Pad), varI, new OpenCvSharp.Size(windowWidth, windowHeight), new OpenCvSharp.Point(-1, -1), BorderTypes.Replicate);
+                Cv2.Blur((Mat)I_Pad.Mul(I_Pad), varI, new OpenCvSharp.Size(windowWidth, windowHeight), new OpenCvSharp.Point(-1, -1), BorderTypes.Replicate);
 
                 // Get E[X]^2
                 varI = (Mat)(varI - mean.Mul(mean));
@@ -2501,7 +2501,7 @@ private double getContrastTx(double[,] TxMatrix_)
             sobel_Y = sobel_Y.Mul(sobel_Y);
 
             Mat sobel_X_Y = new Mat(srcx.Size(), MatType.CV_32F);
-            Cv2.Sqrt(sobel_X + sobel_Y, sobel_X_Y);
+            Cv2.Sqrt((Mat)(sobel_X + sobel_Y), sobel_X_Y);
             sobel_X.Dispose();
             sobel_Y.Dispose();
 
