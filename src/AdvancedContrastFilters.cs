@@ -94,8 +94,11 @@ namespace ComputerVisionLibrary
                     float c = (float)(s4 / (2 * s)) * (m1.Get<float>(row, column) * m1.Get<float>(row, column)) - s4 * m1.Get<float>(row, column) + m1.Get<float>(row, column);
                     float s3_ = 0;
                     // A negative discriminant leaves the root at 0, so the pixel becomes just its
-                    // window minimum.
-                    if (b * b - 4 * a * c >= 0)
+                    // window minimum. With a of 0 (the pixel at its window mean) the equation is
+                    // linear, and its root is -c / b.
+                    if (a == 0)
+                        s3_ = -c / b;
+                    else if (b * b - 4 * a * c >= 0)
                         s3_ = (float)((-b - (float)Math.Sqrt(b * b - 4 * a * c)) / (2 * a));
                     s3_ = (float)(s3_ + minImage.Get<float>(row, column));
 

@@ -1455,8 +1455,9 @@ namespace ComputerVisionLibrary
                 // Six channels per pixel: λ1, λ2, then the x and y of the first eigenvector, then
                 // the x and y of the second.
                 Mat eigenvv = new Mat();
-                // Calculates eigenvalues and eigenvectors of image blocks for corner detection.
-                Cv2.CornerEigenValsAndVecs(src, eigenvv, neighbSize, 3, BorderTypes.Reflect101);
+                // Calculates eigenvalues and eigenvectors of image blocks for corner detection, on
+                // the gray source, since it takes one channel only.
+                Cv2.CornerEigenValsAndVecs(ComputerVisionLibrary.BasicSmoothingFilters.Img2Gray(src), eigenvv, neighbSize, 3, BorderTypes.Reflect101);
                 // One Mat per channel of eigenvv.
                 Mat[] vvplit;
                 // Splitting eigenvalues and eigenvectors from eigenvv.

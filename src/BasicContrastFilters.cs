@@ -378,7 +378,9 @@ namespace ComputerVisionLibrary
                 }
             }
             threshold = ptg * maxHist;
-            int highLimit = 0;
+            // Without a peak in the middle bins (all intensities in the outer tenths) no limit is
+            // found, and the limits stay 0 and the image maximum: a plain linear stretch.
+            int highLimit = hist.Length - 1;
             // Mirrors the low-limit search. The zeroed top bins fall below any positive threshold,
             // so with a non-zero peak the upward walk stops within the histogram.
             for (int n = hindex; n < hist.Length; n++)

@@ -232,8 +232,8 @@ namespace ComputerVisionLibrary
 
         /// <summary>
         /// An even size is raised to the next odd value, so the window has a centre pixel. Example:
-        /// 4 becomes 5. The size is then bounded to 1 through half the column count. Both x and y
-        /// are compared against Cols.
+        /// 4 becomes 5. The size is then bounded to 1 through the largest odd value at most half
+        /// the column count, so it stays odd. Both x and y are compared against Cols.
         /// </summary>
         internal static void CheckWindowParameter(Mat I, ref int x, ref int y)
         {
@@ -243,7 +243,7 @@ namespace ComputerVisionLibrary
             if (x < 1)
                 x = 1;
             if (x > (I.Cols / 2))
-                x = I.Cols / 2;
+                x = (I.Cols / 2 - 1) | 1;
 
             if ((y % 2) == 0)
                 y = y + 1;
@@ -251,7 +251,7 @@ namespace ComputerVisionLibrary
             if (y < 1)
                 y = 1;
             if (y > (I.Cols / 2))
-                y = I.Cols / 2;
+                y = (I.Cols / 2 - 1) | 1;
         }
 
         internal static int GetBitsPerPixel(this Mat src)
@@ -513,8 +513,9 @@ namespace ComputerVisionLibrary
                     // This value is the squared power spectrum of the PSF, |H|^4, not |H|^2.
                     float sm_ax = (float)Math.Pow((ax * ax) + (bx * bx), 2);
                     // A floor of 1e-8 is added to both the real and imaginary parts of the
-                    // divisor, so a zero PSF response never divides by zero.
-                    float nost = sm_ax < 0.00000001f ? 0.00000001f : sm_ax;
+                    // divisor where the PSF response is that weak, so a zero PSF response never
+                    // divides by zero.
+                    float nost = sm_ax < 0.00000001f ? 0.00000001f : 0;
 
                     // The spatial PSF value at this pixel, clamped at 0, acts as the noise term
                     // alongside k.

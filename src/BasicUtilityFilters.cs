@@ -1192,12 +1192,8 @@ namespace ComputerVisionLibrary
             {
                 for(int j=0; j< src11.Cols; j++)
                 {
-                    // Only pixels where the second image is positive are multiplied; the others
-                    // keep src1's value, so a 0/1 mask leaves masked-out pixels unchanged.
-                    if (srcy.Get<float>(i, j) > 0f)
-                    {
-                        src11.Set(i, j, src11.Get<float>(i, j) * srcy.Get<float>(i, j));
-                    }
+                    // Every pixel is multiplied, so a 0/1 mask clears the masked-out pixels.
+                    src11.Set(i, j, src11.Get<float>(i, j) * srcy.Get<float>(i, j));
                 }
             }
             return src11;

@@ -107,6 +107,15 @@ namespace ComputerVisionLibrary.Tests
                 Mat sum = BasicUtilityFilters.AddImages(square, square);
                 sum.ConvertTo(sum, MatType.CV_32F);
                 Assert.Equal(200, sum.At<float>(50, 50));
+
+                // A 0/1 mask keeps its left half and clears the rest.
+                using (Mat mask = new Mat(100, 100, MatType.CV_32FC1, new Scalar(0)))
+                {
+                    mask[new Rect(0, 0, 50, 100)].SetTo(new Scalar(1));
+                    Mat masked = BasicUtilityFilters.MultiplyImages(square, mask);
+                    Assert.Equal(100, masked.At<float>(50, 45));
+                    Assert.Equal(0, masked.At<float>(50, 50));
+                }
             }
         }
 
@@ -228,6 +237,56 @@ namespace ComputerVisionLibrary.Tests
         }
 
         [Fact]
+        public void MedianAndHampelTakeAWindowOverHalfTheImageWidth()
+        {
+            // 15 is bounded by the 20 px width to 9, not to the even 10 that median blur refuses.
+            using (Mat noisy = FilterTests.Noisy(Images.Square(20, 10)))
+            {
+                Assert.Equal(noisy.Size(), BasicSmoothingFilters.MedianFilter(noisy, 15).Size());
+                Assert.Equal(noisy.Size(), BasicSmoothingFilters.HampelFilter(noisy, 15, 3).Size());
+            }
+        }
+
+        [Fact]
+        public void NonLinearContrastEnhancementKeepsARampRising()
+        {
+            // Each pixel of a ramp equals its window mean, the case where the quadratic is linear.
+            using (Mat ramp = new Mat(40, 60, MatType.CV_8UC1))
+            {
+                for (int x = 0; x < ramp.Cols; x++)
+                    ramp.Col(x).SetTo(new Scalar(50 + 2 * x));
+                Mat enhanced = AdvancedContrastFilters.NonLinearContrastEnhancementFilter(ramp, 5);
+
+                for (int x = 2; x < ramp.Cols; x++)
+                    Assert.True(enhanced.At<byte>(20, x) >= enhanced.At<byte>(20, x - 1), $"{enhanced.At<byte>(20, x)} after {enhanced.At<byte>(20, x - 1)} at {x}");
+            }
+        }
+
+        [Fact]
+        public void AutoHistogramStretchOfADarkFrameIsALinearStretch()
+        {
+            // Both levels lie in the outer tenths of the histogram, so no peak limits the stretch.
+            using (Mat dark = Images.Square(100, 50, 5, 100))
+            {
+                Mat stretched = BasicContrastFilters.AutoHistogramStretchFilter(dark);
+                Assert.Equal(13, stretched.At<byte>(5, 5));
+                Assert.Equal(255, stretched.At<byte>(50, 50));
+            }
+        }
+
+        [Fact]
+        public void CoherenceEnhancingFilterTakesAColourImage()
+        {
+            using (Mat gray = FilterTests.Noisy(Images.Square(40, 20)))
+            using (Mat colour = new Mat())
+            {
+                Cv2.CvtColor(gray, colour, ColorConversionCodes.GRAY2BGR);
+                Mat fromColour = AdvancedSmoothingFilters.CoherenceEnhancingFilter(colour, 3, 3, 2);
+                Assert.Equal(0, Changed(fromColour, AdvancedSmoothingFilters.CoherenceEnhancingFilter(gray, 3, 3, 2)));
+            }
+        }
+
+        [Fact]
         public void GeometricMeanOfAFlatImageIsItsValue()
         {
             using (Mat flat = new Mat(30, 30, MatType.CV_8UC1, new Scalar(100)))
@@ -340,6 +399,13 @@ namespace ComputerVisionLibrary.Tests
 
                 Assert.True(restored.Step > before, $"{restored.Step} vs {before}");
                 Assert.InRange(restored.Column, edge - 1, edge + 1);
+
+                // The restored image follows the square, with no phase error in the divisor.
+                using (Mat similarity = new Mat())
+                {
+                    Cv2.MatchTemplate(AdvancedSmoothingFilters.WienerFilterGaussianPSF(blurred, 2), square, similarity, TemplateMatchModes.CCoeffNormed);
+                    Assert.True(similarity.At<float>(0, 0) > 0.9, $"correlation {similarity.At<float>(0, 0)}");
+                }
             }
         }
 
