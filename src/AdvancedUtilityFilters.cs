@@ -210,6 +210,7 @@ namespace ComputerVisionLibrary
         public static ExtendedQualityMetric QualityMetric(Mat src, IQualMetricSelect sm, Mat masker, ref bool maskImpose, Mat srcRef, ExtendedQualityMetric refScore, List<float> ref_sp, string outName)
         {
             Stopwatch sw = Stopwatch.StartNew();
+            sm = FullWhenNoneSelected(sm);
 
             // The blurred copy of masker lives in mask and is what weights the image. The raw
             // masker is still what gets passed to CalculateQualityMetricExtended.
@@ -450,9 +451,10 @@ namespace ComputerVisionLibrary
                     valuesRef.Add(refScore.execTime);
                 }
                 // Both vectors are divided by the reference maximum, so they are normalised on the
-                // same scale. If nothing is selected, Max() throws on the empty list. A reference
-                // maximum of zero (RadialStig alone: the reference is measured against itself)
-                // leaves the vectors unscaled; one below zero distorts the histogram comparison.
+                // same scale. Nothing selected means every measure, so the list is not empty. A
+                // reference maximum of zero (RadialStig alone: the reference is measured against
+                // itself) leaves the vectors unscaled; one below zero distorts the histogram
+                // comparison.
                 double maxVal1 = valuesRef.Max();
                 if (maxVal1 == 0)
                     maxVal1 = 1;
@@ -502,6 +504,7 @@ namespace ComputerVisionLibrary
         public static ExtendedQualityMetric QualityMetric(Mat srcRef, IQualMetricSelect sm, Mat masker, ref bool maskImpose, ref List<float> ref_sp, string outName)
         {
             Stopwatch sw = Stopwatch.StartNew();
+            sm = FullWhenNoneSelected(sm);
 
             Mat mask = new Mat();
 
@@ -543,6 +546,21 @@ namespace ComputerVisionLibrary
             Console.WriteLine("seconds: " + elapsed.ToString());
             score.execTime = elapsed;
             return score;
+        }
+
+        /// <summary>
+        /// A selection with every flag false stands for a full measurement, so every measure is
+        /// then selected; any other selection is returned unchanged.
+        /// </summary>
+        private static IQualMetricSelect FullWhenNoneSelected(IQualMetricSelect sm)
+        {
+            var flags = typeof(IQualMetricSelect).GetProperties();
+            if (flags.Any(flag => (bool)flag.GetValue(sm)))
+                return sm;
+            var all = new QualMetricSelect();
+            foreach (var flag in flags)
+                flag.SetValue(all, true);
+            return all;
         }
 
         /// <summary> MSFPatternMatch restricted to a rectangular region of interest; pixels outside the region are masked out.<br></br>

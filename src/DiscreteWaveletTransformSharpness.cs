@@ -29,10 +29,12 @@ namespace ComputerVisionLibrary
 			// Dividing by the maximum puts values in [0,1]; an all-zero image divides by zero.
 			imageForDwtActual = imageForDwtActual / max;
 			// Squared values make the sum below the total energy that the wavelet energy is
-			// compared with.
-			Cv2.Pow(imageForDwtActual, 2, imageForDwtActual);
+			// compared with; the transform itself takes the unsquared image, as it squares its
+			// coefficients.
+			Mat squaredImage = new Mat();
+			Cv2.Pow(imageForDwtActual, 2, squaredImage);
 
-			double fullImageEnergy = Cv2.Sum(imageForDwtActual).Val0;
+			double fullImageEnergy = Cv2.Sum(squaredImage).Val0;
 			double waveletEnergy = GetDWTEnergy(imageForDwtActual);
 
 			double correctedSharpness = waveletEnergy / (fullImageEnergy - waveletEnergy);
@@ -117,7 +119,9 @@ namespace ComputerVisionLibrary
 				energyLevels += sum1.Val0 + sum2.Val0 + sum3.Val0;
 
 				// Only the low-low band goes to the next level. The clone lets lLcols be disposed;
-				// the previous piece is not disposed.
+				// the previous piece is disposed unless it is the caller's input.
+				if (imageWorkPiece != inputMat)
+					imageWorkPiece.Dispose();
 				imageWorkPiece = lLcols.Clone();
 				lowerRows.Dispose();
 				upperRows.Dispose();
@@ -126,6 +130,7 @@ namespace ComputerVisionLibrary
 				hLcols.Dispose();
 				hHcols.Dispose();
 			}
+			imageWorkPiece.Dispose();
 
 			return energyLevels;
 		}

@@ -1065,9 +1065,9 @@ namespace ComputerVisionLibrary
                 int endinx = (int)(SortedSignal.Count * 1.0F);
                 InterQuartileScore = (SortedSignal[base2] - SortedSignal[base1]);
 
-                // The first removal drops values 750..998 and keeps the largest; the second drops
-                // 0..249, leaving 251 values around the middle half.
-                SortedSignal.RemoveRange(base2, endinx - 1 - base2);
+                // The first removal drops values 750..999; the second drops 0..249, leaving the
+                // 500 values of the middle half.
+                SortedSignal.RemoveRange(base2, endinx - base2);
                 SortedSignal.RemoveRange(endBaseInx, base1);
 
                 SignalStrength = SortedSignal.Average();
@@ -2385,16 +2385,26 @@ private double getContrastTx(double[,] TxMatrix_)
                 sum4 = sum4 + x * p[x];
             }
 
+            // The first moments and the variances are divided by the class weights, so sum3 and
+            // sum4 are the class means and sum5 and sum6 the class variances.
+            sum3 /= sum1;
+            sum4 /= sum2;
             for (int x = k; x < p.Length; x++)
             {
                 sum5 = sum5 + (x - sum3) * (x - sum3) * p[x];
             }
+            sum5 /= sum1;
             float sum6 = 0;
             for (int x = 0; x < k; x++)
             {
                 sum6 = sum6 + (x - sum4) * (x - sum4) * p[x];
             }
-            return (float)(1 + 2 * (sum1 * Math.Log(sum5) + sum2 * Math.Log(sum6)) - 2 * (sum1 * Math.Log(sum1) + sum2 * Math.Log(sum2)));
+            sum6 /= sum2;
+            // Minimum-error criterion on the variances: smaller is better. A class with zero
+            // weight (0/0) or zero variance gives NaN, which never wins.
+            if (!(sum5 > 0 && sum6 > 0))
+                return float.NaN;
+            return (float)(1 + (sum1 * Math.Log(sum5) + sum2 * Math.Log(sum6)) - 2 * (sum1 * Math.Log(sum1) + sum2 * Math.Log(sum2)));
         }
 
         /// <summary>

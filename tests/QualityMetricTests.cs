@@ -72,6 +72,28 @@ namespace ComputerVisionLibrary.Tests
         }
 
         [Fact]
+        public void NothingSelectedMeasuresEverything()
+        {
+            using (Mat image = Images.Acquire(Images.Blocks(256), 0))
+            {
+                Assert.True(Evaluate(image, new QualMetricSelect()).Sharpness > 0);
+
+                ExtendedQualityMetric score = Compare(image, image, new QualMetricSelect());
+                Assert.True(score.Sharpness > 0 && score.TxMatrix_entropy > 0, $"Sharpness {score.Sharpness}");
+                Assert.True(score.Total > 0.9, $"Total {score.Total}");
+            }
+        }
+
+        [Fact]
+        public void ContrastMeasuresSplitAtKittlersMinimumErrorThreshold()
+        {
+            // Levels 100 and 150 with noise 10 span about 0..255 when stretched: means near 77
+            // and 170, sigma near 20, and weights 3:1 put the minimum-error threshold near 128.
+            using (Mat image = Images.WithNoise(Images.Square(200, 100, 100, 150), 10))
+                Assert.InRange(qm.KittlerValue(image), 125, 133);
+        }
+
+        [Fact]
         public void ComparisonRanksABlurredCopyBelowItsSharpOriginal()
         {
             using (Mat specimen = Images.Blocks(1024))
@@ -134,12 +156,13 @@ namespace ComputerVisionLibrary.Tests
             using (Mat image = Images.Square(256, 128))
             using (Mat mask = new Mat(256, 256, MatType.CV_8UC1, new Scalar(0)))
             {
+                // The mask leaves only background, which has far less contrast than the whole.
                 mask[new Rect(0, 0, 256, 40)].SetTo(new Scalar(255));
-                var select = new QualMetricSelect { VarianceContrast = true };
-                double whole = Evaluate(image, select).VarianceContrast;
-                double masked = Evaluate(image, select, mask).VarianceContrast;
+                var select = new QualMetricSelect { ContrastDiff = true };
+                double whole = Evaluate(image, select).ContrastDiff;
+                double masked = Evaluate(image, select, mask).ContrastDiff;
 
-                Assert.True(Math.Abs(whole - masked) > 1, $"whole {whole}, masked {masked}");
+                Assert.True(masked < whole / 2, $"whole {whole}, masked {masked}");
             }
         }
     }
