@@ -63,12 +63,9 @@ namespace ComputerVisionLibrary
 				int bufferSize = GetIntegerSize(image.DataEnd.ToInt64() - image.DataStart.ToInt64());
 				int vectorStride = GetIntegerStrite(image.Step());
 				PixelFormat pixelFormat = GetPixelFormat(image.Type());
-				// Keeps the Mat reachable until its Data pointer has been read, so its native
-				// buffer is not released before BitmapSource.Create copies it.
-				GC.KeepAlive(image);
 				// The bitmap is created at 96 DPI, so WPF shows one pixel per device-independent
 				// unit.
-				return BitmapSource.Create(
+				BitmapSource bitmap = BitmapSource.Create(
 					image.Width,
 					image.Height,
 					96,
@@ -78,6 +75,10 @@ namespace ComputerVisionLibrary
 					image.Data,
 					bufferSize,
 					vectorStride);
+				// Keeps the Mat reachable until BitmapSource.Create has copied its buffer, so the
+				// native buffer is not released during the copy.
+				GC.KeepAlive(image);
+				return bitmap;
 			}
 		}
 

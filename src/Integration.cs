@@ -63,10 +63,10 @@ namespace ComputerVisionLibrary
             // shifted crop below stays inside the padded image.
             var __PadX = (int)(blendImage.Width * _expand) + 10; //这一步增加10 没有特别的作用
             var __PadY = (int)(blendImage.Height * _expand) + 10;
-            // These limits come from the half-size template width and height, while xShift and
-            // yShift are full-resolution values.
-            var xRange = (int)(_expand * template.Width);
-            var yRange = (int)(_expand * template.Height);
+            // These limits are a quarter of the region, scaled back from the half-size template to
+            // full resolution like xShift and yShift.
+            var xRange = (int)(_expand * template.Width / scale);
+            var yRange = (int)(_expand * template.Height / scale);
 
             // A frame is blended only when the match score exceeds 0.5 and the shift is inside the
             // limits. Otherwise shift and padding are zeroed, and the result is an unchanged copy

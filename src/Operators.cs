@@ -51,7 +51,10 @@ namespace ComputerVisionLibrary
         public Rendario.Imaging.IAdornedBitmapSource ScalarMathOperations(Rendario.Imaging.IAdornedBitmapSource src, float scalarVal, MathOperations operate)
         {
             // Round trip BitmapSource to Mat and back; the result takes src.Metadata unchanged.
-            return new Rendario.Imaging.AdornedBitmapSource(BitmapSourceMatConverter.CopyMatToBitmapSource(BasicUtilityFilters.ScalarMathOperations(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), scalarVal, operate)), src.Metadata);
+            // Both Mats are released once the bitmap holds its own copy.
+            using (var m = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+            using (var result = BasicUtilityFilters.ScalarMathOperations(m, scalarVal, operate))
+                return new Rendario.Imaging.AdornedBitmapSource(BitmapSourceMatConverter.CopyMatToBitmapSource(result), src.Metadata);
         }
 
         /// <summary>
@@ -59,7 +62,8 @@ namespace ComputerVisionLibrary
         /// </summary>
         public float ImageStatistics(Rendario.Imaging.IAdornedBitmapSource src, ImageStat operate)
         {
-            return BasicUtilityFilters.ImageStatistics(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), operate);
+            using (var m = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+                return BasicUtilityFilters.ImageStatistics(m, operate);
         }
 
         /// <summary>
@@ -67,10 +71,10 @@ namespace ComputerVisionLibrary
         /// </summary>
         public Rendario.Imaging.IAdornedBitmapSource ImageLogicOperations(Rendario.Imaging.IAdornedBitmapSource binaryImage1, Rendario.Imaging.IAdornedBitmapSource binaryImage2, logicOperator op)
         {
-            var m1 = BitmapSourceMatConverter.CopyBitmapSourceToMat(binaryImage1.Image);
-            var m2 = BitmapSourceMatConverter.CopyBitmapSourceToMat(binaryImage2.Image);
-
-            return new AdornedBitmapSource(BitmapSourceMatConverter.CopyMatToBitmapSource(BasicUtilityFilters.ImageLogicOperations(m1, m2, op)), binaryImage1.Metadata);
+            using (var m1 = BitmapSourceMatConverter.CopyBitmapSourceToMat(binaryImage1.Image))
+            using (var m2 = BitmapSourceMatConverter.CopyBitmapSourceToMat(binaryImage2.Image))
+            using (var result = BasicUtilityFilters.ImageLogicOperations(m1, m2, op))
+                return new AdornedBitmapSource(BitmapSourceMatConverter.CopyMatToBitmapSource(result), binaryImage1.Metadata);
         }
     }
 }
