@@ -1232,12 +1232,15 @@ namespace ComputerVisionLibrary
         {
             src = BasicSmoothingFilters.Img2Gray(src);
             src = BasicUtilityFilters.LinearScaleFilterMinMax(src, 0, 255);
+            // Hit-or-miss takes an 8-bit source, whatever the input's depth.
+            src.ConvertTo(src, MatType.CV_8U);
             template = BasicSmoothingFilters.Img2Gray(template);
             template = BasicUtilityFilters.LinearScaleFilterMinMax(template, 0, 255);
+            template.ConvertTo(template, MatType.CV_8U);
 
-            // Here the template is cropped only once, unlike the loops in the other modes, so a
-            // template much larger than the source can still be too big.
-            if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+            // The template is cropped to its central 80% until it is smaller than the source on
+            // both axes, as in the other modes.
+            while (template.Cols >= src.Cols || template.Rows >= src.Rows)
             {
                 Rect r = new Rect((int)(template.Cols * 0.1), (int)(template.Rows * 0.1), (int)(template.Cols * 0.8), (int)(template.Rows * 0.8));
                 template = new Mat(template, r);
@@ -1351,7 +1354,7 @@ namespace ComputerVisionLibrary
             src = BasicUtilityFilters.LinearScaleFilterMinMax(src, 0, 255);
             template = BasicUtilityFilters.LinearScaleFilterMinMax(template, 0, 255);
 
-            if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+            while (template.Cols >= src.Cols || template.Rows >= src.Rows)
             {
                 Rect r = new Rect((int)(template.Cols * 0.1), (int)(template.Rows * 0.1), (int)(template.Cols * 0.8), (int)(template.Rows * 0.8));
                 template = new Mat(template, r);
@@ -1499,7 +1502,7 @@ namespace ComputerVisionLibrary
             src = BasicUtilityFilters.LinearScaleFilterMinMax(src, 0, 255);
             template = BasicUtilityFilters.LinearScaleFilterMinMax(template, 0, 255);
 
-            if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+            while (template.Cols >= src.Cols || template.Rows >= src.Rows)
             {
                 Rect r = new Rect((int)(template.Cols * 0.1), (int)(template.Rows * 0.1), (int)(template.Cols * 0.8), (int)(template.Rows * 0.8));
                 template = new Mat(template, r);

@@ -23,11 +23,10 @@ namespace ComputerVisionLibrary
 			bool weightedCentroid = true)
 		{
 			// test if out of bounds
-			if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+			while (template.Cols >= src.Cols || template.Rows >= src.Rows)
 			{
 				// A template as large as or larger than src in either dimension is cropped to its
-				// central 80%; for a 500x400 template that is Rect(50, 40, 400, 320). The result
-				// may still be too large for MatchTemplate.
+				// central 80%, for a 500x400 template Rect(50, 40, 400, 320), until it fits.
 				Rect rect = new Rect(
 					(int)(template.Cols * 0.1),
 					(int)(template.Rows * 0.1),
@@ -155,7 +154,7 @@ namespace ComputerVisionLibrary
 			bool weightedCentroid = true)
 		{
 			// test if out of bounds
-			if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+			while (template.Cols >= src.Cols || template.Rows >= src.Rows)
 			{
 				Rect rect = new Rect(
 					(int)(template.Cols * 0.1),
@@ -279,8 +278,7 @@ namespace ComputerVisionLibrary
 			src_gray_template = BasicUtilityFilters.LinearScaleFilterMinMax(src_gray_template, 0.0f, 255.0f);
 			src_gray_template = BasicUtilityFilters.BrightnessStandardizeDCMonly(src_gray_template);
 
-			// The weightedCentroid argument is ignored; the centroid is always weighted here.
-			return MatchEdgeWeighted(src_gray, src_gray_template, true);
+			return MatchEdgeWeighted(src_gray, src_gray_template, weightedCentroid);
 		}
 	}
 }

@@ -521,6 +521,7 @@ namespace ComputerVisionLibrary
             Cv2.MatchTemplate(originalMat, templateMat, outputArray, TemplateMatchModes.CCoeffNormed);
 
             outputArray.MinMaxLoc(out double minMatchingScore, out double maxMatchingScore, out OpenCvSharp.Point minLocation, out OpenCvSharp.Point maxLocation);
+            outputArray.Dispose();
 
             // Converts the top-left corner of the best match into the template's centre, and then
             // from resized pixels back into original pixels. For example, a match at x = 100 with
@@ -878,10 +879,14 @@ namespace ComputerVisionLibrary
 
             System.Reflection.Assembly assembly = typeof(FiducialFinder).Assembly;
             // GetManifestResourceStream returns null for a resource name that does not exist, and
-            // the Bitmap constructor then throws.
+            // the Bitmap constructor then throws. A bitmap reads its stream for as long as it
+            // lives, so it is given a memory copy that stays open, not the resource stream.
             using (Stream resFilestream = assembly.GetManifestResourceStream(imageName))
             {
-                bitmap = new Bitmap(resFilestream);
+                MemoryStream bitmapStream = new MemoryStream();
+                resFilestream.CopyTo(bitmapStream);
+                bitmapStream.Position = 0;
+                bitmap = new Bitmap(bitmapStream);
             }
 
             return bitmap;

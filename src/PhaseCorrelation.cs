@@ -14,9 +14,9 @@ namespace ComputerVisionLibrary
         static internal KeyValuePair<PointFloat, float> Match(Mat src, Mat template, bool weightedCentroid = true)
         {
             // A template as wide or tall as the source would give negative padding below, so it is
-            // cut to its central 80%, dropping 10% on each side; 500 by 400 becomes 400 by 320
-            // starting at (50, 40).
-            if (template.Cols >= src.Cols || template.Rows >= src.Rows)
+            // cut to its central 80%, dropping 10% on each side, until it fits; 500 by 400 becomes
+            // 400 by 320 starting at (50, 40).
+            while (template.Cols >= src.Cols || template.Rows >= src.Rows)
             {
                 var roiRect = new Rect(
                     (int)(template.Cols * 0.1),
@@ -29,6 +29,7 @@ namespace ComputerVisionLibrary
 
             //STEP 0 -CONVERT TO GREYSCALE IMAGE, CALCULATE IMAGE SIZE AND PAD TO POWER OF 2.
             src = BasicSmoothingFilters.Img2Gray(src);
+            template = BasicSmoothingFilters.Img2Gray(template);
 
             // N is the square padded side, so both images must fit within N by N for the border
             // sizes to stay non-negative.

@@ -12,21 +12,33 @@ namespace ComputerVisionLibrary
     {
         public ITemplateMatchResults CrossCorrelate(AdornedBitmapSource image, AdornedBitmapSource template, bool weightedCentroid = true)
         {
-            var r = CrossCorrelation.MatchEdgeWeighted(BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image), BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image), weightedCentroid);
-            return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            using (var imageMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image))
+            using (var templateMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image))
+            {
+                var r = CrossCorrelation.MatchEdgeWeighted(imageMat, templateMat, weightedCentroid);
+                return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            }
         }
 
         public ITemplateMatchResults PhaseCorrelate(AdornedBitmapSource image, AdornedBitmapSource template, bool weightedCentroid)
         {
             // Unlike the other two methods, weightedCentroid has no default here.
-            var r = PhaseCorrelation.Match(BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image), BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image), weightedCentroid);
-            return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            using (var imageMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image))
+            using (var templateMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image))
+            {
+                var r = PhaseCorrelation.Match(imageMat, templateMat, weightedCentroid);
+                return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            }
         }
 
         public ITemplateMatchResults DCMCorrelation(AdornedBitmapSource image, AdornedBitmapSource template, bool weightedCentroid = true)
         {
-            var r = CrossCorrelation.DCMCorrelation(BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image), BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image), weightedCentroid);
-            return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            using (var imageMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(image.Image))
+            using (var templateMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image))
+            {
+                var r = CrossCorrelation.DCMCorrelation(imageMat, templateMat, weightedCentroid);
+                return new TemplateMatchResults(new PointFloat(r.Key.X, r.Key.Y), r.Value);
+            }
         }
 
         /// <summary>
@@ -35,7 +47,10 @@ namespace ComputerVisionLibrary
         /// </summary>
         public List<KeyValuePair<IPointFloat, float>> TemplatePatternMatch(IAdornedBitmapSource src, IAdornedBitmapSource template, float imagePixelSize, float templatePixelSize, float ccf, TemplateMatchType matchType)
         {
-            var r = AdvancedUtilityFilters.TemplatePatternMatch(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image), imagePixelSize, templatePixelSize, ccf, matchType);
+            List<KeyValuePair<PointFloat, float>> r;
+            using (var srcMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+            using (var templateMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(template.Image))
+                r = AdvancedUtilityFilters.TemplatePatternMatch(srcMat, templateMat, imagePixelSize, templatePixelSize, ccf, matchType);
             var s = new List<KeyValuePair<IPointFloat, float>>();
 
             for (int i = 0; i < r.Count; i++)
@@ -57,7 +72,11 @@ namespace ComputerVisionLibrary
             for (int i = 0; i < templates.Length; i++)
                 tfiles.Add(BitmapSourceMatConverter.CopyBitmapSourceToMat(templates[i].Image));
 
-            var r = AdvancedUtilityFilters.MSFPatternMatch(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), tfiles.ToArray(), parameters, fs);
+            List<IMSFTemplateMatchResults> r;
+            using (var srcMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+                r = AdvancedUtilityFilters.MSFPatternMatch(srcMat, tfiles.ToArray(), parameters, fs);
+            // The template Mats are released once the match has run.
+            tfiles.ForEach(t => t.Dispose());
 
             return r;
         }
@@ -72,7 +91,11 @@ namespace ComputerVisionLibrary
             for (int i = 0; i < templates.Length; i++)
                 tfiles.Add(BitmapSourceMatConverter.CopyBitmapSourceToMat(templates[i].Image));
 
-            var r = AdvancedUtilityFilters.MSFPatternMatch(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), BitmapSourceMatConverter.CopyBitmapSourceToMat(mask.Image), tfiles.ToArray(), parameters, fs);
+            List<IMSFTemplateMatchResults> r;
+            using (var srcMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+            using (var maskMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(mask.Image))
+                r = AdvancedUtilityFilters.MSFPatternMatch(srcMat, maskMat, tfiles.ToArray(), parameters, fs);
+            tfiles.ForEach(t => t.Dispose());
 
             return r;
         }
@@ -86,7 +109,10 @@ namespace ComputerVisionLibrary
             for (int i = 0; i < templates.Length; i++)
                 tfiles.Add(BitmapSourceMatConverter.CopyBitmapSourceToMat(templates[i].Image));
 
-            var r = AdvancedUtilityFilters.MSFPatternMatch(BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image), roi_l, roi_r, roi_t, roi_b, tfiles.ToArray(), parameters, fs);
+            List<IMSFTemplateMatchResults> r;
+            using (var srcMat = BitmapSourceMatConverter.CopyBitmapSourceToMat(src.Image))
+                r = AdvancedUtilityFilters.MSFPatternMatch(srcMat, roi_l, roi_r, roi_t, roi_b, tfiles.ToArray(), parameters, fs);
+            tfiles.ForEach(t => t.Dispose());
 
             return r;
         }

@@ -47,6 +47,27 @@ namespace ComputerVisionLibrary.Tests
             AssertShift(PhaseCorrelation.Match(image, template, false));
             AssertShift(CrossCorrelation.MatchEdgeWeighted(image, template));
             AssertShift(CrossCorrelation.DCMCorrelation(image, template));
+
+            using (Mat colourImage = new Mat())
+            using (Mat colourTemplate = new Mat())
+            {
+                Cv2.CvtColor(image, colourImage, ColorConversionCodes.GRAY2BGR);
+                Cv2.CvtColor(template, colourTemplate, ColorConversionCodes.GRAY2BGR);
+                AssertShift(PhaseCorrelation.Match(colourImage, colourTemplate, true));
+            }
+        }
+
+        [Fact]
+        public void CorrelationsCutATemplateMuchLargerThanTheImageUntilItFits()
+        {
+            // The template shows 1.5 times the image around the same centre, so the shift is 0.
+            using (Mat scene = Images.Blocks(400, 3) + Images.Texture(400, 400, 5) * 0.25)
+            {
+                Mat small = new Mat(scene, new Rect(100, 100, 200, 200));
+                Mat large = new Mat(scene, new Rect(50, 50, 300, 300));
+                foreach (var match in new[] { CrossCorrelation.MatchEdgeWeighted(small, large), PhaseCorrelation.Match(small, large), CrossCorrelation.DCMCorrelation(small, large) })
+                    AssertNear(new Point2f(0, 0), match.Key.X, match.Key.Y);
+            }
         }
 
         [Theory]
@@ -80,16 +101,21 @@ namespace ComputerVisionLibrary.Tests
         }
 
         [Fact]
-        public void HitMissMatchFindsABinaryCut()
+        public void HitMissMatchFindsABinaryCutInAnImageOfAnyDepth()
         {
             using (Mat binary = new Mat())
             {
                 Cv2.Threshold(Images.Texture(260, 200, 4), binary, 127, 255, ThresholdTypes.Binary);
-                var matches = AdvancedUtilityFilters.TemplateMatchHitMiss(binary, 1, new Mat(binary, new Rect(120, 70, 40, 30)), 1, 0.5f);
+                foreach (MatType type in new[] { MatType.CV_8UC1, MatType.CV_32FC1 })
+                {
+                    Mat image = new Mat();
+                    binary.ConvertTo(image, type);
+                    var matches = AdvancedUtilityFilters.TemplateMatchHitMiss(image, 1, new Mat(image, new Rect(120, 70, 40, 30)), 1, 0.5f);
 
-                Assert.Equal(140, matches[0].Key.X);
-                Assert.Equal(85, matches[0].Key.Y);
-                Assert.Single(matches, match => match.Value > 0.5);
+                    Assert.Equal(140, matches[0].Key.X);
+                    Assert.Equal(85, matches[0].Key.Y);
+                    Assert.Single(matches, match => match.Value > 0.5);
+                }
             }
         }
 
