@@ -1,7 +1,5 @@
 using OpenCvSharp;
-using OpenCvSharp.Dnn;
 using System;
-using System.Runtime.Remoting.Messaging;
 
 
 namespace ComputerVisionLibrary
@@ -10,12 +8,12 @@ namespace ComputerVisionLibrary
     {
 
         // Local contrast enhancement    http://www.roborealm.com/help/Local_Contrast_Enhancement.php (Adaptivni filtar izostravanja)
-        // "Local Gray Value Modification based on Local Mean and Standard Deviation" iz knજge
+        // "Local Gray Value Modification based on Local Mean and Standard Deviation" iz knjige
         // The method can be used to enhance contrast of a gray scale image, while preserving edges and fine details
         // the method can efectively suppress noise in the homogeneous regions, while preserving the
         // sharpness of edges and fine details.
-        // de noise - odsሞumivaje ​(smoothing)
-        // sharpness - otriny​yanje
+        // de noise - odšumljivanje (smoothing)
+        // sharpness - oštrenje
         internal static Mat NonLinearContrastEnhancementFilter(Mat src, int windowSize, float thr = 0)  // thr [0,255] ; windowSize 2*k+1  ; 
         {
             // normalizuje sivi opseg src između 0 i 255
@@ -36,7 +34,6 @@ namespace ComputerVisionLibrary
             Mat s1 = new Mat(image.Size(), MatType.CV_32FC1);
             Mat m1 = new Mat(image.Size(), MatType.CV_32FC1);
             Mat s3 = new Mat(image.Size(), MatType.CV_32FC1);
-            float t = (float)thr;
 
 
 
@@ -46,17 +43,17 @@ namespace ComputerVisionLibrary
                 {
                     // The local range max-min drives the gain: at or below thr, s follows the
                     // lower circular arc; above it, the upper arc up to 255.
-                    float s2 = (float)Math.Abs(maxImage.Get<float>(row, column) - minImage.Get<float>(row, column));
+                    float s2 = Math.Abs(maxImage.Get<float>(row, column) - minImage.Get<float>(row, column));
                     float s = 0;
-                    if (s2 <= t)
+                    if (s2 <= thr)
                     {
                         // With thr 0 the first branch is reached only when the range is 0; s is
                         // then 0 and later divisions by s are not finite.
-                        s = (t - (float)Math.Sqrt(t*t-s2*s2)); // dobro izabran s kako da nema oveh velikih razlika izmedju prethodnog i sledeceg piksela 
+                        s = (thr - (float)Math.Sqrt(thr*thr-s2*s2)); // dobro izabran s kako da nema oveh velikih razlika izmedju prethodnog i sledeceg piksela 
                     }
                     else
                     {
-                        s = (t + (float)Math.Sqrt((255-t)*(255-t)- (255-s2)*(255-s2)));    // tackasta linija nakon l1-l2 =thr na grafiku s(l)
+                        s = (thr + (float)Math.Sqrt((255-thr)*(255-thr)- (255-s2)*(255-s2)));    // tackasta linija nakon l1-l2 =thr na grafiku s(l)
                     }
 
                     // x1 i x2 su neophodni da preslikaju x (src.Get<float>(i, j)) u x-osu [minImage,maxImage]
@@ -78,7 +75,7 @@ namespace ComputerVisionLibrary
                     // s varira od -1 do 1
                     // kada s pozitivan slika će biti svetlija
                     // koeficijenti kvadratne funkcije
-                    float s4 = (float)(m1.Get<float>(row, column) - s1.Get<float>(row, column)) / (float)(128);
+                    float s4 = (m1.Get<float>(row, column) - s1.Get<float>(row, column)) / 128;
                     // The clamp keeps the curvature factor in [-1, 1]; a mapped difference of 128
                     // or more saturates it.
                     if (s4 > 1)
@@ -89,9 +86,9 @@ namespace ComputerVisionLibrary
                     {
                         s4 = -1;
                     }
-                    float a = (float)(s4 / (2 * s));
-                    float b = (float)(s4 / s) * m1.Get<float>(row, column) - s4 - 1;
-                    float c = (float)(s4 / (2 * s)) * (m1.Get<float>(row, column) * m1.Get<float>(row, column)) - s4 * m1.Get<float>(row, column) + m1.Get<float>(row, column);
+                    float a = s4 / (2 * s);
+                    float b = (s4 / s) * m1.Get<float>(row, column) - s4 - 1;
+                    float c = (s4 / (2 * s)) * (m1.Get<float>(row, column) * m1.Get<float>(row, column)) - s4 * m1.Get<float>(row, column) + m1.Get<float>(row, column);
                     float s3_ = 0;
                     // A negative discriminant leaves the root at 0, so the pixel becomes just its
                     // window minimum. With a of 0 (the pixel at its window mean) the equation is
@@ -99,8 +96,8 @@ namespace ComputerVisionLibrary
                     if (a == 0)
                         s3_ = -c / b;
                     else if (b * b - 4 * a * c >= 0)
-                        s3_ = (float)((-b - (float)Math.Sqrt(b * b - 4 * a * c)) / (2 * a));
-                    s3_ = (float)(s3_ + minImage.Get<float>(row, column));
+                        s3_ = (-b - (float)Math.Sqrt(b * b - 4 * a * c)) / (2 * a);
+                    s3_ = s3_ + minImage.Get<float>(row, column);
 
                     s3.Set<float>(row, column, s3_);
                     

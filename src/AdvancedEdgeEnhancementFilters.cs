@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using OpenCvSharp.Dnn;
 using System;
 
 
@@ -32,19 +31,19 @@ namespace ComputerVisionLibrary
             // Float input keeps negative filter responses from being clipped.
             src.ConvertTo(src2, MatType.CV_32FC1);
 
-            Mat loP1Image = new Mat();
-            Cv2.Filter2D(src2, loP1Image, MatType.CV_32FC1, filterHorizontal);  // H1
+            Mat horizontalImage = new Mat();
+            Cv2.Filter2D(src2, horizontalImage, MatType.CV_32FC1, filterHorizontal);  // H1
 
-            Mat loP2Image = new Mat();
-            Cv2.Filter2D(src2, loP2Image, MatType.CV_32FC1, filterVertical);  // H2
+            Mat verticalImage = new Mat();
+            Cv2.Filter2D(src2, verticalImage, MatType.CV_32FC1, filterVertical);  // H2
 
-            Mat loP1ImageSquared = new Mat();
-            Cv2.Pow(loP1Image, 2, loP1ImageSquared);
-            Mat loP2ImageSquared = new Mat();
-            Cv2.Pow(loP2Image, 2, loP2ImageSquared);
+            Mat horizontalImageSquared = new Mat();
+            Cv2.Pow(horizontalImage, 2, horizontalImageSquared);
+            Mat verticalImageSquared = new Mat();
+            Cv2.Pow(verticalImage, 2, verticalImageSquared);
 
             Mat magnitudo = new Mat();
-            Cv2.Sqrt((Mat)(loP1ImageSquared + loP2ImageSquared),magnitudo);
+            Cv2.Sqrt((Mat)(horizontalImageSquared + verticalImageSquared),magnitudo);
 
             Mat direction = new Mat(src2.Size(), src2.Type());
             for (int row = 0; row < src2.Rows; ++row)
@@ -53,7 +52,7 @@ namespace ComputerVisionLibrary
                 {
                     // Atan2 takes the vertical response as y and the horizontal as x, giving
                     // angles in radians from -pi to pi, also when both are 0.
-                    float pixel = (float)Math.Atan2(loP2Image.Get<float>(row,column), loP1Image.Get<float>(row, column));
+                    float pixel = (float)Math.Atan2(verticalImage.Get<float>(row,column), horizontalImage.Get<float>(row, column));
                     direction.Set<float>(row, column, pixel);
                 }
             }
@@ -69,12 +68,12 @@ namespace ComputerVisionLibrary
             
             double minVal = double.MinValue;
             double maxVal = double.MaxValue;
-            // The out arguments are swapped, so minVal receives the maximum; the thresholds are
-            // therefore fractions of the brightest smoothed value, e.g. 0.2 times 200 gives 40.
-            Cv2.MinMaxLoc(srcGaussian, out maxVal, out minVal);
+            // The thresholds are fractions of the brightest smoothed value, e.g. 0.2 times 200
+            // gives 40.
+            Cv2.MinMaxLoc(srcGaussian, out minVal, out maxVal);
 
-            thr1 = (float)(thr1 * minVal);
-            thr2 = (float)(thr2 * minVal);
+            thr1 = (float)(thr1 * maxVal);
+            thr2 = (float)(thr2 * maxVal);
 
             Mat srcCanny = new Mat();
             Cv2.Canny(srcGaussian, srcCanny, thr1, thr2);
@@ -107,18 +106,18 @@ namespace ComputerVisionLibrary
             Mat srcXX2 = (Mat)srcXX.Mul(srcXX);
             Mat srcXY2 = (Mat)srcXY.Mul(srcXY);
             Mat srcYY2 = (Mat)srcYY.Mul(srcYY);
-            Mat srcXYennn = (Mat)srcXX.Mul(srcYY);
+            Mat srcXXYY = (Mat)srcXX.Mul(srcYY);
 
 
 
             // This is (fxx - fyy)^2 + 4 fxy^2, the discriminant of the Hessian; its root is the
             // eigenvalue spread, so the sum is never negative.
-            Mat srcMagnitudo = (Mat)(Mat)(srcXX2 + (srcXY2 + srcXY2 + srcXY2 + srcXY2 ) - ( srcXYennn + srcXYennn )+ srcYY2);
+            Mat srcMagnitudo = (Mat)(srcXX2 + (srcXY2 + srcXY2 + srcXY2 + srcXY2 ) - ( srcXXYY + srcXXYY )+ srcYY2);
             Mat srcMagnitudo2 = new Mat();
             Cv2.Sqrt(srcMagnitudo, srcMagnitudo2);
 
             // fxx + fyy + root equals twice the larger Hessian eigenvalue.
-            Mat srcDif = (Mat)(Mat)(srcXX + srcYY + srcMagnitudo2);
+            Mat srcDif = (Mat)(srcXX + srcYY + srcMagnitudo2);
 
             Mat src3 = new Mat();
             // Scaling by 0.5 turns the doubled sum into the larger eigenvalue before conversion to

@@ -70,42 +70,41 @@ namespace ComputerVisionLibrary
             // normalized image
             double min = Double.MinValue, max = Double.MaxValue;
             // getting min and max values of image
-            Cv2.MinMaxLoc(src, out max, out min);
+            Cv2.MinMaxLoc(src, out min, out max);
 
             // img array for 32 float matrix
-            Mat imgFloat64 = new Mat();
+            Mat imgFloat32 = new Mat();
             // converting to float32 channel
-            src.ConvertTo(imgFloat64, MatType.CV_32FC1);
+            src.ConvertTo(imgFloat32, MatType.CV_32FC1);
             // getting maximium distance of rows and cols
             int distMaxRowsCols = BasicSmoothingFilters.Power2Size(src);
             // creating new matrice of float single and 0 extended of the 32 float channel img (faster)
-            Mat imgPaddedFloat64 = new Mat(distMaxRowsCols, distMaxRowsCols, MatType.CV_32FC1);
+            Mat imgPaddedFloat32 = new Mat(distMaxRowsCols, distMaxRowsCols, MatType.CV_32FC1);
             // cropping borders
-            Cv2.CopyMakeBorder(imgFloat64, imgPaddedFloat64, 0, distMaxRowsCols - imgFloat64.Rows, 0, distMaxRowsCols - imgFloat64.Cols, BorderTypes.Replicate);
+            Cv2.CopyMakeBorder(imgFloat32, imgPaddedFloat32, 0, distMaxRowsCols - imgFloat32.Rows, 0, distMaxRowsCols - imgFloat32.Cols, BorderTypes.Replicate);
             // removing no longer used variables
-            imgFloat64.Dispose();
+            imgFloat32.Dispose();
             // collecting garbage
             GC.Collect();
-            // MinMaxLoc fills its first out argument with the smallest value, so "max" holds the
-            // minimum and "min" the maximum. This maps the padded image onto 0..1, so the pixel
-            // range 20..220 becomes (v - 20) / 200.
-            imgPaddedFloat64 = (imgPaddedFloat64 - (Scalar)max)/(min - max);
+            // This maps the padded image onto 0..1, so the pixel range 20..220 becomes
+            // (v - 20) / 200.
+            imgPaddedFloat32 = (imgPaddedFloat32 - (Scalar)min)/(max - min);
             // computing size of kernel (1 /10 of the image size)
-            int heightKernel = src.Cols / 10;
-            // Kernel size is a tenth of each side. Size takes width first, so a 640x480 image
-            // gives a 65 x 49 kernel after the odd adjustment below. An image side under 10 pixels
-            // gives 0, which the adjustment turns into 1.
-            int widthKernel = src.Rows / 10;
-            // ensuring odd kernel numbers
-            if (heightKernel % 2 == 0)
-                heightKernel++;
+            int widthKernel = src.Cols / 10;
+            // Kernel size is a tenth of each side, so a 640x480 image gives a 65 x 49 kernel
+            // after the odd adjustment below. An image side under 10 pixels gives 0, which the
+            // adjustment turns into 1.
+            int heightKernel = src.Rows / 10;
             // ensuring odd kernel numbers
             if (widthKernel % 2 == 0)
                 widthKernel++;
+            // ensuring odd kernel numbers
+            if (heightKernel % 2 == 0)
+                heightKernel++;
             // creating new matrix of 0
-            Mat psfGaussKernel = Mat.Zeros(new OpenCvSharp.Size(heightKernel, widthKernel), MatType.CV_32FC1);
+            Mat psfGaussKernel = Mat.Zeros(new OpenCvSharp.Size(widthKernel, heightKernel), MatType.CV_32FC1);
             // setting center of image to 1
-            psfGaussKernel.Set<float>(widthKernel / 2, heightKernel / 2, 1);
+            psfGaussKernel.Set<float>(heightKernel / 2, widthKernel / 2, 1);
             // blur gaussian kernel psf 
             Cv2.GaussianBlur(psfGaussKernel, psfGaussKernel, new OpenCvSharp.Size(0, 0), sigma, sigma, BorderTypes.Replicate);
             // get sum of matrix
@@ -114,9 +113,9 @@ namespace ComputerVisionLibrary
             psfGaussKernel = psfGaussKernel / (double)sumValuesPsf;
 
             // appling Wiener filtering
-            Mat resultWienPsfGauss = BasicSmoothingFilters.Wiener(imgPaddedFloat64, psfGaussKernel, sigmaEstimateConstant);
+            Mat resultWienPsfGauss = BasicSmoothingFilters.Wiener(imgPaddedFloat32, psfGaussKernel, sigmaEstimateConstant);
             // removing no longer used variables
-            imgPaddedFloat64.Dispose();
+            imgPaddedFloat32.Dispose();
             // collecting garbage
             GC.Collect();
 
@@ -124,9 +123,9 @@ namespace ComputerVisionLibrary
             // normalizing 
             double minVal, maxVal;
             // getting min and max values
-            Cv2.MinMaxLoc(resultWienPsfGauss, out maxVal, out minVal);
+            Cv2.MinMaxLoc(resultWienPsfGauss, out minVal, out maxVal);
             // doing normalization
-            Mat normCalcWiener = (resultWienPsfGauss - (Scalar)maxVal) / (minVal - maxVal);
+            Mat normCalcWiener = (resultWienPsfGauss - (Scalar)minVal) / (maxVal - minVal);
             // creating rectangle
             Rect rect = new Rect(0, 0, src.Cols, src.Rows);
             // new negative image of rgb8
@@ -163,23 +162,22 @@ namespace ComputerVisionLibrary
             // normalized image
             double min = Double.MinValue, max = Double.MaxValue;
             // getting min and max values of image
-            Cv2.MinMaxLoc(src, out max, out min);
+            Cv2.MinMaxLoc(src, out min, out max);
 
             // img array for 32 float matrix
-            Mat imgFloat64 = new Mat();
+            Mat imgFloat32 = new Mat();
             // converting to float32 channel
-            src.ConvertTo(imgFloat64, MatType.CV_32FC1);
+            src.ConvertTo(imgFloat32, MatType.CV_32FC1);
             // getting maximium distance of rows and cols
             int distMaxRowsCols = BasicSmoothingFilters.Power2Size(src);
             // creating new matrice of float single and 0 extended of the 32 float channel img (faster)
-            Mat imgPaddedFloat64 = new Mat(distMaxRowsCols, distMaxRowsCols, MatType.CV_32FC1);
+            Mat imgPaddedFloat32 = new Mat(distMaxRowsCols, distMaxRowsCols, MatType.CV_32FC1);
             // cropping borders
-            Cv2.CopyMakeBorder(imgFloat64, imgPaddedFloat64,0,distMaxRowsCols - imgFloat64.Rows, 0, distMaxRowsCols - imgFloat64.Cols, BorderTypes.Replicate);
-            // As in the Gaussian variant, the first MinMaxLoc output is the minimum, so this maps
-            // the image onto 0..1 before deconvolution.
-            imgPaddedFloat64 = (imgPaddedFloat64 - (Scalar)max) / (min - max);
+            Cv2.CopyMakeBorder(imgFloat32, imgPaddedFloat32,0,distMaxRowsCols - imgFloat32.Rows, 0, distMaxRowsCols - imgFloat32.Cols, BorderTypes.Replicate);
+            // As in the Gaussian variant, this maps the image onto 0..1 before deconvolution.
+            imgPaddedFloat32 = (imgPaddedFloat32 - (Scalar)min) / (max - min);
             // removing no longer used variables
-            imgFloat64.Dispose();
+            imgFloat32.Dispose();
             // collecting garbage
             GC.Collect();
 
@@ -190,18 +188,18 @@ namespace ComputerVisionLibrary
             // normalizing psf
             psf = psf / (double)sumValPsf;
             // appling Wiener filtering
-            Mat resultWienPsfWeiner = BasicSmoothingFilters.Wiener(imgPaddedFloat64, psf, sigmaEstimateConstant);
+            Mat resultWienPsfWeiner = BasicSmoothingFilters.Wiener(imgPaddedFloat32, psf, sigmaEstimateConstant);
             // removing no longer used variables
-            imgPaddedFloat64.Dispose();
+            imgPaddedFloat32.Dispose();
             // collecting garbage
             GC.Collect();
 
             // normalizing 
             double minVal, maxVal;
             // getting min and max values
-            Cv2.MinMaxLoc(resultWienPsfWeiner, out maxVal, out minVal);
+            Cv2.MinMaxLoc(resultWienPsfWeiner, out minVal, out maxVal);
             // doing normalization
-            Mat normCalcWiener = (resultWienPsfWeiner - (Scalar)maxVal) / (minVal - maxVal);
+            Mat normCalcWiener = (resultWienPsfWeiner - (Scalar)minVal) / (maxVal - minVal);
 
             // creating rectangle
             Rect rect = new Rect(0, 0, src.Cols, src.Rows);
@@ -434,10 +432,10 @@ namespace ComputerVisionLibrary
             src = ComputerVisionLibrary.BasicSmoothingFilters.Img2Gray(src);
 
             // converting to float32
-            Mat src_uint = new Mat();
+            Mat srcFloat = new Mat();
             // The filter runs on 32-bit float so repeated passes do not round to integers between
             // iterations.
-            src.ConvertTo(src_uint, MatType.CV_32FC1);
+            src.ConvertTo(srcFloat, MatType.CV_32FC1);
 
             // appling filter for n times with already filtered image (like anisotropic diffusion)
             for (int i = 0; i < iterations; i++)
@@ -445,16 +443,16 @@ namespace ComputerVisionLibrary
                 // Creating new mat
                 Mat tmp_mat = new Mat();
                 // Appling bilateral filter
-                Cv2.BilateralFilter(src_uint, tmp_mat, (int)sigmaSpace, sigmaGray, sigmaSpace, BorderTypes.Replicate);
-                // saving result into src_uint
-                tmp_mat.CopyTo(src_uint);
+                Cv2.BilateralFilter(srcFloat, tmp_mat, (int)sigmaSpace, sigmaGray, sigmaSpace, BorderTypes.Replicate);
+                // saving result into srcFloat
+                tmp_mat.CopyTo(srcFloat);
                 // removing no longer used variable from memory
                 tmp_mat.Dispose();
             }
             Mat dst = new Mat();
             // The float result is converted back to the gray input type, so values outside that
             // range saturate.
-            src_uint.ConvertTo(dst, src.Type());
+            srcFloat.ConvertTo(dst, src.Type());
             // result
             return dst;
         }
@@ -612,7 +610,7 @@ namespace ComputerVisionLibrary
                     for (int c = 0; c < quadrants[i].Cols; c++)
                     {
                         // assigning smoothed intensity
-                        srcx.Set<float>(r + pY, c + pX, (float)quadrants[i].Get<float>(r, c));
+                        srcx.Set<float>(r + pY, c + pX, quadrants[i].Get<float>(r, c));
                     } // end of childr for
                 } // end of parent for
             } // end of for
@@ -629,11 +627,9 @@ namespace ComputerVisionLibrary
 
             // subdivision rate
             int ds = 2;
-            // After MinMaxLoc, maxValue holds the minimum and minValue the maximum, because the
-            // first out argument receives the minimum.
             double minValue = Double.MinValue, maxValue = Double.MaxValue;
             // getting min and max values
-            Cv2.MinMaxLoc(src, out maxValue, out minValue);
+            Cv2.MinMaxLoc(src, out minValue, out maxValue);
 
             // padding variables
             // padding to make the exact multiple of ds to perform the splitting ceil(col/ds) ex. 90/4 = (22.5 +1 =23,24)*4 = 92x92 padded dimension
@@ -665,12 +661,12 @@ namespace ComputerVisionLibrary
             Rect rect = new Rect(0, 0, src.Cols, src.Rows);
             // The padding was added only on the bottom and right, so cropping from (0,0) gives
             // back the original area.
-            Mat src_64FloatPadOut = new Mat(tempMat, rect);
+            Mat srcFloatPadOut = new Mat(tempMat, rect);
             // Converts back to the input type. Float values saturate to that type's range.
-            src_64FloatPadOut.ConvertTo(src_64FloatPadOut, src.Type());
+            srcFloatPadOut.ConvertTo(srcFloatPadOut, src.Type());
             // returning with the same type
 
-            return src_64FloatPadOut;
+            return srcFloatPadOut;
         }
 
         #endregion
@@ -729,11 +725,10 @@ namespace ComputerVisionLibrary
         /// </summary>
         private static Mat GetEdgeDirection(Mat img)
         {
-            // nx counts rows and ny counts columns here.
-            int nx = img.Rows;
+            int ny = img.Rows;
             // The loops below skip the outer row and column, so the 3x3 neighbourhood stays inside
             // the image.
-            int ny = img.Cols;
+            int nx = img.Cols;
             // Rescaling to 0..255 before the byte conversion keeps float input from saturating.
             // Each three-pixel sum is then at most 765, which fits in an int.
             img = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(img, 0, 255);
@@ -749,11 +744,11 @@ namespace ComputerVisionLibrary
             top = diag2 = ver = diag1 = 0;
 
             // Starts at row 1 and stops before the last row, so j - 1 and j + 1 stay valid.
-            for (int j = 1; j < nx - 1; j++)
+            for (int j = 1; j < ny - 1; j++)
             {
                 // Starts at column 1 and stops before the last column, so k - 1 and k + 1 stay
                 // valid.
-                for (int k = 1; k < ny - 1; k++)
+                for (int k = 1; k < nx - 1; k++)
                 {
                     // "top" is the horizontal line: the pixel plus its left and right neighbours
                     // in the same row.
@@ -1041,11 +1036,11 @@ namespace ComputerVisionLibrary
                 for (int k = 0; k < nx; k++)
                 {
                     // Keeps the old inImg value before it is overwritten.
-                    temp.Set<float>(j, k, (float)inImg.Get<float>(j, k));
+                    temp.Set<float>(j, k, inImg.Get<float>(j, k));
                     // inImg takes the new step result.
-                    inImg.Set<float>(j, k, (float)W.Get<float>(j, k));
+                    inImg.Set<float>(j, k, W.Get<float>(j, k));
                     // W takes the old value.
-                    W.Set<float>(j, k, (float)temp.Get<float>(j, k));
+                    W.Set<float>(j, k, temp.Get<float>(j, k));
                 }
             }
         }
@@ -1110,7 +1105,7 @@ namespace ComputerVisionLibrary
                     }
                     // Beltrami weight 1 / (1 + |grad|^2), always in (0, 1]. A flat area gives 1
                     // and a gradient of 3 gives 0.1.
-                    Gind.Set<float>(j, k, (float)(1 / (Ax * Ax + Ay * Ay + 1)));
+                    Gind.Set<float>(j, k, 1 / (Ax * Ax + Ay * Ay + 1));
                 }
             }
         }
@@ -1172,7 +1167,7 @@ namespace ComputerVisionLibrary
                 // system sums to 1.
                 b1[kx] = 1 + alphax * (Gxm + Gxy) + alphax * (Gxy + Gxp);
                 // The current row of the image is the right-hand side.
-                d1[kx] = (float)inImg.Get<float>(ky, kx);
+                d1[kx] = inImg.Get<float>(ky, kx);
             }
 
             // Folds the wrap-around coupling of the first row into its superdiagonal.
@@ -1241,19 +1236,19 @@ namespace ComputerVisionLibrary
                            float alphay  //alphay
                            )
         {
-            // ax1 counts columns and ax2 counts rows.
-            int ax1 = inImg.Cols;
+            // M counts columns and N counts rows.
+            int M = inImg.Cols;
             // One tridiagonal system per column, one entry per row.
-            int ax2 = inImg.Rows;
+            int N = inImg.Rows;
 
             // Subdiagonal of the system.
-            float[] a1 = new float[ax2];
+            float[] a1 = new float[N];
             // Diagonal of the system.
-            float[] b1 = new float[ax2];
+            float[] b1 = new float[N];
             // Superdiagonal of the system.
-            float[] c1 = new float[ax2];
+            float[] c1 = new float[N];
             // Right-hand side; after Tridcy it holds the solution.
-            float[] d1 = new float[ax2];
+            float[] d1 = new float[N];
 
             // beta is already in radians here.
             float Sb = (float)Math.Sin(beta);
@@ -1261,7 +1256,7 @@ namespace ComputerVisionLibrary
             float Cb = (float)Math.Cos(beta);
 
             // Index of the last row.
-            int maxV_ky = ax2 - 1;
+            int maxV_ky = N - 1;
 
             // Fills every row; at the two ends the missing neighbour weight is the end's own.
             for (int ky = 0; ky <= maxV_ky; ky++)
@@ -1454,23 +1449,18 @@ namespace ComputerVisionLibrary
                 dst.ConvertTo(img, MatType.CV_8UC1);
                 // Six channels per pixel: λ1, λ2, then the x and y of the first eigenvector, then
                 // the x and y of the second.
-                Mat eigenvv = new Mat();
+                Mat eigenValsAndVecs = new Mat();
                 // Calculates eigenvalues and eigenvectors of image blocks for corner detection, on
                 // the gray source, since it takes one channel only.
-                Cv2.CornerEigenValsAndVecs(ComputerVisionLibrary.BasicSmoothingFilters.Img2Gray(src), eigenvv, neighbSize, 3, BorderTypes.Reflect101);
-                // One Mat per channel of eigenvv.
-                Mat[] vvplit;
-                // Splitting eigenvalues and eigenvectors from eigenvv.
-                Cv2.Split(eigenvv, out vvplit);
-                // Will hold the x component of the first eigenvector.
-                Mat v20 = new Mat();
-                // Will hold the y component of the first eigenvector.
-                Mat v21 = new Mat();
-                // temp temp
-                v20 = vvplit[2];
+                Cv2.CornerEigenValsAndVecs(ComputerVisionLibrary.BasicSmoothingFilters.Img2Gray(src), eigenValsAndVecs, neighbSize, 3, BorderTypes.Reflect101);
+                // One Mat per channel of eigenValsAndVecs.
+                Mat[] eigenPlanes;
+                // Splitting eigenvalues and eigenvectors from eigenValsAndVecs.
+                Cv2.Split(eigenValsAndVecs, out eigenPlanes);
                 // Channels 2 and 3 are the x and y of the first eigenvector, taken as the dominant
                 // direction v.
-                v21 = vvplit[3];
+                Mat v20 = eigenPlanes[2];
+                Mat v21 = eigenPlanes[3];
 
                 // gradients
                 Mat gradX = new Mat();
@@ -1489,11 +1479,11 @@ namespace ComputerVisionLibrary
 
 
                 // gradient image
-                Mat tempImgMax = BasicMorphologyFilters.MorphologicalErosion(img, 3, 3, FilterShape.RECT);
+                Mat tempImgMin = BasicMorphologyFilters.MorphologicalErosion(img, 3, 3, FilterShape.RECT);
                 // Erosion gives the local minimum and dilation the local maximum. Each pixel
                 // starts from the erosion value and is replaced by the dilation value where the
                 // test below holds.
-                Mat tempImgMin = BasicMorphologyFilters.MorphologicalDilation(img, 3, 3, FilterShape.RECT);
+                Mat tempImgMax = BasicMorphologyFilters.MorphologicalDilation(img, 3, 3, FilterShape.RECT);
 
             // calculate Shock filter
             for (int ii = 0; ii < img.Rows; ii++)
@@ -1504,12 +1494,12 @@ namespace ComputerVisionLibrary
                     {
                         // bool checking if value is below 0, if true then = BackgroundValue(Imin) else Imax
                         if (v20.Get<float>(ii, j)*v20.Get<float>(ii, j)*gradX.Get<float>(ii, j)+2*v20.Get<float>(ii, j) * v21.Get<float>(ii, j)*gradY.Get<float>(ii, j) + v21.Get<float>(ii, j) * v21.Get<float>(ii, j) * gradZ.Get<float>(ii,j) < 0)
-                            tempImgMax.Set<byte>(ii, j, tempImgMin.Get<byte>(ii,j));
+                            tempImgMin.Set<byte>(ii, j, tempImgMax.Get<byte>(ii,j));
                     }
                 }
 
                 // assign to result
-                dst = img * (1 - blend) + tempImgMax * blend;
+                dst = img * (1 - blend) + tempImgMin * blend;
 
             }
             // result

@@ -9,7 +9,7 @@ using System.Linq;
 namespace ComputerVisionLibrary
 {
     /// <summary>
-    /// Boardline contrast filters.
+    /// Basic contrast filters.
     /// </summary>
     internal class BasicContrastFilters
     {
@@ -106,7 +106,7 @@ namespace ComputerVisionLibrary
             int distHalfWin = distance / 2;
             // The window width doubles as the allowed input-to-mid difference and as the divisor
             // of the remap.
-            float maxDifInputGauss = (float)distance;
+            float maxDifInputGauss = distance;
             int bitsPerPixel = src.GetBitsPerPixel();
             float MaxOutRange = (float)Math.Pow(2, bitsPerPixel) - 1;
             Mat dstLocal = new Mat(dst.Rows, dst.Cols, dst.Type());

@@ -141,7 +141,6 @@ namespace ComputerVisionLibrary
         internal static Mat EntropyFilter(Mat src)
         {
             src = BasicSmoothingFilters.Img2Gray(src);
-            Mat _ = new Mat();
 
             Mat inputImage = new Mat();
             src.CopyTo(inputImage);
@@ -173,7 +172,6 @@ namespace ComputerVisionLibrary
                 }
             }
 
-            _ = new Mat(src.Rows, src.Cols, src.Type());
             Rect rt = new Rect(0, 0, src.Cols, src.Rows);
             Mat tmpDst = new Mat(outputImage, rt);
 
@@ -203,7 +201,6 @@ namespace ComputerVisionLibrary
         internal static Mat LaplacianOfGaussianFilter(Mat src, float sigma)
         {
             src = BasicSmoothingFilters.Img2Gray(src);
-            Mat _ = new Mat();
             double dMaxIm = double.MinValue;
             double dMinIm = double.MaxValue;
             Cv2.MinMaxLoc(src, out dMinIm, out dMaxIm);
@@ -226,7 +223,6 @@ namespace ComputerVisionLibrary
             // stretch.
             logImage = Cv2.Abs(logImage);
 
-            _ = new Mat(src.Rows, src.Cols, src.Type());
             Rect rt = new Rect(size, size, src.Cols, src.Rows);
             Mat tmpDst = new Mat(logImage, rt);
 
@@ -252,7 +248,6 @@ namespace ComputerVisionLibrary
         internal static Mat DifferenceOfGaussianFilter(Mat src, float sigma1, float sigma2, bool clipNeg = true)
         {
             src = BasicSmoothingFilters.Img2Gray(src);
-            Mat _ = new Mat();
             double dMaxIm = double.MinValue;
             double dMinIm = double.MaxValue;
             Cv2.MinMaxLoc(src, out dMinIm, out dMaxIm);
@@ -293,7 +288,6 @@ namespace ComputerVisionLibrary
                 dogImage.CopyTo(tmpDog);
             }
 
-            _ = new Mat(src.Rows, src.Cols, src.Type());
             Rect rt = new Rect(size, size, src.Cols, src.Rows);
             Mat tmpDst = new Mat(tmpDog, rt);
 
@@ -316,7 +310,6 @@ namespace ComputerVisionLibrary
         internal static Mat SharpenByLaplacianFilter(Mat src, float sharpWeight, float sigma = 1)
         {
             src = BasicSmoothingFilters.Img2Gray(src);
-            Mat _ = new Mat();
             double dMaxIm = double.MinValue;
             double dMinIm = double.MaxValue;
             Cv2.MinMaxLoc(src, out dMinIm, out dMaxIm);
@@ -368,8 +361,8 @@ namespace ComputerVisionLibrary
             {
                 for (int cs = 1; cs < src.Cols - 1; cs++)
                 {
-                    float temp1 = (float)(gImage.Get<float>(rs, cs) - gImage.Get<float>(rs + 1, cs + 1));
-                    float temp2 = (float)(gImage.Get<float>(rs, cs + 1) - gImage.Get<float>(rs + 1, cs));
+                    float temp1 = gImage.Get<float>(rs, cs) - gImage.Get<float>(rs + 1, cs + 1);
+                    float temp2 = gImage.Get<float>(rs, cs + 1) - gImage.Get<float>(rs + 1, cs);
                     float tempM = (float)Math.Sqrt(Math.Pow(temp1, 2) + Math.Pow(temp2, 2));
                     dRMagImg.Set(rs, cs, tempM);
                     // Atan2 of the two diagonal differences is shifted by 3π/4 to rotate from the
@@ -393,7 +386,7 @@ namespace ComputerVisionLibrary
             src.ConvertTo(gImage, MatType.CV_32FC1, 1.0, 0);
             // Each theta entry is the direction of the mask with the same index in kirF, so the
             // two arrays must keep the same order.
-            float[] theta = { (float)Math.PI / 2, (float)Math.PI / 4, (float)0, -(float)Math.PI / 4, -(float)Math.PI / 2, -(float)Math.PI / 4 * 3, (float)Math.PI, (float)Math.PI / 4 * 3 };
+            float[] theta = { (float)Math.PI / 2, (float)Math.PI / 4, 0, -(float)Math.PI / 4, -(float)Math.PI / 2, -(float)Math.PI / 4 * 3, (float)Math.PI, (float)Math.PI / 4 * 3 };
             Mat[] kirF = new Mat[8];
 
             // 1 filter
@@ -428,9 +421,9 @@ namespace ComputerVisionLibrary
 
             //6 filter
             float[] data6 = { -3, -3, -3, 5, 0, -3, 5, 5, -3 };
-            Mat ddKirschMask6 = Mat.FromPixelData(3, 3, gImage.Type(), data6);
+            Mat dKirschMask6 = Mat.FromPixelData(3, 3, gImage.Type(), data6);
             kirF[5] = new Mat(gImage.Size(), gImage.Type());
-            Cv2.Filter2D(gImage, kirF[5], gImage.Type(), ddKirschMask6, null, 0.0, BorderTypes.Replicate);
+            Cv2.Filter2D(gImage, kirF[5], gImage.Type(), dKirschMask6, null, 0.0, BorderTypes.Replicate);
 
             //7 filter
             float[] data7 = { 5, -3, -3, 5, 0, -3, 5, -3, -3 };

@@ -43,8 +43,8 @@ namespace ComputerVisionLibrary {
             // many columns on the left and rows on the top. For example, a 100x80 source with a
             // 5x3 window is cut back to 100x80 starting at (5,3), which removes the padded border
             // again.
-            Rect Croprect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
-            tmp = new Mat(tmp, Croprect);
+            Rect cropRect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
+            tmp = new Mat(tmp, cropRect);
 
             Mat fin = new Mat();
             // Converting back keeps the caller's grayscale pixel type instead of the working type.
@@ -71,8 +71,8 @@ namespace ComputerVisionLibrary {
             // kernel.
             Cv2.MorphologyEx(image, tmp, MorphTypes.BlackHat, kernel, new Point(-1, -1), 1, BorderTypes.Replicate);
 
-            Rect Croprect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
-            tmp = new Mat(tmp, Croprect);
+            Rect cropRect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
+            tmp = new Mat(tmp, cropRect);
 
             Mat fin = new Mat();
             tmp.ConvertTo(fin, src.Type());
@@ -103,11 +103,11 @@ namespace ComputerVisionLibrary {
             Mat tmp2 = new Mat();
             Cv2.MorphologyEx(image, tmp2, MorphTypes.Open, kernel, null, 1, BorderTypes.Replicate);
 
-            Rect Croprect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
+            Rect cropRect = new Rect(windowWidth, windowHeight, src.Cols, src.Rows);
             // The top-hat and the opening are cropped, so the loop reads them with the same
             // coordinates as src.
-            tmp = new Mat(tmp, Croprect);
-            tmp2 = new Mat(tmp2, Croprect);
+            tmp = new Mat(tmp, cropRect);
+            tmp2 = new Mat(tmp2, cropRect);
 
             Mat fin = new Mat();
             // fin is the float source, so the per-pixel Get<float> and Set<float> fit it.

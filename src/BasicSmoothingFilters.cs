@@ -68,8 +68,8 @@ namespace ComputerVisionLibrary
         /// </summary>
         internal static void GrowLabel2D(ref Mat binImg, ref Mat lImg, int label, int j, int i)
         {
-            int offsetHorizontal = 1; //half of the height of the local neighbourhood, default 1. if offsetHorizontal=1, then the local neighbourhood will be 1+1+1=3.
-            int offsetVertical = 1; //half of the width of the local neighbourhood, default 1. if offsetVertical=1, then the local neighbourhood will be 1+1+1=3.
+            int offsetVertical = 1; //half of the height of the local neighbourhood, default 1. if offsetVertical=1, then the local neighbourhood will be 1+1+1=3.
+            int offsetHorizontal = 1; //half of the width of the local neighbourhood, default 1. if offsetHorizontal=1, then the local neighbourhood will be 1+1+1=3.
             Stack<int[]> stack = new Stack<int[]>();
             stack.Push(new[] { j, i });
 
@@ -78,10 +78,10 @@ namespace ComputerVisionLibrary
                 var point = stack.Pop();
 
                 // The neighbourhood is clamped to the image, so seeds on an edge are valid.
-                var top = Math.Max((int)point[1] - offsetHorizontal, 0);
-                var bottom = Math.Min((int)point[1] + offsetHorizontal, lImg.Rows - 1);
-                var left = Math.Max((int)point[0] - offsetVertical, 0);
-                var right = Math.Min((int)point[0] + offsetVertical, lImg.Cols - 1);
+                var top = Math.Max(point[1] - offsetVertical, 0);
+                var bottom = Math.Min(point[1] + offsetVertical, lImg.Rows - 1);
+                var left = Math.Max(point[0] - offsetHorizontal, 0);
+                var right = Math.Min(point[0] + offsetHorizontal, lImg.Cols - 1);
 
                 for (int m = top; m <= bottom; ++m)
                     for (int n = left; n <= right; ++n)
@@ -177,14 +177,12 @@ namespace ComputerVisionLibrary
 
             for (int k = 0; k < Qpict.Count; k++)
             {
-                // x is the row offset and y is the column offset, because Point stores the column
-                // in X.
-                int x = Qpt[k].Y;
-                int y = Qpt[k].X;
+                int rowOffset = Qpt[k].Y;
+                int colOffset = Qpt[k].X;
 
                 for (int i = 0; i < Qpict[k].Rows; ++i)
                     for (int j = 0; j < Qpict[k].Cols; ++j)
-                        srcx.Set(i + x, j + y, (float)Qpict[k].Get<float>(i, j));
+                        srcx.Set(i + rowOffset, j + colOffset, Qpict[k].Get<float>(i, j));
             }
         }
 
@@ -336,17 +334,15 @@ namespace ComputerVisionLibrary
         #region FFT
         internal static void ForwardFFT(Mat Src, ref Mat[] FImg)
         {
-            // w is derived from the row count and h from the column count. They are used as rows
-            // and columns of the padded matrix.
-            int w = Cv2.GetOptimalDFTSize(Src.Rows);
-            int h = Cv2.GetOptimalDFTSize(Src.Cols);
+            int h = Cv2.GetOptimalDFTSize(Src.Rows);
+            int w = Cv2.GetOptimalDFTSize(Src.Cols);
 
-            Mat padded = new Mat(w, h, MatType.CV_32F);
+            Mat padded = new Mat(h, w, MatType.CV_32F);
             // The image is padded by reflection up to an optimal DFT size, so the transform runs
             // on a fast length without a hard edge at the seam.
-            Cv2.CopyMakeBorder(Src, padded, 0, w - Src.Rows, 0, h - Src.Cols, BorderTypes.Reflect);
+            Cv2.CopyMakeBorder(Src, padded, 0, h - Src.Rows, 0, w - Src.Cols, BorderTypes.Reflect);
 
-            Mat padded32 = new Mat(w, h, MatType.CV_32F);
+            Mat padded32 = new Mat(h, w, MatType.CV_32F);
             padded.CopyTo(padded32);
 
             Mat[] planes = new Mat[] { padded32, Mat.Zeros(padded.Size(), MatType.CV_32F) };
@@ -515,7 +511,7 @@ namespace ComputerVisionLibrary
                     // A floor of 1e-8 is added to both the real and imaginary parts of the
                     // divisor where the PSF response is that weak, so a zero PSF response never
                     // divides by zero.
-                    float nost = sm_ax < 0.00000001f ? 0.00000001f : 0;
+                    float divisorFloor = sm_ax < 0.00000001f ? 0.00000001f : 0;
 
                     // The spatial PSF value at this pixel, clamped at 0, acts as the noise term
                     // alongside k.
@@ -526,7 +522,7 @@ namespace ComputerVisionLibrary
                     float omega = sm_ax / (sm_ax + blur + k);
 
                     Complex fa = new Complex(B[0].Get<float>(y, x), B[1].Get<float>(y, x));
-                    phi = new Complex(ax + nost, bx + nost);
+                    phi = new Complex(ax + divisorFloor, bx + divisorFloor);
                     psi = fa / phi;
 
                     Res[0].Set<float>(y, x, (float)(psi.Real * omega));
@@ -757,9 +753,9 @@ namespace ComputerVisionLibrary
             // Local variance is computed as E[x^2] - E[x]^2 over the window.
             blurSqr = blurSqr - imageMean.Mul(imageMean, 1);
 
-            double maxLoc = double.MinValue, minLoc = double.MaxValue;
-            Cv2.MinMaxLoc(imageMean, out minLoc, out maxLoc);
-            imageMean = (imageMean - (Scalar)minLoc) / (maxLoc - minLoc);
+            double maxMean = double.MinValue, minMean = double.MaxValue;
+            Cv2.MinMaxLoc(imageMean, out minMean, out maxMean);
+            imageMean = (imageMean - (Scalar)minMean) / (maxMean - minMean);
 
             double maxVar = double.MinValue, minVar = double.MaxValue;
             Cv2.MinMaxLoc(blurSqr, out minVar, out maxVar);
@@ -937,7 +933,7 @@ namespace ComputerVisionLibrary
                 for (int y = 0; y < back.Cols; ++y)
                 {
                     if (back.Get<float>(x, y) < 0)
-                        back.Set(x, y, (float)0.0);
+                        back.Set(x, y, 0f);
                 }
 
             double max1 = double.MinValue, min1 = double.MaxValue;
@@ -961,7 +957,7 @@ namespace ComputerVisionLibrary
             // already satisfies this, so dt keeps its value.
             if (dt > (dx * dx / (4.0 * a)))
             {
-                dt = (float)0.75f * (dx * dx / (4.0f * a));
+                dt = 0.75f * (dx * dx / (4.0f * a));
             }
 
             double maxSrc = double.MinValue, minSrc = double.MaxValue;
@@ -982,7 +978,7 @@ namespace ComputerVisionLibrary
                 Mat ll = ShiftRowBottom(srcD, 1);
 
                 // coef is dt*a/dx^2, which equals 0.02 with these constants.
-                float coef = (float)(dt * a / (dx * dx));
+                float coef = dt * a / (dx * dx);
                 srcD = srcD + coef * (kk + ll + ii + jj - 4.0 * srcD);
 
                 ii.Dispose();

@@ -19,7 +19,7 @@ namespace ComputerVisionLibrary
 
             
             // Starts at zero so pixels that do not equal val stay 0.
-            Mat backgroundImg = Mat.Zeros(src.Size(), MatType.CV_8UC1);
+            Mat foregroundImg = Mat.Zeros(src.Size(), MatType.CV_8UC1);
 
             for (int row = 0; row < src.Rows; row++)
             {
@@ -29,12 +29,12 @@ namespace ComputerVisionLibrary
                     // this is an exact match with val.
                     if ((int)filteredImg0.Get<float>(row, col) == val)
                     {
-                        backgroundImg.Set<byte>(row, col, 255);
+                        foregroundImg.Set<byte>(row, col, 255);
                     }
                 }
             }
 
-            return backgroundImg;
+            return foregroundImg;
         }
 
 
@@ -270,7 +270,7 @@ namespace ComputerVisionLibrary
 
 
             //4. Use MinimumErrorOptimize()
-            float opt = (float)255.0;
+            float opt = 255f;
             int threshold = 1;
             for (int i = 1; (i < hist.Length); i++)
             {
@@ -288,7 +288,7 @@ namespace ComputerVisionLibrary
 
 
             //5. Create the threshold image
-            Mat backgroundImg = new Mat(src0.Size(), MatType.CV_8UC1);
+            Mat thresholdImg = new Mat(src0.Size(), MatType.CV_8UC1);
 
             for (int row = 0; row < src0.Rows; row++)
             {
@@ -297,17 +297,17 @@ namespace ComputerVisionLibrary
                     // Strictly greater: pixels equal to the chosen threshold go to background (0).
                     if (src0.Get<byte>(row, col) > threshold)
                     {
-                        backgroundImg.Set<byte>(row, col, 255);
+                        thresholdImg.Set<byte>(row, col, 255);
                     }
                     else
                     {
-                        backgroundImg.Set<byte>(row, col, 0);
+                        thresholdImg.Set<byte>(row, col, 0);
                     }
                 }
             }
 
 
-            return backgroundImg;
+            return thresholdImg;
         }
 
     }

@@ -89,16 +89,16 @@ namespace ComputerVisionLibrary
 
         internal static Mat Gray2ColComponent(Mat labelledImage)
         {
-            Mat labelledFloat = new Mat();
+            Mat labelledInt = new Mat();
             // The labels are converted to 32-bit integers so that Get<int> reads them correctly
             // whatever the input depth.
-            labelledImage.ConvertTo(labelledFloat, MatType.CV_32S);
+            labelledImage.ConvertTo(labelledInt, MatType.CV_32S);
             double min = double.MaxValue;
             double max = double.MinValue;
-            Cv2.MinMaxLoc(labelledFloat, out min, out max);
+            Cv2.MinMaxLoc(labelledInt, out min, out max);
             // The palette has max + 1 entries, and index 0 is always black for background.
             int numLabels = (int)max;
-            Mat dst = new Mat(labelledFloat.Size(), MatType.CV_8UC3);
+            Mat dst = new Mat(labelledInt.Size(), MatType.CV_8UC3);
 
             Random rnd = new Random();
             List<Vec3b> colors = new List<Vec3b>();
@@ -116,7 +116,7 @@ namespace ComputerVisionLibrary
             {
                 for (int j = 0; j < dst.Cols; j++)
                 {
-                    int index = labelledFloat.Get<int>(i, j);
+                    int index = labelledInt.Get<int>(i, j);
                     // Values outside 0..max, which can only be negative here, are drawn as
                     // background.
                     if (index >= 0 && index <= max)
@@ -281,10 +281,10 @@ namespace ComputerVisionLibrary
             src = BasicSmoothingFilters.Img2Gray(src);
             double min = double.MinValue;
             double max = double.MaxValue;
-            // The out arguments are swapped, so "min" holds the image maximum and the result is
-            // max - src. For example, with a maximum of 200, a pixel of 50 becomes 150.
-            Cv2.MinMaxLoc(src, out max, out min);
-            Mat reverse = ((Scalar)min - src);
+            // The result is max - src. For example, with a maximum of 200, a pixel of 50 becomes
+            // 150.
+            Cv2.MinMaxLoc(src, out min, out max);
+            Mat reverse = ((Scalar)max - src);
             reverse.ConvertTo(reverse, src.Type());
             return reverse;
         }
@@ -294,12 +294,11 @@ namespace ComputerVisionLibrary
             labelledImg.ConvertTo(labelledImg, MatType.CV_32S);
             double min = double.MaxValue;
             double max = double.MinValue;
-            // The out arguments are swapped here: "max" receives the minimum label and "min"
-            // receives the maximum, so numLabels is the largest label value.
-            Cv2.MinMaxLoc(labelledImg, out max, out min);
+            // numLabels is the largest label value.
+            Cv2.MinMaxLoc(labelledImg, out min, out max);
             // Arrays are sized numLabels + 1 so a label value can index them directly; index 0 is
             // background and is skipped.
-            int numLabels = (int)min;
+            int numLabels = (int)max;
             double[] xsum = new double[numLabels + 1];
             double[] ysum = new double[numLabels + 1];
             double[] labelCnt = new double[numLabels + 1];
@@ -345,10 +344,8 @@ namespace ComputerVisionLibrary
             original.ConvertTo(original, MatType.CV_32F);
             double min = double.MaxValue;
             double max = double.MinValue;
-            // As in GetObjectCenters, "min" ends up holding the largest label value because the
-            // out arguments are swapped.
-            Cv2.MinMaxLoc(labelledImg, out max, out min);
-            int numLabels = (int)min;
+            Cv2.MinMaxLoc(labelledImg, out min, out max);
+            int numLabels = (int)max;
             double[] xcom = new double[numLabels + 1];
             double[] ycom = new double[numLabels + 1];
             double[] weights = new double[numLabels + 1];
@@ -436,8 +433,7 @@ namespace ComputerVisionLibrary
             src.ConvertTo(src, MatType.CV_32S);
             double min = double.MinValue;
             double max = double.MaxValue;
-            // The swapped out arguments leave min and max unused further on.
-            Cv2.MinMaxLoc(src, out max, out min);
+            Cv2.MinMaxLoc(src, out min, out max);
             Mat sm = BasicSmoothingFilters.GetBinaryBoundary(src);
             for (int i = 0; i < src.Rows; i++)
             {
@@ -472,12 +468,12 @@ namespace ComputerVisionLibrary
                 {
                     // This uses central differences taken 2·scale apart, without dividing by the
                     // spacing.
-                    float x = (float)(Math.Sqrt(Math.Pow(f.Get<float>(i - scale, j) - f.Get<float>(i + scale, j), 2) + Math.Pow(f.Get<float>(i, j - scale) - f.Get<float>(i, j + scale), 2)));
-                    mag.Set<float>(i, j, x);
+                    float magnitude = (float)(Math.Sqrt(Math.Pow(f.Get<float>(i - scale, j) - f.Get<float>(i + scale, j), 2) + Math.Pow(f.Get<float>(i, j - scale) - f.Get<float>(i, j + scale), 2)));
+                    mag.Set<float>(i, j, magnitude);
 
                     // Atan2 takes the vertical difference as y and the horizontal difference as x.
-                    float y = (float)Math.Atan2((double)(f.Get<float>(i - scale, j) - f.Get<float>(i + scale, j)), (double)(f.Get<float>(i, j - scale) - f.Get<float>(i, j + scale)));
-                    phase.Set<float>(i, j, y);
+                    float angle = (float)Math.Atan2(f.Get<float>(i - scale, j) - f.Get<float>(i + scale, j), f.Get<float>(i, j - scale) - f.Get<float>(i, j + scale));
+                    phase.Set<float>(i, j, angle);
                 }
             }
             return new MagnitudeDirection(mag, phase);
@@ -637,9 +633,7 @@ namespace ComputerVisionLibrary
             Mat srcx = new Mat(), srcy = new Mat();
             src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(srcy, MatType.CV_32F);
-            // This allocation is replaced by the subtraction result below, so the swapped row and
-            // column order has no effect.
-            Mat dst = new Mat(maxCol, maxRow, MatType.CV_32F);
+            Mat dst;
             int PadX, PadY;
             if (!flag1)
             {
@@ -713,7 +707,7 @@ namespace ComputerVisionLibrary
             Mat srcx = new Mat(), srcy = new Mat();
             src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(srcy, MatType.CV_32F);
-            Mat dst = new Mat(maxCol, maxRow, MatType.CV_32F);
+            Mat dst;
             int PadX, PadY;
             if (!flag1)
             {
@@ -759,17 +753,17 @@ namespace ComputerVisionLibrary
         {
             src1 = BasicSmoothingFilters.Img2Gray(src1);
             src2 = BasicSmoothingFilters.Img2Gray(src2);
-            Mat src11 = new Mat();
-            src1.ConvertTo(src11, MatType.CV_32F);
+            Mat srcx = new Mat();
+            src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(src2, MatType.CV_32F);
             const bool flag1 = false;
             bool flag2 = false;
-            int maxCol = src11.Cols;
+            int maxCol = srcx.Cols;
             if (maxCol < src2.Cols)
             {
                 maxCol = src2.Cols;
             }
-            int maxRow = src11.Rows;
+            int maxRow = srcx.Rows;
             if (maxRow < src2.Rows)
             {
                 maxRow = src2.Rows;
@@ -779,15 +773,15 @@ namespace ComputerVisionLibrary
             int PadX, PadY;
             if (!flag1)
             {
-                PadX = maxCol - src11.Cols;
+                PadX = maxCol - srcx.Cols;
                 PadX = (PadX > 0) ? PadX : 0;
-                PadY = maxRow - src11.Rows;
+                PadY = maxRow - srcx.Rows;
                 PadY = (PadY > 0) ? PadY : 0;
                 if (PadX > 0 || PadY > 0)
                 {
                     // The first image is padded unconditionally here because flag1 is a constant
                     // false. The sum keeps the larger combined size.
-                    Cv2.CopyMakeBorder(src11,src11, 0, PadY, 0, PadX, BorderTypes.Constant);
+                    Cv2.CopyMakeBorder(srcx,srcx, 0, PadY, 0, PadX, BorderTypes.Constant);
                 }
             }
             if (!flag2)
@@ -802,25 +796,25 @@ namespace ComputerVisionLibrary
                     Cv2.CopyMakeBorder(srcy,srcy, 0, PadY, 0, PadX, BorderTypes.Constant);
                 }
             }
-            src11 = src11 + srcy;
-            return src11;
+            srcx = srcx + srcy;
+            return srcx;
         }
 
         internal static Mat AverageImages(Mat src1, Mat src2)
         {
             src1 = BasicSmoothingFilters.Img2Gray(src1);
             src2 = BasicSmoothingFilters.Img2Gray(src2);
-            Mat src11 = new Mat();
-            src1.ConvertTo(src11, MatType.CV_32F);
+            Mat srcx = new Mat();
+            src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(src2, MatType.CV_32F);
             const bool flag1 = false;
             bool flag2 = false;
-            int maxCol = src11.Cols;
+            int maxCol = srcx.Cols;
             if (maxCol < src2.Cols)
             {
                 maxCol = src2.Cols;
             }
-            int maxRow = src11.Rows;
+            int maxRow = srcx.Rows;
             if (maxRow < src2.Rows)
             {
                 maxRow = src2.Rows;
@@ -830,13 +824,13 @@ namespace ComputerVisionLibrary
             int PadX, PadY;
             if (!flag1)
             {
-                PadX = maxCol - src11.Cols;
+                PadX = maxCol - srcx.Cols;
                 PadX = (PadX > 0) ? PadX : 0;
-                PadY = maxRow - src11.Rows;
+                PadY = maxRow - srcx.Rows;
                 PadY = (PadY > 0) ? PadY : 0;
                 if (PadX > 0 || PadY > 0)
                 {
-                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant);
+                    Cv2.CopyMakeBorder(srcx, srcx, 0, PadY, 0, PadX, BorderTypes.Constant);
                 }
             }
             if (!flag2)
@@ -853,77 +847,75 @@ namespace ComputerVisionLibrary
             }
             // The average covers the full padded size, so areas present in only one image are
             // halved against the zero padding.
-            src11 = (src11 + srcy) / 2;
-            return src11;
+            srcx = (srcx + srcy) / 2;
+            return srcx;
         }
 
         internal static Mat ScalarMathOperations(Mat src, float scalarVal, MathOperations operate)
         {
             Mat dst = new Mat();
-            Mat sourceAsInt = new Mat();
-            src.ConvertTo(sourceAsInt, MatType.CV_32F);
-            sourceAsInt.CopyTo(dst);
+            Mat sourceAsFloat = new Mat();
+            src.ConvertTo(sourceAsFloat, MatType.CV_32F);
+            sourceAsFloat.CopyTo(dst);
             if(operate == MathOperations.Add)
             {
-                dst = sourceAsInt + (Scalar)scalarVal;
+                dst = sourceAsFloat + (Scalar)scalarVal;
             }
             if (operate == MathOperations.Subtract)
             {
-                dst = sourceAsInt - (Scalar)scalarVal;
+                dst = sourceAsFloat - (Scalar)scalarVal;
             }
             if (operate == MathOperations.Multiply)
             {
-                dst = sourceAsInt * scalarVal;
+                dst = sourceAsFloat * scalarVal;
             }
             if (operate == MathOperations.Divide)
             {
-                dst = sourceAsInt / scalarVal;
+                dst = sourceAsFloat / scalarVal;
             }
             if (operate == MathOperations.Power)
             {
-                Cv2.Pow(sourceAsInt, scalarVal, dst);
+                Cv2.Pow(sourceAsFloat, scalarVal, dst);
             }
             if (operate == MathOperations.Exp)
             {
-                Cv2.Exp(sourceAsInt, dst);
+                Cv2.Exp(sourceAsFloat, dst);
             }
             if (operate == MathOperations.Log)
             {
-                Cv2.Log(sourceAsInt, dst);
+                Cv2.Log(sourceAsFloat, dst);
             }
             if (operate == MathOperations.Reciprocal)
             {
-                dst = 1/sourceAsInt;
+                dst = 1/sourceAsFloat;
             }
             if (operate == MathOperations.ReverseMinMax)
             {
-                dst = GrayReverseImage(sourceAsInt);
+                dst = GrayReverseImage(sourceAsFloat);
             }
             if (operate == MathOperations.ClipBelow)
             {
                 // The threshold mask divided by its own maximum becomes 0/1, so pixels at or below
                 // the threshold are zeroed. If nothing passes the threshold, the maximum is zero.
-                Mat bin = BasicThresholdingFilters.ThresholdingAtThresh(sourceAsInt, scalarVal);
+                Mat bin = BasicThresholdingFilters.ThresholdingAtThresh(sourceAsFloat, scalarVal);
                 double min = double.MaxValue;
                 double max = double.MinValue;
-                Cv2.MinMaxLoc(bin, out max, out min);
-                // The swapped out arguments leave "min" holding the mask's maximum.
-                bin = bin / (float)min;
+                Cv2.MinMaxLoc(bin, out min, out max);
+                bin = bin / (float)max;
                 bin.ConvertTo(bin, MatType.CV_32F);
-                dst = (Mat)sourceAsInt.Mul(bin, 1);
+                dst = (Mat)sourceAsFloat.Mul(bin, 1);
             }
             if (operate == MathOperations.ClipAbove)
             {
-                Mat bin = BasicThresholdingFilters.ThresholdingAtThresh(sourceAsInt, scalarVal);
+                Mat bin = BasicThresholdingFilters.ThresholdingAtThresh(sourceAsFloat, scalarVal);
                 // The mask is reversed so that only pixels at or below the threshold are kept.
                 bin = GrayReverseImage(bin);
                 double min = double.MaxValue;
                 double max = double.MinValue;
-                // The swapped out arguments leave "min" holding the mask's maximum.
-                Cv2.MinMaxLoc(bin, out max, out min);
-                bin = bin / (float)min;
+                Cv2.MinMaxLoc(bin, out min, out max);
+                bin = bin / (float)max;
                 bin.ConvertTo(bin, MatType.CV_32F);
-                dst = (Mat)sourceAsInt.Mul(bin, 1);
+                dst = (Mat)sourceAsFloat.Mul(bin, 1);
             }
             
             return dst;
@@ -933,49 +925,47 @@ namespace ComputerVisionLibrary
         {
             float retVal = 0f;
             Mat dst = new Mat();
-            Mat sourceAsInt = new Mat();
-            src.ConvertTo(sourceAsInt, MatType.CV_32F);
+            Mat sourceAsFloat = new Mat();
+            src.ConvertTo(sourceAsFloat, MatType.CV_32F);
             src.CopyTo(dst);
             double min = double.MinValue;
             double max = double.MaxValue;
-            // The out arguments are swapped: "min" holds the maximum and "max" holds the minimum.
-            // The Max and Min cases below rely on this swap, so both must change together.
-            Cv2.MinMaxLoc(sourceAsInt, out max, out min);
+            Cv2.MinMaxLoc(sourceAsFloat, out min, out max);
             if (operate == ImageStat.Max)
-            {
-                retVal = (float)min;
-            }
-            if (operate == ImageStat.Min)
             {
                 retVal = (float)max;
             }
+            if (operate == ImageStat.Min)
+            {
+                retVal = (float)min;
+            }
             if (operate == ImageStat.Mean)
             {
-                retVal = (float)sourceAsInt.Mean();
+                retVal = (float)sourceAsFloat.Mean();
             }
             if(operate == ImageStat.Median)
             {
-                float[] piximgcp = new float[sourceAsInt.Rows * sourceAsInt.Cols];
-                for (int i = 0; i < sourceAsInt.Rows; i++)
+                float[] sortedPixels = new float[sourceAsFloat.Rows * sourceAsFloat.Cols];
+                for (int i = 0; i < sourceAsFloat.Rows; i++)
                 {
-                    for (int j = 0; j < sourceAsInt.Cols; j++)
+                    for (int j = 0; j < sourceAsFloat.Cols; j++)
                     {
-                        piximgcp[i * sourceAsInt.Cols + j] = sourceAsInt.Get<float>(i, j);
+                        sortedPixels[i * sourceAsFloat.Cols + j] = sourceAsFloat.Get<float>(i, j);
                     }
                 }
-                Array.Sort(piximgcp);
-                if (piximgcp.Length % 2 != 0)
+                Array.Sort(sortedPixels);
+                if (sortedPixels.Length % 2 != 0)
                 {
-                    retVal = piximgcp[piximgcp.Length / 2];
+                    retVal = sortedPixels[sortedPixels.Length / 2];
                 }
                 else
                 {
-                    retVal = (piximgcp[piximgcp.Length / 2 - 1] + piximgcp[piximgcp.Length / 2]) / 2;
+                    retVal = (sortedPixels[sortedPixels.Length / 2 - 1] + sortedPixels[sortedPixels.Length / 2]) / 2;
                 }
             }
             if (operate == ImageStat.Mode)
             {
-                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsInt);
+                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsFloat);
                 int mx = hist.Max();
                 List<int> ones = new List<int>();
                 for (int i = 0; i < hist.Length; i++)
@@ -991,54 +981,54 @@ namespace ComputerVisionLibrary
             }
             if (operate == ImageStat.StandardDev)
             {
-                float mn = (float)sourceAsInt.Mean();
+                float mn = (float)sourceAsFloat.Mean();
                 // This uses the sum of (x² − mean²) divided by (N − 1). A one-pixel image divides
                 // by zero.
-                retVal = (float)Math.Sqrt((float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
+                retVal = (float)Math.Sqrt((float)((Mat)(sourceAsFloat.Mul(sourceAsFloat, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1));
             }
             if (operate == ImageStat.Variance)
             {
-                float mn = (float)sourceAsInt.Mean();
+                float mn = (float)sourceAsFloat.Mean();
                 // This uses the same (N − 1) divisor as StandardDev, so N = 1 gives a division by
                 // zero.
-                retVal = (float)((Mat)(sourceAsInt.Mul(sourceAsInt, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)((Mat)(sourceAsFloat.Mul(sourceAsFloat, 1) - (Scalar)(mn * mn))).Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1);
             }
             if (operate == ImageStat.Sum)
             {
-                retVal = (float)sourceAsInt.Sum();
+                retVal = (float)sourceAsFloat.Sum();
             }
             if (operate == ImageStat.MeanAbsoluteDev)
             {
-                float mn = (float)sourceAsInt.Mean();
+                float mn = (float)sourceAsFloat.Mean();
 
                 // The divisor here is N − 1, not N.
-                retVal = (float)((Mat)Cv2.Abs((Mat)(sourceAsInt - (Scalar)mn))).Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)((Mat)Cv2.Abs((Mat)(sourceAsFloat - (Scalar)mn))).Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1);
             }
             if (operate == ImageStat.Skewness)//Fisher's moment coefficient of skewness
             {
-                float mn = (float)sourceAsInt.Mean();
-                Mat squareDiff = sourceAsInt.Mul(sourceAsInt, 1);
+                float mn = (float)sourceAsFloat.Mean();
+                Mat squareDiff = sourceAsFloat.Mul(sourceAsFloat, 1);
                 squareDiff -= (Scalar)(mn * mn);
                 // The standard deviation is computed the same way as in StandardDev. If it is
                 // zero, the standardized values below become non-finite.
-                float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
-                squareDiff = (sourceAsInt - (Scalar)mn) / std;
+                float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1));
+                squareDiff = (sourceAsFloat - (Scalar)mn) / std;
                 Cv2.Pow(squareDiff, 3, squareDiff);
-                retVal = (float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)squareDiff.Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1);
             }
             if (operate == ImageStat.Kurtosis)
             {
-                float mn = (float)sourceAsInt.Mean();
-                Mat squareDiff = sourceAsInt.Mul(sourceAsInt, 1);
+                float mn = (float)sourceAsFloat.Mean();
+                Mat squareDiff = sourceAsFloat.Mul(sourceAsFloat, 1);
                 squareDiff -= (Scalar)(mn * mn);
-                float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1));
-                squareDiff = (sourceAsInt - (Scalar)mn) / std;
+                float std = (float)Math.Sqrt((float)squareDiff.Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1));
+                squareDiff = (sourceAsFloat - (Scalar)mn) / std;
                 Cv2.Pow(squareDiff, 4, squareDiff);
-                retVal = (float)squareDiff.Sum() / (sourceAsInt.Cols * sourceAsInt.Rows - 1);
+                retVal = (float)squareDiff.Sum() / (sourceAsFloat.Cols * sourceAsFloat.Rows - 1);
             }
             if (operate == ImageStat.Entropy)
             {
-                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsInt);
+                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsFloat);
                 double numPix = hist.Sum();
                 double[] prob = new double[hist.Length];
                 for (int i = 0; i < hist.Length; i++)
@@ -1060,10 +1050,10 @@ namespace ComputerVisionLibrary
             }
             if (operate == ImageStat.NonZeroMean)
             {
-                float SumInt = (float)sourceAsInt.Sum();
+                float SumInt = (float)sourceAsFloat.Sum();
                 // The threshold at 0 gives 255 for positive pixels, so dividing by 255 counts
                 // them. The result is the image sum divided by the positive-pixel count.
-                float SumBin = (float)((Mat)(BasicThresholdingFilters.ThresholdingAtThresh(sourceAsInt, 0f) / 255.0)).Sum();
+                float SumBin = (float)((Mat)(BasicThresholdingFilters.ThresholdingAtThresh(sourceAsFloat, 0f) / 255.0)).Sum();
                 if (SumBin > 0f)
                 {
                     retVal = SumInt/SumBin;
@@ -1075,7 +1065,7 @@ namespace ComputerVisionLibrary
             }
             if (operate == ImageStat.NonZeroMode)
             {
-                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsInt);
+                int[] hist = BasicSmoothingFilters.MyHistogram(sourceAsFloat);
                 // The first and last bins are zeroed so that neither background nor saturation can
                 // become the mode.
                 hist[0] = 0;
@@ -1145,17 +1135,17 @@ namespace ComputerVisionLibrary
         {
             src1 = BasicSmoothingFilters.Img2Gray(src1);
             src2 = BasicSmoothingFilters.Img2Gray(src2);
-            Mat src11 = new Mat();
-            src1.ConvertTo(src11, MatType.CV_32F);
+            Mat srcx = new Mat();
+            src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(src2, MatType.CV_32F);
             const bool flag1 = false;
             bool flag2 = false;
-            int maxCol = src11.Cols;
+            int maxCol = srcx.Cols;
             if (maxCol < src2.Cols)
             {
                 maxCol = src2.Cols;
             }
-            int maxRow = src11.Rows;
+            int maxRow = srcx.Rows;
             if (maxRow < src2.Rows)
             {
                 maxRow = src2.Rows;
@@ -1166,14 +1156,14 @@ namespace ComputerVisionLibrary
             int PadX, PadY;
             if (!flag1)
             {
-                PadX = maxCol - src11.Cols;
+                PadX = maxCol - srcx.Cols;
                 PadX = (PadX > 0) ? PadX : 0;
-                PadY = maxRow - src11.Rows;
+                PadY = maxRow - srcx.Rows;
                 PadY = (PadY > 0) ? PadY : 0;
                 if (PadX > 0 || PadY > 0)
                 {
                     // Padding with 1 leaves the product unchanged in padded areas.
-                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
+                    Cv2.CopyMakeBorder(srcx, srcx, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
             if (!flag2)
@@ -1188,32 +1178,32 @@ namespace ComputerVisionLibrary
                     Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant, new Scalar(1));
                 }
             }
-            for(int i=0; i<src11.Rows; i++)
+            for(int i=0; i<srcx.Rows; i++)
             {
-                for(int j=0; j< src11.Cols; j++)
+                for(int j=0; j< srcx.Cols; j++)
                 {
                     // Every pixel is multiplied, so a 0/1 mask clears the masked-out pixels.
-                    src11.Set(i, j, src11.Get<float>(i, j) * srcy.Get<float>(i, j));
+                    srcx.Set(i, j, srcx.Get<float>(i, j) * srcy.Get<float>(i, j));
                 }
             }
-            return src11;
+            return srcx;
         }
 
         internal static Mat DivideImages(Mat src1, Mat src2)
         {
             src1 = BasicSmoothingFilters.Img2Gray(src1);
             src2 = BasicSmoothingFilters.Img2Gray(src2);
-            Mat src11 = new Mat();
-            src1.ConvertTo(src11, MatType.CV_32F);
+            Mat srcx = new Mat();
+            src1.ConvertTo(srcx, MatType.CV_32F);
             src2.ConvertTo(src2, MatType.CV_32F);
             const bool flag1 = false;
             bool flag2 = false;
-            int maxCol = src11.Cols;
+            int maxCol = srcx.Cols;
             if (maxCol < src2.Cols)
             {
                 maxCol = src2.Cols;
             }
-            int maxRow = src11.Rows;
+            int maxRow = srcx.Rows;
             if (maxRow < src2.Rows)
             {
                 maxRow = src2.Rows;
@@ -1224,15 +1214,15 @@ namespace ComputerVisionLibrary
             int PadX, PadY;
             if (!flag1)
             {
-                PadX = maxCol - src11.Cols;
+                PadX = maxCol - srcx.Cols;
                 PadX = (PadX > 0) ? PadX : 0;
-                PadY = maxRow - src11.Rows;
+                PadY = maxRow - srcx.Rows;
                 PadY = (PadY > 0) ? PadY : 0;
                 if (PadX > 0 || PadY > 0)
                 {
                     // Padding both images with 1 makes padded cells divide as 1/1 instead of
                     // hitting the zero-divisor path.
-                    Cv2.CopyMakeBorder(src11, src11, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
+                    Cv2.CopyMakeBorder(srcx, srcx, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
             if (!flag2)
@@ -1247,43 +1237,43 @@ namespace ComputerVisionLibrary
                     Cv2.CopyMakeBorder(srcy, srcy, 0, PadY, 0, PadX, BorderTypes.Constant,new Scalar(1));
                 }
             }
-            for (int i = 0; i < src11.Rows; i++)
+            for (int i = 0; i < srcx.Rows; i++)
             {
                 bool zeroFlag = false;
-                for (int j = 0; j < src11.Cols; j++)
+                for (int j = 0; j < srcx.Cols; j++)
                 {
                     if (srcy.Get<float>(i, j) != 0)
                     {
-                        src11.Set(i, j, src11.Get<float>(i, j) / srcy.Get<float>(i, j));
+                        srcx.Set(i, j, srcx.Get<float>(i, j) / srcy.Get<float>(i, j));
                     }
                     else
                     {
                         // If any divisor pixel is zero, the whole result becomes zeros of src1's
                         // size and division stops.
-                        src11 = Mat.Zeros(src1.Size(),MatType.CV_32F);
+                        srcx = Mat.Zeros(src1.Size(),MatType.CV_32F);
                         zeroFlag = true;
                         break; 
                     }
                 }
                 if (zeroFlag) break;
             }
-            return src11;
+            return srcx;
         }
         /// <summary>
         /// Linear-scales the image to 0 - 255 in gray scale and remove noise by differencing from the background image
         /// </summary>
-        /// <param name="srcxx">source image</param>
+        /// <param name="src">source image</param>
         /// <param name="forCorrelation">whether the standardization is to be used for under final cross-correlation calculation</param>
         /// <returns></returns>
-        internal static Mat BrightnessNormalize(Mat srcxx, bool forCorrelation = false)
+        internal static Mat BrightnessNormalize(Mat src, bool forCorrelation = false)
         {
             double min = double.MinValue;
             double max = double.MaxValue;
             // MinMaxLoc is called on the untouched input, so the final rescale maps the result
             // back onto the input's own minimum and maximum rather than onto 0 to 255.
-            Cv2.MinMaxLoc(srcxx, out min, out max);
+            Cv2.MinMaxLoc(src, out min, out max);
             Mat dest = new Mat();
-            srcxx.CopyTo(dest);
+            src.CopyTo(dest);
             dest.ConvertTo(dest, MatType.CV_32F);
             float mean = ImageStatistics(dest, ImageStat.Mean);
             float stdev = ImageStatistics(dest, ImageStat.StandardDev);

@@ -183,7 +183,7 @@ namespace ComputerVisionLibrary
         public Rendario.Imaging.IAdornedBitmapSource MeanVarianceFilter(Rendario.Imaging.IAdornedBitmapSource src, int windowWidth, int windowHeight, float meanWeight)
         {
             return new Rendario.Imaging.AdornedBitmapSource(BasicSmoothingFilters.MeanVarianceFilter(src.Image.CopyBitmapSourceToMat(),
-                windowWidth, windowHeight, (float)meanWeight).CopyMatToBitmapSource(), src.Metadata);
+                windowWidth, windowHeight, meanWeight).CopyMatToBitmapSource(), src.Metadata);
         }
         public Rendario.Imaging.IAdornedBitmapSource VarianceFilter(Rendario.Imaging.IAdornedBitmapSource src, int windowWidth, int windowHeight)
         {
@@ -540,17 +540,17 @@ namespace ComputerVisionLibrary
 
         public Rendario.Imaging.IAdornedBitmapSource MultiplyImages(Rendario.Imaging.IAdornedBitmapSource src1, Rendario.Imaging.IAdornedBitmapSource src2)
         {
-            Mat ptr1 = src1.Image.CopyBitmapSourceToMat();
-            Mat ptr2 = src2.Image.CopyBitmapSourceToMat();
+            Mat mat1 = src1.Image.CopyBitmapSourceToMat();
+            Mat mat2 = src2.Image.CopyBitmapSourceToMat();
 
-            return new Rendario.Imaging.AdornedBitmapSource(BasicUtilityFilters.MultiplyImages(ptr1, ptr2).CopyMatToBitmapSource(), src1.Metadata);
+            return new Rendario.Imaging.AdornedBitmapSource(BasicUtilityFilters.MultiplyImages(mat1, mat2).CopyMatToBitmapSource(), src1.Metadata);
         }
         public Rendario.Imaging.IAdornedBitmapSource DivideImages(Rendario.Imaging.IAdornedBitmapSource src1, Rendario.Imaging.IAdornedBitmapSource src2)
         {
-            Mat ptr1 = src1.Image.CopyBitmapSourceToMat();
-            Mat ptr2 = src2.Image.CopyBitmapSourceToMat();
+            Mat mat1 = src1.Image.CopyBitmapSourceToMat();
+            Mat mat2 = src2.Image.CopyBitmapSourceToMat();
 
-            return new Rendario.Imaging.AdornedBitmapSource(BasicUtilityFilters.DivideImages(ptr1, ptr2).CopyMatToBitmapSource(), src1.Metadata);
+            return new Rendario.Imaging.AdornedBitmapSource(BasicUtilityFilters.DivideImages(mat1, mat2).CopyMatToBitmapSource(), src1.Metadata);
         }
         public Rendario.Imaging.IAdornedBitmapSource NonLinearContrastEnhancementFilter(Rendario.Imaging.IAdornedBitmapSource src, int windowSize, float thr = 0)
         {

@@ -8,11 +8,11 @@ namespace ComputerVisionLibrary
     /// </summary>
     internal class MagnitudeDirectionBitMap : IMagnitudeDirectionBitMap
     {
-        public MagnitudeDirectionBitMap(IAdornedBitmapSource A, IAdornedBitmapSource P)
+        public MagnitudeDirectionBitMap(IAdornedBitmapSource M, IAdornedBitmapSource D)
         {
-            Magnitude = A;
+            Magnitude = M;
 
-            Direction = P;
+            Direction = D;
         }
 
         public IAdornedBitmapSource Magnitude { get; set; }
