@@ -17,25 +17,25 @@ namespace ComputerVisionLibrary
 		public static double Measure(IAdornedBitmapSource inputImage)
 		{
 			// Generate image matrix
-			Mat spclBmpSourceImage = inputImage.Image.ToMat();
+			Mat sourceImage = inputImage.Image.ToMat();
 
 			// Prepare image for processing
-			Cv2.MedianBlur(spclBmpSourceImage, spclBmpSourceImage, 21);
-			Cv2.GaussianBlur(spclBmpSourceImage, spclBmpSourceImage, new Size(5, 5), 0.3, 0, OpenCvSharp.BorderTypes.Reflect101);
-			Mat imageForDwtActual = new Mat();
-			spclBmpSourceImage.ConvertTo(imageForDwtActual, MatType.CV_32F);
+			Cv2.MedianBlur(sourceImage, sourceImage, 21);
+			Cv2.GaussianBlur(sourceImage, sourceImage, new Size(5, 5), 0.3, 0, OpenCvSharp.BorderTypes.Reflect101);
+			Mat imageForDwt = new Mat();
+			sourceImage.ConvertTo(imageForDwt, MatType.CV_32F);
 			double min, max;
-			imageForDwtActual.MinMaxLoc(out min, out max);
+			imageForDwt.MinMaxLoc(out min, out max);
 			// Dividing by the maximum puts values in [0,1]; an all-zero image divides by zero.
-			imageForDwtActual = imageForDwtActual / max;
+			imageForDwt = imageForDwt / max;
 			// Squared values make the sum below the total energy that the wavelet energy is
 			// compared with; the transform itself takes the unsquared image, as it squares its
 			// coefficients.
 			Mat squaredImage = new Mat();
-			Cv2.Pow(imageForDwtActual, 2, squaredImage);
+			Cv2.Pow(imageForDwt, 2, squaredImage);
 
 			double fullImageEnergy = Cv2.Sum(squaredImage).Val0;
-			double waveletEnergy = GetDWTEnergy(imageForDwtActual);
+			double waveletEnergy = GetDWTEnergy(imageForDwt);
 
 			double correctedSharpness = waveletEnergy / (fullImageEnergy - waveletEnergy);
 			return -1000.0 * Math.Log(1.0 - correctedSharpness);

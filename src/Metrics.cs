@@ -11,9 +11,7 @@ namespace ComputerVisionLibrary
         public double PyramidSharpness(IAdornedBitmapSource image, int startSample, int endSample, bool absolute = false)
         {
             var pyramidSharpness = new PyramidSharpness();
-            var v = pyramidSharpness.Compute(image, startSample, endSample, absolute);
-
-            return v;
+            return pyramidSharpness.Compute(image, startSample, endSample, absolute);
         }
 
         /// <summary>
@@ -21,9 +19,7 @@ namespace ComputerVisionLibrary
         /// </summary>
         public double DWTSharpness(IAdornedBitmapSource image)
         {
-            var v = DiscreteWaveletTransformSharpness.Measure(image);
-
-            return v;
+            return DiscreteWaveletTransformSharpness.Measure(image);
         }
     }
 }

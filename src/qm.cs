@@ -77,7 +77,7 @@ namespace ComputerVisionLibrary
                 myInterQuartileMeasure.mask = Mat.Ones(src.Size(), src.Type());
             myInterQuartileMeasure.SignalStrength = 0.0;
             myInterQuartileMeasure.NoiseStrength = 0.0;
-            Thread myInterQuartileThread = new Thread(myInterQuartileMeasure.InterQuratile);
+            Thread myInterQuartileThread = new Thread(myInterQuartileMeasure.InterQuartile);
 
             MyBrightnessMeasure myBrightnessMeasure = new MyBrightnessMeasure();
             myBrightnessMeasure.srcx = src;
@@ -119,7 +119,7 @@ namespace ComputerVisionLibrary
                 myCNRcontrastMeasure.mask = Mat.Ones(src.Size(), src.Type());
             }
             // Copies NoiseStrength as it stands at this point, before any thread has started.
-            myCNRcontrastMeasure.nx = myInterQuartileMeasure.NoiseStrength;
+            myCNRcontrastMeasure.noiseStrength = myInterQuartileMeasure.NoiseStrength;
             Thread myCNRcontrastMeasureThread = new Thread(myCNRcontrastMeasure.CNRcontrast);
 
             MyTextureMeasure myTextureMeasure = new MyTextureMeasure();
@@ -228,11 +228,11 @@ namespace ComputerVisionLibrary
             double cnrVal = -1;
             double varContrastVal = -1;
             double contrastratioVal = -1;
-            double entropy_val = -1;
             double contrast_val = -1;
-            double dissimilarity_val = -1;
-            double asm_val = -1;
+            double entropy_val = -1;
             double homogeneity_val = -1;
+            double asm_val = -1;
+            double dissimilarity_val = -1;
             double maxProb_val = -1;
             double variance_val = -1;
             double mean_val = -1;
@@ -302,11 +302,11 @@ namespace ComputerVisionLibrary
 
             if (sm.Texture)
             {
-                entropy_val = myTextureMeasure.metric.TxMatrix_contrast;
-                contrast_val = myTextureMeasure.metric.TxMatrix_entropy;
-                dissimilarity_val = myTextureMeasure.metric.TxMatrix_homogeneity;
+                contrast_val = myTextureMeasure.metric.TxMatrix_contrast;
+                entropy_val = myTextureMeasure.metric.TxMatrix_entropy;
+                homogeneity_val = myTextureMeasure.metric.TxMatrix_homogeneity;
                 asm_val = myTextureMeasure.metric.TxMatrix_asm;
-                homogeneity_val = myTextureMeasure.metric.TxMatrix_dissimilarity;
+                dissimilarity_val = myTextureMeasure.metric.TxMatrix_dissimilarity;
                 maxProb_val = myTextureMeasure.metric.TxMatrix_maxProb;
                 variance_val = myTextureMeasure.metric.TxMatrix_variance;
                 mean_val = myTextureMeasure.metric.TxMatrix_mean;
@@ -335,11 +335,11 @@ namespace ComputerVisionLibrary
          histDistVal,
          vignetteVal,
          structAmpHistDistVal,
-         entropy_val,
          contrast_val,
-         dissimilarity_val,
-         asm_val,
+         entropy_val,
          homogeneity_val,
+         asm_val,
+         dissimilarity_val,
          maxProb_val,
          variance_val,
          mean_val,
@@ -501,11 +501,11 @@ namespace ComputerVisionLibrary
                     {
                         float sum = 0;
                         float count = 0;
-                        sum = sum + sp[1] + sp[0] + sp[(int)sp.Count - 1];
+                        sum = sum + sp[1] + sp[0] + sp[sp.Count - 1];
                         tableauL[0] = sum / 3.0F;
                         sum = 0;
-                        sum = sum + sp[(int)sp.Count - 2] + sp[(int)sp.Count - 1] + sp[0];
-                        tableauL[(int)tableauL.Count - 1] = sum / 3.0F;
+                        sum = sum + sp[sp.Count - 2] + sp[sp.Count - 1] + sp[0];
+                        tableauL[tableauL.Count - 1] = sum / 3.0F;
                         sum = 0;
                         for (int x = i - 1; x <= i + 1; x++)
                         {
@@ -635,7 +635,7 @@ namespace ComputerVisionLibrary
                 }
 
                 // allocate output memory
-                StigScore = new double[] { (double)Math.Abs(r_stig[0]), (double)Math.Abs(r_stig[1]) };
+                StigScore = new double[] { Math.Abs(r_stig[0]), Math.Abs(r_stig[1]) };
 
                 // done flag
                 done = true;
@@ -692,7 +692,7 @@ namespace ComputerVisionLibrary
 
                 mag = mag.Mul(masker);
                 // The total masked energy minus the mean masked energy.
-                CurtainScore = (double)(double)mag.Sum() - (double)mag.Mean();
+                CurtainScore = (double)mag.Sum() - (double)mag.Mean();
 
                 done = true;
 
@@ -721,15 +721,14 @@ namespace ComputerVisionLibrary
 
                 Mat noiseRemove = tmp.Mul(tmp);
 
-                double val2 = qm.GetDWTEnergy(tmp);
+                double Pcw = qm.GetDWTEnergy(tmp);
 
                 double P0 = (double)Cv2.Sum(noiseRemove);
-                double Pcw = val2;
                 // Example: P0 = 1000 and Pcw = 100 give 100 / 900, about 0.111, and the score is
                 // |1000 ln(0.889)|, about 118.
-                double anMetric = Pcw / (P0 - Pcw);
+                double energyRatio = Pcw / (P0 - Pcw);
 
-                EnergyScore = (double)Math.Abs(-1000 * (Math.Log(1 - anMetric)));
+                EnergyScore = Math.Abs(-1000 * (Math.Log(1 - energyRatio)));
             }
 
         }
@@ -897,7 +896,7 @@ namespace ComputerVisionLibrary
                     for (int i = 0; i < srcx.Width; i++)
                     {
                         // The bins come from the same 0..255 8-bit copy as the second histogram.
-                        hist_src[(int)tmp.Get<Byte>(j, i)]++;
+                        hist_src[tmp.Get<Byte>(j, i)]++;
                     }
                 }
 
@@ -914,7 +913,7 @@ namespace ComputerVisionLibrary
                 {
                     for (int i = 0; i < tmp.Width; i++)
                     {
-                        hist_dst[(int)tmp.Get<Byte>(j, i)]++;
+                        hist_dst[tmp.Get<Byte>(j, i)]++;
                     }
                 }
 
@@ -957,20 +956,20 @@ namespace ComputerVisionLibrary
                 Cv2.Sobel(tmp, differentialY, tmp.Type(), 0, 1, 3, 1, 0, BorderTypes.Replicate);
                 differentialY = differentialY.Mul(differentialY);
 
-                Mat labProc = new Mat(tmp.Size(), MatType.CV_32F);
-                Cv2.Sqrt((Mat)(differentialX + differentialY), labProc);
+                Mat structAmp = new Mat(tmp.Size(), MatType.CV_32F);
+                Cv2.Sqrt((Mat)(differentialX + differentialY), structAmp);
                 differentialX.Dispose();
                 differentialY.Dispose();
 
-                labProc = qm.linearScaleFilterMinMax(labProc, 0.0, 255.0);
-                labProc.ConvertTo(labProc, MatType.CV_8U);
+                structAmp = qm.linearScaleFilterMinMax(structAmp, 0.0, 255.0);
+                structAmp.ConvertTo(structAmp, MatType.CV_8U);
 
                 float[] hist_first = new float[256];
-                for (int j = 0; j < labProc.Height; j++)
+                for (int j = 0; j < structAmp.Height; j++)
                 {
-                    for (int i = 0; i < labProc.Width; i++)
+                    for (int i = 0; i < structAmp.Width; i++)
                     {
-                        hist_first[(int)labProc.Get<Byte>(j, i)]++;
+                        hist_first[structAmp.Get<Byte>(j, i)]++;
                     }
                 }
 
@@ -991,21 +990,21 @@ namespace ComputerVisionLibrary
                 Cv2.Sobel(tmp2, differentialY, tmp2.Type(), 0, 1, 3, 1, 0, BorderTypes.Replicate);
                 differentialY = differentialY.Mul(differentialY);
                 
-                Mat labProc2 = new Mat(tmp2.Size(), MatType.CV_32F);
-                Cv2.Sqrt((Mat)(differentialX + differentialY), labProc2);
+                Mat structAmp2 = new Mat(tmp2.Size(), MatType.CV_32F);
+                Cv2.Sqrt((Mat)(differentialX + differentialY), structAmp2);
                 differentialX.Dispose();
                 differentialY.Dispose();
 
-                labProc2 = qm.linearScaleFilterMinMax(labProc2, 0.0, 255.0);
-                labProc2.ConvertTo(labProc2, MatType.CV_8U);
-                labProc2 = qm.contrastLimitingAdaptiveHistogramEqualization(labProc2, 16, 16, 1.0F);
+                structAmp2 = qm.linearScaleFilterMinMax(structAmp2, 0.0, 255.0);
+                structAmp2.ConvertTo(structAmp2, MatType.CV_8U);
+                structAmp2 = qm.contrastLimitingAdaptiveHistogramEqualization(structAmp2, 16, 16, 1.0F);
 
                 float[] hist_last = new float[256];
-                for (int j = 0; j < labProc2.Height; j++)
+                for (int j = 0; j < structAmp2.Height; j++)
                 {
-                    for (int i = 0; i < labProc2.Width; i++)
+                    for (int i = 0; i < structAmp2.Width; i++)
                     {
-                        hist_last[(int)labProc2.Get<Byte>(j, i)]++;
+                        hist_last[structAmp2.Get<Byte>(j, i)]++;
                     }
                 }
 
@@ -1037,11 +1036,11 @@ namespace ComputerVisionLibrary
             public double InterQuartileScore;
             public bool done;
 
-            public void InterQuratile()
+            public void InterQuartile()
             {
                 // The number of zero pixels in a 0/1 mask; the same number of the smallest
                 // intensities is removed after sorting, not the masked pixels themselves.
-                int noiseMaskLength = (int)mask.Width * mask.Height - (int)mask.Sum();
+                int noiseMaskLength = mask.Width * mask.Height - (int)mask.Sum();
 
                 Mat tmp = qm.linearScaleFilterMinMax(srcx, 0.0, 255.0);
                 tmp.ConvertTo(tmp, MatType.CV_32F);
@@ -1074,9 +1073,9 @@ namespace ComputerVisionLibrary
                 double sumSQ = 0.0;
                 for (int i = 0; i < SortedSignal.Count; i++)
                 {
-                    sumSQ += (double)((SortedSignal[i] - SignalStrength) * (SortedSignal[i] - SignalStrength));
+                    sumSQ += (SortedSignal[i] - SignalStrength) * (SortedSignal[i] - SignalStrength);
                 }
-                NoiseStrength = (double)(System.Math.Sqrt(sumSQ / SortedSignal.Count));
+                NoiseStrength = System.Math.Sqrt(sumSQ / SortedSignal.Count);
                 done = true;
             }
 
@@ -1092,7 +1091,7 @@ namespace ComputerVisionLibrary
             
             public Mat srcx;
             public Mat mask;
-            public double nx;
+            public double noiseStrength;
 
             public double CNRcontrastScore;
 
@@ -1398,18 +1397,18 @@ private double[,] getTxMatrix(Mat image, int dx, int dy)
             {
                 for (int x = dx; x < width - dx; x++)
                 {
-                    int i_1_ = y - dy;
-                    int j_1_ = x - dy;
-                    int i2_ = x + dy;
+                    int yUp = y - dy;
+                    int xLeft = x - dy;
+                    int xRight = x + dy;
 
-                    TxMatrix_Action1_[(int)gray_[x, y], (int)gray_[i2_, y]] += 1;
-                    TxMatrix_Action2_[(int)gray_[x, y], (int)gray_[i2_, i_1_]] += 1;
-                    TxMatrix_Action3_[(int)gray_[x, y], (int)gray_[x, i_1_]] += 1;
-                    TxMatrix_Action4_[(int)gray_[x, y], (int)gray_[j_1_, i_1_]] += 1;
-                    TxMatrix_Action5_[(int)gray_[i2_, y], (int)gray_[x, y]] += 1;
-                    TxMatrix_Action6_[(int)gray_[i2_, i_1_], (int)gray_[x, y]] += 1;
-                    TxMatrix_Action7_[(int)gray_[x, i_1_], (int)gray_[x, y]] += 1;
-                    TxMatrix_Action8_[(int)gray_[j_1_, i_1_], (int)gray_[x, y]] += 1;
+                    TxMatrix_Action1_[(int)gray_[x, y], (int)gray_[xRight, y]] += 1;
+                    TxMatrix_Action2_[(int)gray_[x, y], (int)gray_[xRight, yUp]] += 1;
+                    TxMatrix_Action3_[(int)gray_[x, y], (int)gray_[x, yUp]] += 1;
+                    TxMatrix_Action4_[(int)gray_[x, y], (int)gray_[xLeft, yUp]] += 1;
+                    TxMatrix_Action5_[(int)gray_[xRight, y], (int)gray_[x, y]] += 1;
+                    TxMatrix_Action6_[(int)gray_[xRight, yUp], (int)gray_[x, y]] += 1;
+                    TxMatrix_Action7_[(int)gray_[x, yUp], (int)gray_[x, y]] += 1;
+                    TxMatrix_Action8_[(int)gray_[xLeft, yUp], (int)gray_[x, y]] += 1;
 
                 }
             }
@@ -1453,7 +1452,7 @@ private double[,] getTxMatrix(Mat image, int dx, int dy)
                 {
                     for (int i = 0; i < totalValues_; i++)
                     {
-                        TxMatrix_[i, j] = (double)(TxMatrix_[i, j] / txSum_);
+                        TxMatrix_[i, j] = TxMatrix_[i, j] / txSum_;
                     }
                 }
             }
@@ -1471,7 +1470,7 @@ private double getContrastTx(double[,] TxMatrix_)
             {
                 for (int i = 0; i < TxMatrix_.GetLength(0); i++)
                 {
-                    contrast_ += (j - i) * (j - i) * (double)TxMatrix_[i, j];
+                    contrast_ += (j - i) * (j - i) * TxMatrix_[i, j];
                 }
             }
             return contrast_;
@@ -1485,7 +1484,7 @@ private double getContrastTx(double[,] TxMatrix_)
                 for (int i = 0; i < TxMatrix_.GetLength(0); i++)
                 {
                     if (TxMatrix_[i, j] > 0)
-                        entropy_ += (double)TxMatrix_[i, j] * -1 * Math.Log(TxMatrix_[i, j], 2.0);
+                        entropy_ += TxMatrix_[i, j] * -1 * Math.Log(TxMatrix_[i, j], 2.0);
                 }
             }
             return entropy_;
@@ -1530,7 +1529,7 @@ private double getContrastTx(double[,] TxMatrix_)
                 {
                     if (j != i)
                     {
-                        dissimilarity_ += (double)TxMatrix_[i, j] * Math.Abs(j-i);
+                        dissimilarity_ += TxMatrix_[i, j] * Math.Abs(j-i);
                     }
                 }
             }
@@ -1547,7 +1546,7 @@ private double getContrastTx(double[,] TxMatrix_)
                     // Diagonal cells are skipped so the 1 / (j - i)^2 weight never divides by
                     // zero.
                     if (j != i)
-                        homogeneity_ += (double)TxMatrix_[i, j] / ((j - i) * (j - i));
+                        homogeneity_ += TxMatrix_[i, j] / ((j - i) * (j - i));
                 }
             }
             return homogeneity_;
@@ -1568,7 +1567,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
         private double getEnergyTx(double[,] TxMatrix_)
         {
-            return (double)Math.Sqrt(getAngularSecondMoment(TxMatrix_));
+            return Math.Sqrt(getAngularSecondMoment(TxMatrix_));
         }
 
         private double getMaxProbability(double[,] TxMatrix_)
@@ -1578,7 +1577,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
         private double getStdDeviationTx(double varianceTx)
         {
-            return (double)Math.Sqrt(varianceTx);
+            return Math.Sqrt(varianceTx);
         }
 
         private double getCorrelationTx(double[,] TxMatrix_, double meanTx, double varianceTx)
@@ -1661,7 +1660,7 @@ private double getContrastTx(double[,] TxMatrix_)
 
             // 0.707 approximates 1/sqrt(2), the Haar normalisation, so sums and differences of
             // pixel pairs keep roughly the same energy scale.
-            float w_hi_gh = 0.707f;
+            float cInvRt2 = 0.707f;
             double energy = 0;
             Mat subMat3 = new Mat();
             res.CopyTo(subMat3);
@@ -1682,8 +1681,8 @@ private double getContrastTx(double[,] TxMatrix_)
                         double a = subMat3.Get<float>(i, j);
                         double b = subMat3.Get<float>(i + 1, j);
 
-                        float c = (float)(a + b) * w_hi_gh;
-                        float d = (float)((a - b)) * w_hi_gh;
+                        float c = (float)(a + b) * cInvRt2;
+                        float d = (float)((a - b)) * cInvRt2;
 
                         int x = i / 2;
                         C.Set<float>(x, j, c);
@@ -1698,8 +1697,8 @@ private double getContrastTx(double[,] TxMatrix_)
                         double a = C.Get<float>(i, j);
                         double b = C.Get<float>(i, j + 1);
 
-                        float c = (float)(a + b) * w_hi_gh;
-                        float d = (float)((a - b)) * w_hi_gh;
+                        float c = (float)(a + b) * cInvRt2;
+                        float d = (float)((a - b)) * cInvRt2;
 
                         int x = j / 2;
                         E.Set<float>(i, x, c);
@@ -1714,8 +1713,8 @@ private double getContrastTx(double[,] TxMatrix_)
                         double a = D.Get<float>(i, j);
                         double b = D.Get<float>(i, j + 1);
 
-                        float c = (float)(a + b) * w_hi_gh;
-                        float d = (float)((a - b)) * w_hi_gh;
+                        float c = (float)(a + b) * cInvRt2;
+                        float d = (float)((a - b)) * cInvRt2;
 
                         int x = j / 2;
                         G.Set<float>(i, x, c);
@@ -1961,14 +1960,14 @@ private double getContrastTx(double[,] TxMatrix_)
             src.ConvertTo(srctmp, MatType.CV_32F);
             ComplexMat srcfimg = ForwardFFT(srctmp);
             // power 2
-            Mat pwr_rdpart = new Mat();
-            Cv2.Pow(srcfimg.Real, 2.0, pwr_rdpart);
+            Mat pwr_realpart = new Mat();
+            Cv2.Pow(srcfimg.Real, 2.0, pwr_realpart);
             Mat pwr_imgpart = new Mat();
             Cv2.Pow(srcfimg.Imaginary, 2.0, pwr_imgpart);
 
             // Get Amplitude spectra
             Mat magnitude = new Mat();
-            Cv2.Sqrt((Mat)(pwr_rdpart + pwr_imgpart), magnitude);
+            Cv2.Sqrt((Mat)(pwr_realpart + pwr_imgpart), magnitude);
 
             // Apply log scale transform
             if (logScale == true)
@@ -2003,9 +2002,9 @@ private double getContrastTx(double[,] TxMatrix_)
                 {
                     // extract complex part
                     float im = srcfimg.Imaginary.Get<float>(x, y);
-                    float rd = srcfimg.Real.Get<float>(x, y);
+                    float re = srcfimg.Real.Get<float>(x, y);
 
-                    phasespectra.Set<float>(x, y, (float)Math.Atan2(im, rd));
+                    phasespectra.Set<float>(x, y, (float)Math.Atan2(im, re));
                 }
             }
             if (rearrange == true)
@@ -2361,50 +2360,50 @@ private double getContrastTx(double[,] TxMatrix_)
         //Kittler function
         static private float MinimumErrorOptimize(float[] p, int k, float ut, float vt)
         {
-            float sum1 = 0;
-            float sum2 = 0;
-            float sum3 = 0;
-            float sum4 = 0;
-            float sum5 = 0;
+            float w0 = 0;
+            float w1 = 0;
+            float u0 = 0;
+            float u1 = 0;
+            float v0 = 0;
 
             for (int x = k; x < p.Length; x++)
             {
-                sum1 = sum1 + p[x];
+                w0 = w0 + p[x];
             }
             for (int x = 1; x < k; x++)
             {
-                sum2 = sum2 + p[x];
+                w1 = w1 + p[x];
             }
             for (int x = k; x < p.Length; x++)
             {
-                sum3 = sum3 + x * p[x];
+                u0 = u0 + x * p[x];
             }
 
             for (int x = 1; x < k; x++)
             {
-                sum4 = sum4 + x * p[x];
+                u1 = u1 + x * p[x];
             }
 
-            // The first moments and the variances are divided by the class weights, so sum3 and
-            // sum4 are the class means and sum5 and sum6 the class variances.
-            sum3 /= sum1;
-            sum4 /= sum2;
+            // The first moments and the variances are divided by the class weights, so u0 and
+            // u1 are the class means and v0 and v1 the class variances.
+            u0 /= w0;
+            u1 /= w1;
             for (int x = k; x < p.Length; x++)
             {
-                sum5 = sum5 + (x - sum3) * (x - sum3) * p[x];
+                v0 = v0 + (x - u0) * (x - u0) * p[x];
             }
-            sum5 /= sum1;
-            float sum6 = 0;
+            v0 /= w0;
+            float v1 = 0;
             for (int x = 0; x < k; x++)
             {
-                sum6 = sum6 + (x - sum4) * (x - sum4) * p[x];
+                v1 = v1 + (x - u1) * (x - u1) * p[x];
             }
-            sum6 /= sum2;
+            v1 /= w1;
             // Minimum-error criterion on the variances: smaller is better. A class with zero
             // weight (0/0) or zero variance gives NaN, which never wins.
-            if (!(sum5 > 0 && sum6 > 0))
+            if (!(v0 > 0 && v1 > 0))
                 return float.NaN;
-            return (float)(1 + (sum1 * Math.Log(sum5) + sum2 * Math.Log(sum6)) - 2 * (sum1 * Math.Log(sum1) + sum2 * Math.Log(sum2)));
+            return (float)(1 + (w0 * Math.Log(v0) + w1 * Math.Log(v1)) - 2 * (w0 * Math.Log(w0) + w1 * Math.Log(w1)));
         }
 
         /// <summary>
@@ -2426,7 +2425,7 @@ private double getContrastTx(double[,] TxMatrix_)
             {
                 for (int i = 0; i < srctmp.Width; i++)
                 {
-                    histogramData[(byte)srctmp.Get<Byte>(j, i)]++;
+                    histogramData[srctmp.Get<Byte>(j, i)]++;
                 }
             }
             float[] p = new float[histogramData.Length];
@@ -2489,11 +2488,11 @@ private double getContrastTx(double[,] TxMatrix_)
             srcx.ConvertTo(srcx, MatType.CV_8U);
 
             // The clip limit of 40 given on creation is replaced by cLimit straight after.
-            CLAHE cLaHE = Cv2.CreateCLAHE(40);
-            cLaHE.ClipLimit = cLimit;
-            cLaHE.TilesGridSize = new OpenCvSharp.Size(windowWidth, windowHeight);
+            CLAHE clahe = Cv2.CreateCLAHE(40);
+            clahe.ClipLimit = cLimit;
+            clahe.TilesGridSize = new OpenCvSharp.Size(windowWidth, windowHeight);
             Mat dst = new Mat(srcx.Size(), srcx.Type());
-            cLaHE.Apply(srcx, dst);
+            clahe.Apply(srcx, dst);
             dst.ConvertTo(dst, src.Type());
             dst = linearScaleFilterMinMax(dst, (float)minVal, (float)maxVal);
             return dst;
