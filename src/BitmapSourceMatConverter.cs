@@ -61,7 +61,7 @@ namespace ComputerVisionLibrary
 				// Size spans DataStart to DataEnd, which includes row padding, so it matches the
 				// stride passed below rather than width times bytes per pixel.
 				int bufferSize = GetIntegerSize(image.DataEnd.ToInt64() - image.DataStart.ToInt64());
-				int vectorStride = GetIntegerStrite(image.Step());
+				int vectorStride = GetIntegerStride(image.Step());
 				PixelFormat pixelFormat = GetPixelFormat(image.Type());
 				// The bitmap is created at 96 DPI, so WPF shows one pixel per device-independent
 				// unit.
@@ -82,25 +82,25 @@ namespace ComputerVisionLibrary
 			}
 		}
 
-		private static int GetIntegerStrite(long step)
+		private static int GetIntegerStride(long step)
 		{			
 			return GetIntegerFromLong(step, $"Mat image stride is too long {step}. Must be less than {int.MaxValue}");
 		}
 
-		private static int GetIntegerSize(long step)
+		private static int GetIntegerSize(long size)
 		{
-			return GetIntegerFromLong(step, $"Size {step} is bigger than limit size {int.MaxValue}");
+			return GetIntegerFromLong(size, $"Size {size} is bigger than limit size {int.MaxValue}");
 		}
 
-		private static int GetIntegerFromLong(long step, string errorMessage)
+		private static int GetIntegerFromLong(long value, string errorMessage)
 		{
 			// Only the upper bound is checked; a negative value passes through and is cast
 			// unchanged.
-			if (step > int.MaxValue) 
+			if (value > int.MaxValue) 
 			{
 				throw new NotSupportedException(errorMessage);
 			}
-			return (int)step;
+			return (int)value;
 		}
 
 		private static MatType GetMatType(PixelFormat pixelFormat)

@@ -58,15 +58,15 @@ namespace ComputerVisionLibrary
             var shiftY = -shiftPoint.Y;
             var blendImage = sourceBlendImage.Clone();
 
-            var _expand = 0.25f;
+            var expand = 0.25f;
             // Both images are padded by a quarter of their size plus 10 on each side, so that the
             // shifted crop below stays inside the padded image.
-            var __PadX = (int)(blendImage.Width * _expand) + 10; //这一步增加10 没有特别的作用
-            var __PadY = (int)(blendImage.Height * _expand) + 10;
+            var padX = (int)(blendImage.Width * expand) + 10; //这一步增加10 没有特别的作用
+            var padY = (int)(blendImage.Height * expand) + 10;
             // These limits are a quarter of the region, scaled back from the half-size template to
             // full resolution like xShift and yShift.
-            var xRange = (int)(_expand * template.Width / scale);
-            var yRange = (int)(_expand * template.Height / scale);
+            var xRange = (int)(expand * template.Width / scale);
+            var yRange = (int)(expand * template.Height / scale);
 
             // A frame is blended only when the match score exceeds 0.5 and the shift is inside the
             // limits. Otherwise shift and padding are zeroed, and the result is an unchanged copy
@@ -74,7 +74,7 @@ namespace ComputerVisionLibrary
             if (conf > 0.5 && xShift < xRange && yShift < yRange)  //小于0.25时  代表已经位移完成，可以Blend俩图
             {
                 int constant = (int)blendImage.Mean();
-                blendImage = BasicUtilityFilters.PadImage(blendImage, __PadY, __PadY, __PadX, __PadX, constant);
+                blendImage = BasicUtilityFilters.PadImage(blendImage, padY, padY, padX, padX, constant);
                 // Converting to 32-bit float after padding keeps the weighted sum from rounding or
                 // saturating in the source depth.
                 blendImage.ConvertTo(blendImage, MatType.CV_32FC1);
@@ -82,7 +82,7 @@ namespace ComputerVisionLibrary
 
                 image2.ConvertTo(image2, MatType.CV_32FC1);
                 constant = (int)image2.Mean();
-                image2 = BasicUtilityFilters.PadImage(image2, __PadY, __PadY, __PadX, __PadX, constant);
+                image2 = BasicUtilityFilters.PadImage(image2, padY, padY, padX, padX, constant);
 
                 // weightIndex is incremented before use, so the new frame gets 1/(weightIndex+1)
                 // and the result is a running mean. For example, 1 gives 0.5 and 0.5, and 3 gives
@@ -101,13 +101,13 @@ namespace ComputerVisionLibrary
                 Console.WriteLine("Solution: Improve your image quality such as contrast, brightness and SNR");
                 shiftX = 0;
                 shiftY = 0;
-                __PadX = 0;
-                __PadY = 0;
+                padX = 0;
+                padY = 0;
             }
             // This crops back to the source size. The offset combines the padding with the
             // compensating shift, so the result lines up with the new frame. When the frame is
             // rejected, both are zero and the crop starts at the origin.
-            var roii = new Rect((int)(shiftX + __PadX), (int)(shiftY + __PadY), sourceBlendImage.Width, sourceBlendImage.Height);
+            var roii = new Rect((int)(shiftX + padX), (int)(shiftY + padY), sourceBlendImage.Width, sourceBlendImage.Height);
             blendImage = new Mat(blendImage, roii);
             // The output is converted back to the source type so the caller can feed it in again
             // as the next sourceBlendImage.
@@ -188,20 +188,20 @@ namespace ComputerVisionLibrary
             // The image is padded by a quarter of the template on each side so the template can
             // slide up to that far in any direction. This padding bounds the measurable shift.
             image = BasicUtilityFilters.PadImage(image, template.Height / 4, template.Height / 4, template.Width / 4, template.Width / 4, -1);
-            int WindowWidth = (int)(0.01 * image.Cols);
+            int windowWidth = (int)(0.01 * image.Cols);
             // The filter window is 1% of the padded image size, but never below 11. For example,
             // 2000 cols gives 20, and 500 cols gives 11.
-            WindowWidth = WindowWidth < 11 ? 11 : WindowWidth;
-            int WindowHegiht = (int)(0.01 * image.Rows);
-            WindowHegiht = WindowHegiht < 11 ? 11 : WindowHegiht;
+            windowWidth = windowWidth < 11 ? 11 : windowWidth;
+            int windowHeight = (int)(0.01 * image.Rows);
+            windowHeight = windowHeight < 11 ? 11 : windowHeight;
             image.ConvertTo(image, MatType.CV_32F);
             //增强边缘特征
             //相关系数模板匹配
-            Mat image1 = MVFilter(image, WindowWidth, WindowHegiht);
+            Mat image1 = MVFilter(image, windowWidth, windowHeight);
 
             template.ConvertTo(template, MatType.CV_32F);
             //增强边缘特征
-            Mat template1 = MVFilter(template, WindowWidth, WindowHegiht);
+            Mat template1 = MVFilter(template, windowWidth, windowHeight);
 
             Mat res1 = new Mat();
             Cv2.MatchTemplate(image1, template1, res1, TemplateMatchModes.CCoeffNormed);// float类型的mat
@@ -213,9 +213,8 @@ namespace ComputerVisionLibrary
             OpenCvSharp.Point min = new OpenCvSharp.Point();
             OpenCvSharp.Point max = new OpenCvSharp.Point();
 
-            // MinMaxLoc fills the minimum first, so minV receives the highest correlation score
-            // and min holds its location. Everything below uses them as the best match.
-            Cv2.MinMaxLoc(res1, out maxV, out minV, out max, out min);
+            // maxV is the highest correlation score and max its location, the best match.
+            Cv2.MinMaxLoc(res1, out minV, out maxV, out min, out max);
             float X;
             float Y;
             if (subPixelAccuracy)
@@ -228,22 +227,22 @@ namespace ComputerVisionLibrary
                 {
                     for (var j = -5; j <= 5; j++)
                     {
-                        var y = min.Y + i < 0 ? 0 : min.Y + i;
+                        var y = max.Y + i < 0 ? 0 : max.Y + i;
                         y = y > res1.Height - 1 ? res1.Height - 1 : y;
-                        var x = min.X + j < 0 ? 0 : min.X + j;
+                        var x = max.X + j < 0 ? 0 : max.X + j;
                         x = x > res1.Width - 1 ? res1.Width - 1 : x;
-                        if (res1.Get<float>(min.Y + i, min.X + j) == minV)
+                        if (res1.Get<float>(max.Y + i, max.X + j) == maxV)
                         {
                             points.Add(new OpenCvSharp.Point(x, y));
                         }
                     }
                 }
                 // 一般来说十个或8个  我们取中间那一个，最大值可能不止1个
-                min = new OpenCvSharp.Point(points[points.Count / 2].X, points[points.Count / 2].Y);
+                max = new OpenCvSharp.Point(points[points.Count / 2].X, points[points.Count / 2].Y);
             }
-            X = (min.X);
-            Y = (min.Y);
-            conf = (float)minV;
+            X = (max.X);
+            Y = (max.Y);
+            conf = (float)maxV;
 
             // The shift is the image centre minus the centre of the matched template. For example,
             // a 400-wide template gets padded by 100 on each side into a 600-wide image; a match
@@ -333,7 +332,7 @@ namespace ComputerVisionLibrary
             double newWeight = 1 / (bitmapSources.Count + 1.0);
             Mat resultMat = new Mat(templateMat.Size(), MatType.CV_32F, Scalar.Black);
             resultMat = (Mat)(resultMat + newWeight * (gMap2));
-            Mat image2 = source; Rect Blendroi = roi;
+            Mat image2 = source; Rect blendRoi = roi;
             foreach (var bitmapSource in bitmapSources)
             {
                 image2 = bitmapSource.Image.ToMat();
@@ -343,8 +342,8 @@ namespace ComputerVisionLibrary
                 Cv2.MatchTemplate(gMap3, gMap2, result, TemplateMatchModes.CCoeffNormed);
                 Cv2.MinMaxLoc(result, out double minVal, out double maxVal, out OpenCvSharp.Point minLoc, out OpenCvSharp.Point maxLoc);
                 // maxLoc is the top-left corner of the best match for the template in this frame.
-                Blendroi = new Rect(maxLoc, new OpenCvSharp.Size(templateArea.Width, templateArea.Height));
-                Mat image2_1 = new Mat(gMap3, Blendroi);
+                blendRoi = new Rect(maxLoc, new OpenCvSharp.Size(templateArea.Width, templateArea.Height));
+                Mat image2_1 = new Mat(gMap3, blendRoi);
                 image2_1 = (Mat)(resultMat + newWeight * image2_1);
                 resultMat = image2_1;
             }
@@ -354,7 +353,7 @@ namespace ComputerVisionLibrary
             {
                 // The averaged patch is pasted into the last frame at the position where that
                 // frame matched.
-                resultMat.CopyTo(new Mat(image2, Blendroi));
+                resultMat.CopyTo(new Mat(image2, blendRoi));
             }
             return new Rendario.Imaging.AdornedBitmapSource(
                 imageSource: image2.ToBitmapSource(),
