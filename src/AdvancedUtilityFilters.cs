@@ -470,8 +470,8 @@ namespace ComputerVisionLibrary
                 // The Bhattacharyya distance is 0 for identical vectors. Its complement is 1 for a
                 // perfect match, and the fourth power makes small differences count for more. For
                 // example a distance of 0.1 gives 0.9^4, which is about 0.656.
-                double valuDist = 1 - Cv2.CompareHist(hist1, hist2, HistCompMethods.Bhattacharyya);
-                score.Total = Math.Pow(valuDist, 4);
+                double similarity = 1 - Cv2.CompareHist(hist1, hist2, HistCompMethods.Bhattacharyya);
+                score.Total = Math.Pow(similarity, 4);
 
             }
             else
@@ -850,7 +850,7 @@ namespace ComputerVisionLibrary
             return results;
         }
 
-        /// <summary> TemplatePatternMatch (Mat src, Mat template,float imagePixleSize = 1, float templatePixelSize = 1, float ccf = 1, TemplateMatchType matchType = TemplateMatchType.NCC ) is the major function that enables several template match algorithms to be used with single call<br></br>
+        /// <summary> TemplatePatternMatch (Mat src, Mat template,float imagePixelSize = 1, float templatePixelSize = 1, float ccf = 1, TemplateMatchType matchType = TemplateMatchType.BrightnessNormalized ) is the major function that enables several template match algorithms to be used with single call<br></br>
         /// </summary>
         /// <param name="src">3D Matrix with first channel being image and 2nd chnnel illustrating a masked region</param>
         /// <param name="template">List of templates to match</param>
@@ -942,7 +942,7 @@ namespace ComputerVisionLibrary
                             {
                                 valX += (float)(xIndex * matchMax);
                                 valY += (float)(yIndex * matchMax);
-                                curMatchVal += (float)matchImage.Get<float>(yIndex, xIndex);
+                                curMatchVal += matchImage.Get<float>(yIndex, xIndex);
                                 curTotVal += (float)matchMax;
                                 count++;
                             }
@@ -980,7 +980,7 @@ namespace ComputerVisionLibrary
                     {
                         continue;
                     }
-                    results.Add(new KeyValuePair<PointFloat, float>(new PointFloat(centers[indexMP].X, centers[indexMP].Y), (float)matchImage.Get<float>(centers[indexMP].Y, centers[indexMP].X)));
+                    results.Add(new KeyValuePair<PointFloat, float>(new PointFloat(centers[indexMP].X, centers[indexMP].Y), matchImage.Get<float>(centers[indexMP].Y, centers[indexMP].X)));
                 }
                 List<KeyValuePair<PointFloat, float>> morderedVals = new List<KeyValuePair<PointFloat, float>>();
                 List<float> mres = new List<float>();
@@ -1040,19 +1040,19 @@ namespace ComputerVisionLibrary
             }
             Mat s = new Mat();
             src.CopyTo(s);
-            Mat s32fc1 = new Mat();
-            s.ConvertTo(s32fc1, MatType.CV_32F, 1, 0);
-            Mat fc32fc1 = new Mat();
-            template.ConvertTo(fc32fc1, MatType.CV_32F, 1, 0);
+            Mat srcFloat = new Mat();
+            s.ConvertTo(srcFloat, MatType.CV_32F, 1, 0);
+            Mat templateFloat = new Mat();
+            template.ConvertTo(templateFloat, MatType.CV_32F, 1, 0);
             Mat returnVal = new Mat();
             // The template is scaled by the ratio of template pixel size to image pixel size,
             // bringing it to the source's pixel grid.
             double imRat = templatePixelSize / imagePixelSize;
 
             Mat fixedMat2 = new Mat();
-            Cv2.Resize(fc32fc1, fixedMat2, new Size((int)(imRat * fc32fc1.Cols), (int)(imRat * fc32fc1.Rows)), imRat, imRat, InterpolationFlags.Cubic);
+            Cv2.Resize(templateFloat, fixedMat2, new Size((int)(imRat * templateFloat.Cols), (int)(imRat * templateFloat.Rows)), imRat, imRat, InterpolationFlags.Cubic);
 
-            Cv2.MatchTemplate(s32fc1, fixedMat2, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
+            Cv2.MatchTemplate(srcFloat, fixedMat2, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
 
 
             // Padding by half the template size shifts the correlation map so that each value sits
@@ -1143,22 +1143,22 @@ namespace ComputerVisionLibrary
 
             Mat s = new Mat();
             src.CopyTo(s);
-            Mat longDim = new Mat();
+            Mat srcMeanVariance = new Mat();
             // The mean-variance filter brings out local structure in the image. Unlike the other
             // modes, the template is not resized to the image pixel size here.
-            longDim = BasicSmoothingFilters.MeanVarianceFilter(s, 11, 11, 0.5f);
-            Mat s32fc1 = new Mat();
-            Cv2.EqualizeHist(longDim, s32fc1);
-            s32fc1.ConvertTo(s32fc1, OpenCvSharp.MatType.CV_8U, 1, 0);
-            Mat longDim2 = new Mat();
-            longDim2 = BasicSmoothingFilters.MeanVarianceFilter(template, 11, 11, 0.5f);
-            Mat fc32fc1 = new Mat();
-            Cv2.EqualizeHist(longDim2, fc32fc1);
-            fc32fc1.ConvertTo(fc32fc1, OpenCvSharp.MatType.CV_8U, 1, 0);
+            srcMeanVariance = BasicSmoothingFilters.MeanVarianceFilter(s, 11, 11, 0.5f);
+            Mat srcEqualized = new Mat();
+            Cv2.EqualizeHist(srcMeanVariance, srcEqualized);
+            srcEqualized.ConvertTo(srcEqualized, OpenCvSharp.MatType.CV_8U, 1, 0);
+            Mat templateMeanVariance = new Mat();
+            templateMeanVariance = BasicSmoothingFilters.MeanVarianceFilter(template, 11, 11, 0.5f);
+            Mat templateEqualized = new Mat();
+            Cv2.EqualizeHist(templateMeanVariance, templateEqualized);
+            templateEqualized.ConvertTo(templateEqualized, OpenCvSharp.MatType.CV_8U, 1, 0);
             Mat returnVal = new Mat();
-            Cv2.MatchTemplate(s32fc1, fc32fc1, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
-            int rMid = fc32fc1.Cols / 2;
-            int cMid = fc32fc1.Rows / 2;
+            Cv2.MatchTemplate(srcEqualized, templateEqualized, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
+            int rMid = templateEqualized.Cols / 2;
+            int cMid = templateEqualized.Rows / 2;
             returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
 
             return GetMatchPositions(returnVal, template, ccfThresh);
@@ -1194,25 +1194,25 @@ namespace ComputerVisionLibrary
             // The ridge filter is applied to the Sobel magnitude, so only edge lines remain. The
             // blur with sigma 3 widens them so that small misalignments still correlate.
             Mat edgedSrc = ((AdvancedEdgeEnhancementFilters.RidgeFilter(BasicEdgeEnhancementFilters.SobelEdgeFilter(src1).Magnitude)));
-            Mat s32fc1 = new Mat();
-            Cv2.GaussianBlur(edgedSrc, s32fc1, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
-            Mat s32fc2 = new Mat();
+            Mat srcBlurred = new Mat();
+            Cv2.GaussianBlur(edgedSrc, srcBlurred, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
+            Mat src8U = new Mat();
             // The ridge output is scaled to 0..255 before it is made 8-bit, so it does not
             // saturate.
-            BasicUtilityFilters.LinearScaleFilterMinMax(s32fc1, 0, 255).CopyTo(s32fc2);
-            s32fc2.ConvertTo(s32fc2, OpenCvSharp.MatType.CV_8U, 1, 0);
+            BasicUtilityFilters.LinearScaleFilterMinMax(srcBlurred, 0, 255).CopyTo(src8U);
+            src8U.ConvertTo(src8U, OpenCvSharp.MatType.CV_8U, 1, 0);
 
             Mat edgedTemplate = AdvancedEdgeEnhancementFilters.RidgeFilter(BasicEdgeEnhancementFilters.SobelEdgeFilter(template).Magnitude);
-            Mat fc32fc1 = new Mat();
-            Cv2.GaussianBlur(edgedTemplate, fc32fc1, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
-            Mat fc32fc2 = new Mat();
-            BasicUtilityFilters.LinearScaleFilterMinMax(fc32fc1, 0, 255).CopyTo(fc32fc2);
-            fc32fc2.ConvertTo(fc32fc2, OpenCvSharp.MatType.CV_8U, 1, 0);
+            Mat templateBlurred = new Mat();
+            Cv2.GaussianBlur(edgedTemplate, templateBlurred, new Size(0, 0), 3.0, 3.0, BorderTypes.Replicate);
+            Mat template8U = new Mat();
+            BasicUtilityFilters.LinearScaleFilterMinMax(templateBlurred, 0, 255).CopyTo(template8U);
+            template8U.ConvertTo(template8U, OpenCvSharp.MatType.CV_8U, 1, 0);
 
             Mat returnVal = new Mat();
-            Cv2.MatchTemplate(s32fc2, fc32fc2, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
-            int rMid = fc32fc2.Cols / 2;
-            int cMid = fc32fc2.Rows / 2;
+            Cv2.MatchTemplate(src8U, template8U, returnVal, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
+            int rMid = template8U.Cols / 2;
+            int cMid = template8U.Rows / 2;
             returnVal = BasicSmoothingFilters.PadImage(returnVal, rMid, cMid, -1);
 
             return GetMatchPositions(returnVal, template, ccfThresh);
@@ -1388,20 +1388,20 @@ namespace ComputerVisionLibrary
             template.CopyTo(fixedMat1);
             Mat paddedMat = new Mat(l, l, MatType.CV_32F);
             Cv2.CopyMakeBorder(fixedMat1, paddedMat, 0, l - template.Rows, 0, l - template.Cols, BorderTypes.Constant, new Scalar(0));
-            Mat realfbT1 = new Mat();
-            paddedMat.CopyTo(realfbT1);
-            Mat[] realfbTest2 = new Mat[2] { realfbT1, Mat.Zeros(paddedMat.Size(), MatType.CV_32F) };
+            Mat realTemplate = new Mat();
+            paddedMat.CopyTo(realTemplate);
+            Mat[] templateChannels = new Mat[2] { realTemplate, Mat.Zeros(paddedMat.Size(), MatType.CV_32F) };
             Mat comb2 = new Mat();
-            Cv2.Merge(realfbTest2, comb2);
+            Cv2.Merge(templateChannels, comb2);
             Cv2.Dft(comb2, comb2, DftFlags.ComplexOutput);
-            realfbTest2 = Cv2.Split(comb2);
-            ComplexMat fftTest = new ComplexMat(realfbTest2[0], realfbTest2[1]);
+            templateChannels = Cv2.Split(comb2);
+            ComplexMat fftTest = new ComplexMat(templateChannels[0], templateChannels[1]);
 
             // Multiplying by the conjugate of the template spectrum gives cross-correlation rather
             // than convolution.
             ComplexMat fftTest2 = new ComplexMat(fftTest.Real, -1 * fftTest.Imaginary);
-            Mat caRe = fftTemp.Real.Mul(fftTest2.Real, 1) - fftTemp.Imaginary.Mul(fftTest2.Imaginary, 1);
-            Mat caIm = fftTemp.Real.Mul(fftTest2.Imaginary, 1) + fftTemp.Imaginary.Mul(fftTest2.Real, 1);
+            Mat corrReal = fftTemp.Real.Mul(fftTest2.Real, 1) - fftTemp.Imaginary.Mul(fftTest2.Imaginary, 1);
+            Mat corrImaginary = fftTemp.Real.Mul(fftTest2.Imaginary, 1) + fftTemp.Imaginary.Mul(fftTest2.Real, 1);
 
             Mat p1 = new Mat();
             Mat p2 = new Mat();
@@ -1412,9 +1412,9 @@ namespace ComputerVisionLibrary
             // The division is by the source magnitude plus 1, not the full cross-power magnitude.
             // Adding 1 avoids dividing by zero on empty frequencies.
             pd = pd + (Scalar)1;// To avoid divide by 0
-            caRe = caRe.Mul((Mat)(1 / pd), 1);
-            caIm = caIm.Mul((Mat)(1 / pd), 1);
-            ComplexMat norm = new ComplexMat(caRe, caIm);
+            corrReal = corrReal.Mul((Mat)(1 / pd), 1);
+            corrImaginary = corrImaginary.Mul((Mat)(1 / pd), 1);
+            ComplexMat norm = new ComplexMat(corrReal, corrImaginary);
 
             Mat[] resChannels = new Mat[2];
             resChannels[0] = norm.Real;
@@ -1430,7 +1430,7 @@ namespace ComputerVisionLibrary
             returnVal = new Mat(returnVal, r1);
 
             KeyValuePair<PointFloat, float> result = new KeyValuePair<PointFloat, float>(new PointFloat(-1, -1), 0);
-            List<KeyValuePair<PointFloat, float>> resltList = new List<KeyValuePair<PointFloat, float>>();
+            List<KeyValuePair<PointFloat, float>> resultList = new List<KeyValuePair<PointFloat, float>>();
             double matMax = Double.MinValue, matMin = Double.MaxValue;
             OpenCvSharp.Point matMaxPos = new OpenCvSharp.Point();
             OpenCvSharp.Point dummy = new OpenCvSharp.Point();
@@ -1460,7 +1460,7 @@ namespace ComputerVisionLibrary
                 {
                     if (returnVal.Get<float>(i, j) >= breakVal)
                     {
-                        resltList.Add(new KeyValuePair<PointFloat, float>(new PointFloat(j, i), (float)returnVal.Get<float>(i, j)));
+                        resultList.Add(new KeyValuePair<PointFloat, float>(new PointFloat(j, i), returnVal.Get<float>(i, j)));
                     }
                 }
             }
@@ -1469,18 +1469,18 @@ namespace ComputerVisionLibrary
                 posX = 0;
                 posY = 0;
                 float totV = 0;
-                for (int i = 0; i < resltList.Count; i++)
+                for (int i = 0; i < resultList.Count; i++)
                 {
-                    posX += resltList[i].Key.X * resltList[i].Value;
-                    posY += resltList[i].Key.Y * resltList[i].Value;
-                    totV += resltList[i].Value;
+                    posX += resultList[i].Key.X * resultList[i].Value;
+                    posY += resultList[i].Key.Y * resultList[i].Value;
+                    totV += resultList[i].Value;
                 }
                 // The phase peak marks the template's top-left corner, so half the template size
                 // is added to report its centre. The score becomes the mean of the collected
                 // values, which is at most 1.
                 posX = posX / totV + template.Cols/2;
                 posY = posY / totV + template.Rows/2;
-                matMax = totV / resltList.Count;
+                matMax = totV / resultList.Count;
             }
             float maxPearsonVal = (float)matMax;
             PointFloat pos = new PointFloat(posX, posY);

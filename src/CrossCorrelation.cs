@@ -102,7 +102,7 @@ namespace ComputerVisionLibrary
 						maxima_points.Add(
 							new KeyValuePair<PointFloat, float>(
 								new PointFloat(j, i), 
-								(float)mv_match.Get<float>(i, j)));
+								mv_match.Get<float>(i, j)));
 					}
 				}
 			}
@@ -216,7 +216,7 @@ namespace ComputerVisionLibrary
 						maxima_points.Add(
 							new KeyValuePair<PointFloat, float>(
 								new PointFloat(j, i),
-								(float)mv_match.Get<float>(i, j)));
+								mv_match.Get<float>(i, j)));
 					}
 				}
 			}

@@ -61,12 +61,12 @@ namespace ComputerVisionLibrary
         /// gradients, not on raw brightness. The caller owns the returned Mat; every intermediate
         /// Mat is disposed here, but none of them is disposed if an OpenCV call throws first.
         /// </summary>
-        public Mat StandardizeMat(Mat imputMat, bool isTemplate)
+        public Mat StandardizeMat(Mat inputMat, bool isTemplate)
         {
             Mat outputMat = new Mat();
             Mat grayMat = new Mat();
             Mat medianedMat = new Mat();
-            Mat gausediMat = new Mat();
+            Mat gaussianMat = new Mat();
             Mat sobelXMat = new Mat();
             Mat absSobelXMat = new Mat();
             Mat sobelYMat = new Mat();
@@ -74,14 +74,14 @@ namespace ComputerVisionLibrary
             Mat weightedMat = new Mat();
             int gaussianKernelSize = 0;
 
-            if (imputMat == null)
+            if (inputMat == null)
             {
-                throw new ArgumentNullException(nameof(imputMat));
+                throw new ArgumentNullException(nameof(inputMat));
             }
             
             // CLAHE below takes one channel only, so a colour input (such as a template that
             // libgdiplus decodes as 24-bit RGB) is reduced to gray first.
-            grayMat = BasicSmoothingFilters.Img2Gray(imputMat);
+            grayMat = BasicSmoothingFilters.Img2Gray(inputMat);
             Cv2.MedianBlur(grayMat, medianedMat, medianKernelSize);
             if(isTemplate)
             {
@@ -94,13 +94,13 @@ namespace ComputerVisionLibrary
             // The kernel side is 3 times the sigma, so a template gets a 3x3 kernel with sigma 1
             // and an input image gets a 9x9 kernel with sigma 3. Both sides must stay odd for
             // GaussianBlur, so the product of the two constants must stay odd.
-            Cv2.GaussianBlur(medianedMat, gausediMat, new OpenCvSharp.Size(gaussianKernelSizeOriginal * gaussianKernelSize , gaussianKernelSizeOriginal * gaussianKernelSize), gaussianKernelSize, gaussianKernelSize);
+            Cv2.GaussianBlur(medianedMat, gaussianMat, new OpenCvSharp.Size(gaussianKernelSizeOriginal * gaussianKernelSize , gaussianKernelSizeOriginal * gaussianKernelSize), gaussianKernelSize, gaussianKernelSize);
 
             // The Sobel aperture reuses medianKernelSize, so changing the median kernel also
             // changes the Sobel aperture. A 64-bit output keeps negative gradients, which
             // ConvertScaleAbs then folds into 8-bit magnitudes.
-            Cv2.Sobel(gausediMat, sobelXMat, MatType.CV_64F, 1, 0, medianKernelSize, 1, 0, BorderTypes.Default);
-            Cv2.Sobel(gausediMat, sobelYMat, MatType.CV_64F, 0, 1, medianKernelSize, 1, 0, BorderTypes.Default);
+            Cv2.Sobel(gaussianMat, sobelXMat, MatType.CV_64F, 1, 0, medianKernelSize, 1, 0, BorderTypes.Default);
+            Cv2.Sobel(gaussianMat, sobelYMat, MatType.CV_64F, 0, 1, medianKernelSize, 1, 0, BorderTypes.Default);
   
             
             
@@ -109,26 +109,26 @@ namespace ComputerVisionLibrary
             // Averages the horizontal and vertical edge magnitudes with equal weight; for example,
             // 200 and 100 combine to 150.
             Cv2.AddWeighted(absSobelXMat, sobelWeightedAlpha, absSobelYMat, sobelWeightedBeta, sobelWeightedGamma, weightedMat);
-            CLAHE cLAHE = OpenCvSharp.Cv2.CreateCLAHE();
+            CLAHE clahe = OpenCvSharp.Cv2.CreateCLAHE();
             try
             {
                 // Equalisation runs over a 4x4 grid of tiles, using a clip limit of 0.
-                cLAHE.ClipLimit = clipLimit;
-                cLAHE.TilesGridSize = new OpenCvSharp.Size(tileGridOneSize, tileGridOneSize);
-                cLAHE.Apply(weightedMat, outputMat);
+                clahe.ClipLimit = clipLimit;
+                clahe.TilesGridSize = new OpenCvSharp.Size(tileGridOneSize, tileGridOneSize);
+                clahe.Apply(weightedMat, outputMat);
             }
             finally
             {
-                cLAHE?.Dispose();
+                clahe?.Dispose();
             }
 
             if (medianedMat != null)
             {
                 medianedMat.Dispose();
             }
-            if (gausediMat != null)
+            if (gaussianMat != null)
             {
-                gausediMat.Dispose();
+                gaussianMat.Dispose();
             }
             if (sobelXMat != null)
             {
@@ -427,10 +427,10 @@ namespace ComputerVisionLibrary
                 Mat originalMat_FlipY = new Mat(originalMat.Rows, originalMat.Cols, MatType.CV_8UC1);
                 double flipYCenterX = 0;
                 double flipYCenterY = 0;
-                double fipYMaximumMatchingScore = 0;
+                double flipYMaximumMatchingScore = 0;
                
                 originalMat_FlipY = originalMat.Flip(FlipMode.Y);
-                FindCenterXYMaximumMatchingScore(originalMat_FlipY, templateMat, zoomX, zoomY, out flipYCenterX, out flipYCenterY, out fipYMaximumMatchingScore);
+                FindCenterXYMaximumMatchingScore(originalMat_FlipY, templateMat, zoomX, zoomY, out flipYCenterX, out flipYCenterY, out flipYMaximumMatchingScore);
                 // The match on the horizontally mirrored image is mapped back with width minus x,
                 // and then averaged with the unflipped match. This cancels any left/right bias in
                 // the match position. The same is done for y with a vertical flip.
@@ -487,10 +487,10 @@ namespace ComputerVisionLibrary
             Mat originalMat_FlipY = new Mat(originalMat.Rows, originalMat.Cols, MatType.CV_8UC1);
             double flipYCenterX = 0;
             double flipYCenterY = 0;
-            double fipYMaximumMatchingScore = 0;
+            double flipYMaximumMatchingScore = 0;
 
             originalMat_FlipY = originalMat.Flip(FlipMode.Y);
-            FindCenterXYMaximumMatchingScore(originalMat_FlipY, templateMat, zoomX, zoomY, out flipYCenterX, out flipYCenterY, out fipYMaximumMatchingScore);
+            FindCenterXYMaximumMatchingScore(originalMat_FlipY, templateMat, zoomX, zoomY, out flipYCenterX, out flipYCenterY, out flipYMaximumMatchingScore);
             // originalWidth is in the original image's pixels, while flipYCenterX has already been
             // divided by zoomX. This keeps both values in the original pixel space.
             double actualFlipYCenterX = originalWidth - flipYCenterX;
@@ -782,11 +782,11 @@ namespace ComputerVisionLibrary
             try
             {
                 originalPixelSizeX = pixelSizeOriginal.X;
-                double originalPixelSizeYs = pixelSizeOriginal.Y;
+                double originalPixelSizeY = pixelSizeOriginal.Y;
                 // The template is assumed to share the image's pixel size, so the zoom is always 1
                 // and the resize keeps the original dimensions.
                 templatePixelSizeX = originalPixelSizeX;
-                templatePixelSizeY = originalPixelSizeYs;
+                templatePixelSizeY = originalPixelSizeY;
 
                 Mat unStandTemplateMat = BitmapConverter.ToMat(templateBitmap);
 
@@ -799,7 +799,7 @@ namespace ComputerVisionLibrary
                 double originalHeight_Images = originalAdorned.Image.PixelHeight;
 
                 double zoomX = originalPixelSizeX / templatePixelSizeX;
-                double zoomY = originalPixelSizeYs / templatePixelSizeY;
+                double zoomY = originalPixelSizeY / templatePixelSizeY;
 
 
                 int resizeWidth = Convert.ToInt32(originalWidth_Images * zoomX);
@@ -809,8 +809,6 @@ namespace ComputerVisionLibrary
 
                 try
                 {
-                    string format = originalUnStandMat.Type().ToString();
-
                     // Reduces colour and 16-bit images to 8-bit gray. A 16-bit image is divided by
                     // 256 first so that the full range maps onto 0–255.
                     if (originalUnStandMat.Type() == MatType.CV_8UC3)
@@ -854,11 +852,11 @@ namespace ComputerVisionLibrary
         private bool IsOriginalImageValid(Mat originalMat)
         {
             bool isOriginalValid = false;
-            Mat Blured = new Mat();
+            Mat blurred = new Mat();
             Mat edged = new Mat();
 
-            Cv2.GaussianBlur(originalMat.Clone(), Blured, new OpenCvSharp.Size(9, 9), gaussianKernelSizeOriginal, gaussianKernelSizeOriginal, BorderTypes.Default);
-            Cv2.Canny(Blured, edged, cannyThreshold, cannyThreshold * 3, 3);
+            Cv2.GaussianBlur(originalMat.Clone(), blurred, new OpenCvSharp.Size(9, 9), gaussianKernelSizeOriginal, gaussianKernelSizeOriginal, BorderTypes.Default);
+            Cv2.Canny(blurred, edged, cannyThreshold, cannyThreshold * 3, 3);
             OpenCvSharp.Point[][] findedContours;
             HierarchyIndex[] findedHier;
             Cv2.FindContours(edged, out findedContours, out findedHier, mode: RetrievalModes.External, method: ContourApproximationModes.ApproxSimple, offset: new OpenCvSharp.Point(0, 0));

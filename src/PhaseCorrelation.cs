@@ -35,11 +35,11 @@ namespace ComputerVisionLibrary
             // sizes to stay non-negative.
             var N = BasicSmoothingFilters.Power2Size(src);
 
-            var src_ = new Mat();
+            var srcFloat = new Mat();
 
-            src.CopyTo(src_);
+            src.CopyTo(srcFloat);
 
-            src_.ConvertTo(src_, MatType.CV_32FC1);
+            srcFloat.ConvertTo(srcFloat, MatType.CV_32FC1);
 
             template.ConvertTo(template, MatType.CV_32FC1);
 
@@ -51,18 +51,14 @@ namespace ComputerVisionLibrary
 
             // Zero padding right and bottom keeps the source origin at (0, 0), so peak coordinates
             // map straight back to source pixels.
-            Cv2.CopyMakeBorder(src_, srcPadded, 0, N - src.Rows, 0, N - src.Cols, BorderTypes.Constant, Scalar.All(0));
+            Cv2.CopyMakeBorder(srcFloat, srcPadded, 0, N - src.Rows, 0, N - src.Cols, BorderTypes.Constant, Scalar.All(0));
 
             var tempPadded = new Mat(N, N, MatType.CV_32FC1);
 
             Cv2.CopyMakeBorder(template, tempPadded, 0, N - template.Rows, 0, N - template.Cols, BorderTypes.Constant, Scalar.All(0));
 
             //STEP 1 -DFT PADDED 32F IMAGES
-            var srcPadded_ = new Mat();
-
-            srcPadded.CopyTo(srcPadded_);
-
-            Mat[] arr1 = { srcPadded_, Mat.Zeros(srcPadded.Size(), MatType.CV_32FC1) };
+            Mat[] arr1 = { srcPadded, Mat.Zeros(srcPadded.Size(), MatType.CV_32FC1) };
 
             var mat1 = new Mat();
 
@@ -75,11 +71,7 @@ namespace ComputerVisionLibrary
             var complexMat1 = new ComplexMat(arr1[0].Clone(), arr1[1].Clone());
 
             //repeat for padded2
-            var tempPadded_ = new Mat();
-
-            tempPadded.CopyTo(tempPadded_);
-
-            Mat[] arr2 = { tempPadded_, Mat.Zeros(tempPadded.Size(), MatType.CV_32FC1) };
+            Mat[] arr2 = { tempPadded, Mat.Zeros(tempPadded.Size(), MatType.CV_32FC1) };
 
             var mat2 = new Mat();
 
@@ -93,11 +85,11 @@ namespace ComputerVisionLibrary
 
             // Conjugating the template spectrum turns the product into correlation rather than
             // convolution.
-            var complexMat2_ = new ComplexMat(complexMat2.Real, -1.0 * complexMat2.Imaginary);
+            var conjugateMat2 = new ComplexMat(complexMat2.Real, -1.0 * complexMat2.Imaginary);
 
             //STEP 2 -PERFORM COMPLEX MULTIPLY OF THE DFTs
-            var real = complexMat1.Real.Mul(complexMat2_.Real) - complexMat1.Imaginary.Mul(complexMat2_.Imaginary);
-            var imaginary = complexMat1.Real.Mul(complexMat2_.Imaginary) + complexMat1.Imaginary.Mul(complexMat2_.Real);
+            var real = complexMat1.Real.Mul(conjugateMat2.Real) - complexMat1.Imaginary.Mul(conjugateMat2.Imaginary);
+            var imaginary = complexMat1.Real.Mul(conjugateMat2.Imaginary) + complexMat1.Imaginary.Mul(conjugateMat2.Real);
 
             //STEP 3 - NORMALISE BY THE SOURCE SPECTRUM MAGNITUDE
             var tempReal = new Mat();
@@ -108,16 +100,16 @@ namespace ComputerVisionLibrary
 
             Cv2.Pow(complexMat1.Imaginary, 2, tempImaginary);
 
-            var temp3 = new Mat();
+            var srcMagnitude = new Mat();
 
-            Cv2.Sqrt((Mat)(tempReal + tempImaginary), temp3);
+            Cv2.Sqrt((Mat)(tempReal + tempImaginary), srcMagnitude);
 
             // Adding 1 keeps the division finite where the source spectrum is zero.
-            temp3 = temp3 + (Scalar)1.0;
+            srcMagnitude = srcMagnitude + (Scalar)1.0;
 
-            real = real.Mul(1.0 / temp3);
+            real = real.Mul(1.0 / srcMagnitude);
 
-            imaginary = imaginary.Mul(1.0 / temp3);
+            imaginary = imaginary.Mul(1.0 / srcMagnitude);
 
             var cMat = new ComplexMat(real, imaginary);
 
@@ -187,17 +179,16 @@ namespace ComputerVisionLibrary
 
             var colEnd = MaxLoc.X + xR < output.Cols ? MaxLoc.X + xR : output.Cols - 1;
 
-            // x walks rows and y walks columns, so PointFloat is built as (column, row); the end
-            // bounds are exclusive.
-            for (var x = rowStart; x < rowEnd; x++)
+            // PointFloat is built as (column, row); the end bounds are exclusive.
+            for (var row = rowStart; row < rowEnd; row++)
             {
-                for (var y = colStart; y < colEnd; y++)
+                for (var col = colStart; col < colEnd; col++)
                 {
-                    if (output.Get<float>(x, y) >= thr)
+                    if (output.Get<float>(row, col) >= thr)
                     {
-                        var temp2 = new KeyValuePair<PointFloat, float>(new PointFloat(y, x), output.Get<float>(x, y));
+                        var sample = new KeyValuePair<PointFloat, float>(new PointFloat(col, row), output.Get<float>(row, col));
 
-                        table.Add(temp2);
+                        table.Add(sample);
                     }
                 }
             }
@@ -244,9 +235,7 @@ namespace ComputerVisionLibrary
 
             var tempPos = new PointFloat(xShift, yShift);
 
-            var posx = new KeyValuePair<PointFloat, float>(tempPos, confScore);
-
-            return posx;
+            return new KeyValuePair<PointFloat, float>(tempPos, confScore);
         }
     }
 }

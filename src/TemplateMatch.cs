@@ -419,7 +419,7 @@ namespace ComputerVisionLibrary
                     // as src. A point is kept only where the mask is non-zero.
                     if (mask.Get<byte>((int)ctss[t].Key.Y, (int)ctss[t].Key.X) > 0)
                     {
-                        validRes.Add(new KeyValuePair<Point2f, float>(new OpenCvSharp.Point2f((float)ctss[t].Key.X, (float)ctss[t].Key.Y), ctss[t].Value));
+                        validRes.Add(new KeyValuePair<Point2f, float>(new OpenCvSharp.Point2f(ctss[t].Key.X, ctss[t].Key.Y), ctss[t].Value));
                         // A placeholder is added for each kept point so that results[t] lines up
                         // with validRes[t] in the next loop. A placeholder that is not overwritten
                         // stays in the list as a default result.
@@ -554,39 +554,39 @@ namespace ComputerVisionLibrary
                 Mat msub = new Mat(mgd.Magnitude, rt);
                 msub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(msub, 0, 255);
                 msub.ConvertTo(msub, OpenCvSharp.MatType.CV_8UC1);
-                int[] y = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
-                msub = new Mat(new OpenCvSharp.Size(1, y.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < y.Length; i++)
+                int[] subMagHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
+                msub = new Mat(new OpenCvSharp.Size(1, subMagHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < subMagHist.Length; i++)
                 {
-                    msub.Set<float>(i, 0, (float)y[i]);
+                    msub.Set<float>(i, 0, (float)subMagHist[i]);
                 }
                 Mat dsub = new Mat(mgd.Direction, rt);
                 dsub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dsub, 0, 255);
                 dsub.ConvertTo(dsub, OpenCvSharp.MatType.CV_8UC1);
-                int[] yx = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
-                dsub = new Mat(new OpenCvSharp.Size(1, yx.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yx.Length; i++)
+                int[] subDirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
+                dsub = new Mat(new OpenCvSharp.Size(1, subDirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < subDirHist.Length; i++)
                 {
-                    dsub.Set<float>(i, 0, (float)yx[i]);
+                    dsub.Set<float>(i, 0, (float)subDirHist[i]);
                 }
                 MagnitudeDirection mgd0 = ComputerVisionLibrary.BasicEdgeEnhancementFilters.SobelEdgeFilter(ComputerVisionLibrary.BasicEdgeEnhancementFilters.VarianceFilter(src, 7, 7));
                 Mat mag = mgd0.Magnitude;
                 mag = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(mag, 0, 255);
                 mag.ConvertTo(mag, OpenCvSharp.MatType.CV_8UC1);
-                int[] yy = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
-                mag = new Mat(new OpenCvSharp.Size(1, yy.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yy.Length; i++)
+                int[] magHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
+                mag = new Mat(new OpenCvSharp.Size(1, magHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < magHist.Length; i++)
                 {
-                    mag.Set<float>(i, 0, (float)yy[i]);
+                    mag.Set<float>(i, 0, (float)magHist[i]);
                 }
                 Mat dir = mgd0.Direction;
                 dir = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dir, 0, 255);
                 dir.ConvertTo(dir, OpenCvSharp.MatType.CV_8UC1);
-                int[] yz = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
-                dir = new Mat(new OpenCvSharp.Size(1, yz.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yz.Length; i++)
+                int[] dirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
+                dir = new Mat(new OpenCvSharp.Size(1, dirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < dirHist.Length; i++)
                 {
-                    dir.Set<float>(i, 0, (float)yz[i]);
+                    dir.Set<float>(i, 0, (float)dirHist[i]);
                 }
                 // The Bhattacharyya comparison gives 0 for identical histograms and 1 for disjoint
                 // ones, so 1 minus it gives a similarity with 1 as the best.
@@ -627,39 +627,39 @@ namespace ComputerVisionLibrary
                 Mat msub = new Mat(mgd.Magnitude, rt);
                 msub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(msub, 0, 255);
                 msub.ConvertTo(msub, OpenCvSharp.MatType.CV_8UC1);
-                int[] y = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
-                msub = new Mat(new OpenCvSharp.Size(1, y.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < y.Length; i++)
+                int[] subMagHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
+                msub = new Mat(new OpenCvSharp.Size(1, subMagHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < subMagHist.Length; i++)
                 {
-                    msub.Set<float>(i, 0, (float)y[i]);
+                    msub.Set<float>(i, 0, (float)subMagHist[i]);
                 }
                 Mat dsub = new Mat(mgd.Direction, rt);
                 dsub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dsub, 0, 255);
                 dsub.ConvertTo(dsub, OpenCvSharp.MatType.CV_8UC1);
-                int[] yx = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
-                dsub = new Mat(new OpenCvSharp.Size(1, yx.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yx.Length; i++)
+                int[] subDirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
+                dsub = new Mat(new OpenCvSharp.Size(1, subDirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < subDirHist.Length; i++)
                 {
-                    dsub.Set<float>(i, 0, (float)yx[i]);
+                    dsub.Set<float>(i, 0, (float)subDirHist[i]);
                 }
                 MagnitudeDirection mgd0 = ComputerVisionLibrary.BasicEdgeEnhancementFilters.SobelEdgeFilter(ComputerVisionLibrary.BasicEdgeEnhancementFilters.VarianceFilter(src, 7, 7));
                 Mat mag = mgd0.Magnitude;
                 mag = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(mag, 0, 255);
                 mag.ConvertTo(mag, OpenCvSharp.MatType.CV_8UC1);
-                int[] yy = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
-                mag = new Mat(new OpenCvSharp.Size(1, yy.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yy.Length; i++)
+                int[] magHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
+                mag = new Mat(new OpenCvSharp.Size(1, magHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < magHist.Length; i++)
                 {
-                    mag.Set<float>(i, 0, (float)yy[i]);
+                    mag.Set<float>(i, 0, (float)magHist[i]);
                 }
                 Mat dir = mgd0.Direction;
                 dir = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dir, 0, 255);
                 dir.ConvertTo(dir, OpenCvSharp.MatType.CV_8UC1);
-                int[] yz = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
-                dir = new Mat(new OpenCvSharp.Size(1, yz.Length), OpenCvSharp.MatType.CV_32FC1);
-                for (int i = 0; i < yz.Length; i++)
+                int[] dirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
+                dir = new Mat(new OpenCvSharp.Size(1, dirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                for (int i = 0; i < dirHist.Length; i++)
                 {
-                    dir.Set<float>(i, 0, (float)yz[i]);
+                    dir.Set<float>(i, 0, (float)dirHist[i]);
                 }
                 double score1 = 1 - OpenCvSharp.Cv2.CompareHist(msub, mag, OpenCvSharp.HistCompMethods.Bhattacharyya);
                 double score2 = 1 - OpenCvSharp.Cv2.CompareHist(dsub, dir, OpenCvSharp.HistCompMethods.Bhattacharyya);
@@ -1399,39 +1399,39 @@ namespace ComputerVisionLibrary
                         Mat msub = new Mat(mgd.Magnitude, rt);
                         msub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(msub, 0, 255);
                         msub.ConvertTo(msub, OpenCvSharp.MatType.CV_8UC1);
-                        int[] y = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
-                        msub = new Mat(new OpenCvSharp.Size(1, y.Length), OpenCvSharp.MatType.CV_32FC1);
-                        for (int i = 0; i < y.Length; i++)
+                        int[] subMagHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(msub);
+                        msub = new Mat(new OpenCvSharp.Size(1, subMagHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                        for (int i = 0; i < subMagHist.Length; i++)
                         {
-                            msub.Set<float>(i, 0, (float)y[i]);
+                            msub.Set<float>(i, 0, (float)subMagHist[i]);
                         }
                         Mat dsub = new Mat(mgd.Direction, rt);
                         dsub = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dsub, 0, 255);
                         dsub.ConvertTo(dsub, OpenCvSharp.MatType.CV_8UC1);
-                        int[] yx = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
-                        dsub = new Mat(new OpenCvSharp.Size(1, yx.Length), OpenCvSharp.MatType.CV_32FC1);
-                        for (int i = 0; i < yx.Length; i++)
+                        int[] subDirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dsub);
+                        dsub = new Mat(new OpenCvSharp.Size(1, subDirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                        for (int i = 0; i < subDirHist.Length; i++)
                         {
-                            dsub.Set<float>(i, 0, (float)yx[i]);
+                            dsub.Set<float>(i, 0, (float)subDirHist[i]);
                         }
                         MagnitudeDirection mgd0 = ComputerVisionLibrary.BasicEdgeEnhancementFilters.SobelEdgeFilter(ComputerVisionLibrary.BasicEdgeEnhancementFilters.VarianceFilter(src, 7, 7));
                         Mat mag = mgd0.Magnitude;
                         mag = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(mag, 0, 255);
                         mag.ConvertTo(mag, OpenCvSharp.MatType.CV_8UC1);
-                        int[] yy = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
-                        mag = new Mat(new OpenCvSharp.Size(1, yy.Length), OpenCvSharp.MatType.CV_32FC1);
-                        for (int i = 0; i < yy.Length; i++)
+                        int[] magHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(mag);
+                        mag = new Mat(new OpenCvSharp.Size(1, magHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                        for (int i = 0; i < magHist.Length; i++)
                         {
-                            mag.Set<float>(i, 0, (float)yy[i]);
+                            mag.Set<float>(i, 0, (float)magHist[i]);
                         }
                         Mat dir = mgd0.Direction;
                         dir = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(dir, 0, 255);
                         dir.ConvertTo(dir, OpenCvSharp.MatType.CV_8UC1);
-                        int[] yz = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
-                        dir = new Mat(new OpenCvSharp.Size(1, yz.Length), OpenCvSharp.MatType.CV_32FC1);
-                        for (int i = 0; i < yz.Length; i++)
+                        int[] dirHist = ComputerVisionLibrary.BasicSmoothingFilters.MyHistogram(dir);
+                        dir = new Mat(new OpenCvSharp.Size(1, dirHist.Length), OpenCvSharp.MatType.CV_32FC1);
+                        for (int i = 0; i < dirHist.Length; i++)
                         {
-                            dir.Set<float>(i, 0, (float)yz[i]);
+                            dir.Set<float>(i, 0, (float)dirHist[i]);
                         }
                         // Unlike the other overloads, the raw distances are read first and the
                         // similarity 1 - d is taken afterwards.
@@ -1515,12 +1515,12 @@ namespace ComputerVisionLibrary
                     src_precond = ComputerVisionLibrary.BasicUtilityFilters.LinearScaleFilterMinMax(src_precond, 0, 255);
                     OpenCvSharp.Cv2.MedianBlur(src_precond, src_precond, 5);
                     src_precond.ConvertTo(src_precond, OpenCvSharp.MatType.CV_32FC1);
-                    Mat srcr1 = new Mat();
-                    OpenCvSharp.Cv2.Resize(src_precond, srcr1, new OpenCvSharp.Size(src_precond.Width / ss, src_precond.Height / ss), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
+                    Mat srcResized = new Mat();
+                    OpenCvSharp.Cv2.Resize(src_precond, srcResized, new OpenCvSharp.Size(src_precond.Width / ss, src_precond.Height / ss), 0, 0, OpenCvSharp.InterpolationFlags.Linear);
                     src_precond.Dispose();
                     pre_srcx[ss-1] = new Mat();
-                    srcr1.CopyTo(pre_srcx[ss-1]);
-                    srcr1.Dispose();
+                    srcResized.CopyTo(pre_srcx[ss-1]);
+                    srcResized.Dispose();
                 }
                 if (fs.BoundarySobelMatch)
                 {
