@@ -817,7 +817,7 @@ namespace ComputerVisionLibrary
                     }
                     else if (originalUnStandMat.Type() == MatType.CV_16UC1)
                     {
-                        originalUnStandMat = (Mat)(originalUnStandMat / 256);
+                        originalUnStandMat = (Mat)(originalUnStandMat / imageColorCount);
                         originalUnStandMat.ConvertTo(originalUnStandMat, MatType.CV_8UC1);
                     }
                 }
